@@ -118,9 +118,7 @@ namespace ZALVIRIO.Plugins
             Plugins.PluginProvider.OnConnection(ConnectMode.KernelLoad);
             Plugins.PluginProvider.LoadPlugins();
 
-            // First() throws when no kernel plugin was found, so the null branch is reached only
-            // if the first item itself is null.
-            if (Plugins.FindPluginType<IPluginKernel>().First() is null)
+            if (Plugins.FindPluginType<IPluginKernel>().FirstOrDefault() is null)
                 throw new Exception("Kernel plugin is missing");
 
             // The XML provider is set first; each settings provider plugin found then replaces the

@@ -35,9 +35,8 @@ namespace ZALVIRIO.Storage
 				foreach (var spatioTemporalTuple in ais)
 				{
 					UserAction ua = new UserAction();
-					// Every entry takes its UID from the parent folder of the first matching
-					// record, not from its own record.
-					DirectoryInfo parent = Directory.GetParent(ais.FirstOrDefault().StorageRecordKey);
+					// Each entry takes its UID from the parent folder of its own record.
+					DirectoryInfo parent = Directory.GetParent(spatioTemporalTuple.StorageRecordKey);
 					ua.UID = parent.Name;
 					ua.LastModifiedTime = spatioTemporalTuple.LastModifiedTime;
 					ua.SemanticAction = spatioTemporalTuple.SemanticAction;
@@ -184,20 +183,19 @@ namespace ZALVIRIO.Storage
 			}
 			set
 			{
-				// Setting this to true stamps the current time, starts the timer and refreshes the
-				// model at once. The timer must already exist, so this only works after
-				// InitializeTimer.
+				// Setting this to true stamps the current time, starts the timer when there is one
+				// (InitializeTimer makes it) and refreshes the model at once.
 				if (value == true)
 				{
 					SetProperty((double)DateTime.UtcNow.Ticks, ref _ticks, "Ticks");
 					_isSyncedWithUtcNow = true;
-					_timer.Start();
+					_timer?.Start();
 					UpdateModelWithItemsFromViewbox();
 				}
 				else
 				{
 					_isSyncedWithUtcNow = false;
-					_timer.Stop();
+					_timer?.Stop();
 				}
 
 			}

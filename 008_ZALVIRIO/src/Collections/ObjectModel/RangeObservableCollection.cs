@@ -1,7 +1,6 @@
 using System;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
-using ZALVIRIO.WindowsBase;
 
 namespace ZALVIRIO.Collections.ObjectModel;
 

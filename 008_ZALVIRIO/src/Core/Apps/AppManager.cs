@@ -296,11 +296,14 @@ namespace ZALVIRIO.Core.Apps
             if (!bHandled)
             {
                 // This frame does not know how to display the entity
-                System.Windows.MessageBox.Show("Can't open given entity.", "Callavio Universe");
+                ShowCannotOpen();
             }
 
 
         }
+
+        // Kept apart, so that opening an entity needs WPF only when the message is shown.
+        private static void ShowCannotOpen() => System.Windows.MessageBox.Show("Can't open given entity.", "Callavio Universe");
 
         /// <summary>
         /// Used by core services to route notification to proper app

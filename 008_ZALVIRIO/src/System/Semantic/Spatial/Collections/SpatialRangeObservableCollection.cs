@@ -115,6 +115,13 @@ namespace System.Semantic.Spatial.Collections
 
         private void SpatialRangeObservableCollection_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
+            // AddRange raises a single Reset, so the tree is rebuilt from the whole collection.
+            if (e.Action == NotifyCollectionChangedAction.Reset)
+            {
+                foreach (var inTree in _tree.ToList()) _tree.Remove(inTree);
+                foreach (var entity in this.OfType<IEntity>().Where(e1 => e1.IsRenderable))
+                    _tree.Insert(new Tuple<int, IEntity, Rect>(entity.Index, entity, entity.ZPos), entity.ZPos, 100d);
+            }
             if (e.Action == NotifyCollectionChangedAction.Add)
             {
                 var items = e.NewItems.OfType<IEntity>().Where(e1 => e1.IsRenderable).ToList();

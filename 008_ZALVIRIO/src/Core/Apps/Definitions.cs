@@ -1,0 +1,119 @@
+using System;
+using System.Collections.Generic;
+using System.Threading.Tasks;
+using ZALVIRIO.Configuration.Settings;
+using ZALVIRIO.Plugins;
+using ZALVIRIO.Semantic;
+using ZALVIRIO.Semantic.Spatial;
+
+namespace ZALVIRIO.Core.Apps
+{
+    public delegate void OnEntityOpen(IEntity entity);
+
+    /// <summary>A kind of entity that an app (or the ontology) defines.</summary>
+    public class AppEntityKindDefinition
+    {
+        public Guid AppId { get; set; }
+        public string AppTitle { get; set; }
+        public string Kind { get; set; }
+        public string ParentKind { get; set; }
+        public string DisplayNameSingular { get; set; }
+        public string DisplayNamePlural { get; set; }
+        public string FullTextAliases { get; set; }
+        public string DefaultThumbnailUri { get; set; }
+        public bool IsCustomOntologyType { get; set; }
+        public bool IsDataOrganizationalType { get; set; }
+        public bool CanBePartOfVisualCluster { get; set; }
+        public bool CanParticipateInTopographicClusterVisualization { get; set; }
+        public ZoomableSpaceTemplateShapes Shape { get; set; }
+        // The WPF values are kept in object fields, so the definition loads where WPF does not run.
+        private object _defaultThumbnail;
+        private object _template;
+        [Newtonsoft.Json.JsonIgnore]
+        public System.Windows.Media.ImageSource DefaultThumbnail { get => (System.Windows.Media.ImageSource)_defaultThumbnail; set => _defaultThumbnail = value; }
+        [Newtonsoft.Json.JsonIgnore]
+        public System.Windows.DataTemplate Template { get => (System.Windows.DataTemplate)_template; set => _template = value; }
+    }
+
+    /// <summary>A property that an app (or the ontology) defines for some kinds.</summary>
+    public class AppPropertyDefinition
+    {
+        public string AppId { get; set; }
+        public string PropertyKind { get; set; }
+        public string PropertyKindDisplayNameSingular { get; set; }
+        public string MeasurementUnit { get; set; }
+        public PropertyTypesEnum PropertyType { get; set; }
+        public List<string> TargetKinds { get; set; }
+        public bool IsHidden { get; set; }
+        public bool IsCustomOntologyType { get; set; }
+    }
+
+    /// <summary>A relationship that an app (or the ontology) defines between pairs of kinds.</summary>
+    public class AppRelationshipDefinition
+    {
+        public string AppId { get; set; }
+        public string Relation { get; set; }
+        public string Description { get; set; }
+        public string DescriptionFrom { get; set; }
+        public bool IsSystem { get; set; }
+        public bool IsCustomOntologyType { get; set; }
+        public List<Tuple<string, string>> AllowedParticipatingKinds { get; set; }
+    }
+
+    public interface IAppButtonInfo
+    {
+        string IconPathGeomeryString { get; set; }
+        string Tooltip { get; set; }
+    }
+
+    public class AppButtonInfo : IAppButtonInfo
+    {
+        public string IconPathGeomeryString { get; set; }
+        public string Tooltip { get; set; }
+    }
+
+    /// <summary>What apps may ask of the program's app registry.</summary>
+    public interface IAppManager
+    {
+        void RegisterApp(ICallavioApp app);
+        bool RegisterKind(OnEntityOpen onEntityOpenDelegate, AppEntityKindDefinition appKind);
+        bool RegisterProperty(AppPropertyDefinition appProperty);
+        bool RegisterRelationship(AppRelationshipDefinition appRelationship);
+        bool RegisterOpenVerbForKind(OnEntityOpen onEntityOpenDelegate, string kind, Guid appId);
+        void OpenEntity(IEntity item);
+        IAppButtonInfo CreateAppButtonInfo(string IconGeometryPath, string Tooltip);
+        IAppAccount CreateAppAccount(string accountId, string accountTitle, ICallavioApp app, string email, string secret, string token, string userId, string userTitle, string userPassword, EntityRef uidOwner, EntityRef uidChanger, DateTime TLBirth, DateTime TLDeath);
+        Task<IAppSettings> GetAppSettings(ICallavioApp app);
+        Task<bool> TrySaveAppSettings(IAppSettings settings);
+    }
+}
+
+namespace ZALVIRIO.Plugins
+{
+    using SAL.Flatbed;
+    using ZALVIRIO.Core;
+    using ZALVIRIO.Core.Apps;
+
+    /// <summary>An app plug-in.</summary>
+    public interface ICallavioApp : IPlugin
+    {
+        Guid Id { get; }
+        string Title { get; }
+        List<IAppAccount> Accounts { get; }
+        IAppButtonInfo AppButtonInfo { get; }
+        bool IsAdded { get; }
+        bool IsDataImportSupported { get; }
+        bool ShowAddDialog();
+        void ShowSettingsDialog();
+        void ProcessGenericNotification();
+        void Shutdown();
+    }
+
+    /// <summary>The program's plug-in host, as plug-ins see it.</summary>
+    public interface ICallavioHost : IHost
+    {
+        ISystemInformationModel SIM { get; }
+        IAppManager AppManager { get; }
+        ZALVIRIO.WPF.IFrame Frame { get; }
+    }
+}

@@ -1,0 +1,164 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Semantic.Spatial.Collections;
+using System.Windows;
+using ZALVIRIO.Collections.ObjectModel;
+using ZALVIRIO.Configuration.Settings;
+using ZALVIRIO.Plugins;
+using ZALVIRIO.Semantic;
+using ZALVIRIO.Semantic.Core;
+using ZALVIRIO.Semantic.Spatial;
+using ZALVIRIO.Storage;
+
+namespace ZALVIRIO.Core
+{
+    public interface ITimelined
+    {
+        DateTime TLBirth { get; set; }
+        DateTime TLDeath { get; set; }
+        EntityRef UIdOwner { get; set; }
+        EntityRef UIdChanger { get; set; }
+    }
+
+    /// <summary>Something that lives from its birth to its death and knows who owns and who last changed it.</summary>
+    public class Timelined : ITimelined
+    {
+        public DateTime TLBirth { get; set; } = DateTime.UtcNow;
+        public DateTime TLDeath { get; set; } = DateTime.MaxValue;
+        public EntityRef UIdOwner { get; set; }
+        public EntityRef UIdChanger { get; set; }
+    }
+
+    public interface ITemporal
+    {
+        string Id { get; }
+        DateTime LastModifiedTime { get; }
+        bool IsLive { get; }
+    }
+
+    public interface IUserAction
+    {
+        string UID { get; set; }
+        DateTime LastModifiedTime { get; set; }
+        SemanticActionKinds SemanticAction { get; set; }
+        string StorageRecordKey { get; set; }
+    }
+
+    public class UserAction : IUserAction
+    {
+        public string UID { get; set; }
+        public DateTime LastModifiedTime { get; set; }
+        public SemanticActionKinds SemanticAction { get; set; }
+        public string StorageRecordKey { get; set; }
+    }
+
+    /// <summary>A property of an entity as the ontology names it, with how sure and how weighty it is.</summary>
+    public class Property
+    {
+        public string Id { get; set; }
+        public object Value { get; set; }
+        public double Confidence { get; set; }
+        public double Weight { get; set; }
+    }
+
+    public interface IEntityList
+    {
+        IEntity ListEntity { get; set; }
+        IRangeObservableCollection<IEntity> Entities { get; set; }
+    }
+
+    public interface IAppSourceBoundList
+    {
+        IEntity ListEntity { get; set; }
+        IRangeObservableCollection<IEntity> Entities { get; set; }
+    }
+
+    public interface IEntity : INotifyPropertyChanged
+    {
+        string Id { get; set; }
+        string Title { get; set; }
+        string Kind { get; set; }
+        string Uri { get; set; }
+        string AppId { get; set; }
+        string FullPath { get; }
+        Rect ZPos { get; set; }
+        int Index { get; set; }
+        bool IsLive { get; set; }
+        bool IsRenderable { get; }
+        bool IsList { get; set; }
+        bool IsAppSourceBoundList { get; set; }
+        DateTime TLChange { get; set; }
+        SemanticActionKinds SemanticAction { get; set; }
+        ZoomableSpaceTemplateShapes Shape { get; set; }
+        IModel ModelContext { get; set; }
+        IList<Property> Properties { get; set; }
+        List<EntityRef> Related { get; set; }
+        dynamic Props { get; set; }
+        T GetProp<T>(string name, T defaultValue);
+        IEntity InitProps();
+        void SaveChanges(SemanticActionKinds semanticAction);
+        void Changed(string propertyName);
+    }
+
+    public interface IModel
+    {
+        string Id { get; set; }
+        string Title { get; set; }
+        EntityRef UID { get; set; }
+        string BaseFolder { get; }
+        ModelKind ModelKind { get; set; }
+        bool IsRoot { get; }
+        bool IsAppSpace { get; }
+        IEntity SpaceEntity { get; set; }
+        SpatialRangeObservableCollection<IEntity> Entities { get; }
+        ISystemInformationModel SIM { get; }
+        DateTime DTLastSave { get; set; }
+        void Add(IEntity entity);
+        IEntity GetEntityById(string id);
+        bool TryGetValue(string id, out IEntity entity);
+        bool LoadEntityJson(string entityJson, bool enableNotifications);
+        IEntity LoadEntityJson(string entityJson);
+    }
+
+    public interface ISystemInformationModel
+    {
+        System.Windows.Threading.Dispatcher Dispatcher { get; }
+        IConfigurationSettings ConfigurationSettings { get; }
+        IModel RootModel { get; }
+        IModel CurrentModel { get; }
+        IEnumerable<IModel> Models { get; }
+    }
+
+    /// <summary>What a model is stored with.</summary>
+    public class ModelConfiguration
+    {
+        public IStorageProvider StorageProvider { get; set; }
+    }
+
+    /// <summary>The identity of the current user, which owns and changes what is made in this session.</summary>
+    public static class CurrentModelContext
+    {
+        public static EntityRef UID { get; set; }
+    }
+}
+
+namespace ZALVIRIO.Core.Configuration
+{
+    public interface IConfiguration
+    {
+        IModel Model { get; set; }
+        EntityRef UID { get; set; }
+        string LocalAppData { get; }
+    }
+}
+
+namespace ZALVIRIO.WPF
+{
+    /// <summary>What plug-ins may ask of the program's main view.</summary>
+    public interface IFrame
+    {
+        List<ZALVIRIO.Core.IEntity> SelectedEntities { get; }
+        void ClearEntitySelection();
+    }
+}

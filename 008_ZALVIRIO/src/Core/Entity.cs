@@ -1,0 +1,116 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Windows;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using ZALVIRIO.Semantic;
+using ZALVIRIO.Semantic.Core;
+using ZALVIRIO.Semantic.Spatial;
+
+namespace ZALVIRIO.Core
+{
+    /// <summary>
+    /// A thing in a space: a file, a folder, a web page, a note, a person… with its place, its properties and
+    /// its relations. Saving it writes a new version through its model's storage.
+    /// </summary>
+    public class Entity : BasePropertyChanged, IEntity, ITimelined
+    {
+        private string _title;
+        private string _kind;
+        private string _uri;
+        private Rect _zPos;
+        private bool _isLive = true;
+
+        public Entity()
+        {
+        }
+
+        public Entity(string id, DateTime created, Rect position, string kind)
+        {
+            Id = id;
+            TLBirth = TLChange = LastModified = created;
+            ZPos = position;
+            Kind = kind;
+            UIdOwner = UIdChanger = CurrentModelContext.UID;
+        }
+
+        public Entity(string id, string title, DateTime created, Rect position, string kind) : this(id, created, position, kind)
+        {
+            Title = title;
+        }
+
+        public string Id { get; set; }
+        public string Title { get => _title; set => SetProperty(value, ref _title); }
+        public string Kind { get => _kind; set => SetProperty(value, ref _kind); }
+        public string Uri { get => _uri; set => SetProperty(value, ref _uri); }
+        public string AppId { get; set; }
+        public Rect ZPos { get => _zPos; set => SetProperty(value, ref _zPos); }
+        public double ZLod { get; set; }
+        public bool IsLive { get => _isLive; set => SetProperty(value, ref _isLive); }
+        public bool IsList { get; set; }
+        public bool IsAppSourceBoundList { get; set; }
+        public ZoomableSpaceTemplateShapes Shape { get; set; }
+        public SemanticActionKinds SemanticAction { get; set; }
+
+        public DateTime TLBirth { get; set; } = DateTime.UtcNow;
+        public DateTime TLDeath { get; set; } = DateTime.MaxValue;
+        public DateTime TLChange { get; set; } = DateTime.UtcNow;
+        public DateTime LastModified { get; set; } = DateTime.UtcNow;
+        public EntityRef UIdOwner { get; set; }
+        public EntityRef UIdChanger { get; set; }
+
+        public IList<Property> Properties { get; set; } = new List<Property>();
+        public List<EntityRef> Related { get; set; } = new List<EntityRef>();
+        public dynamic Props { get; set; }
+
+        /// <summary>The entity's place in its model's entity collection.</summary>
+        [JsonIgnore]
+        public int Index { get; set; }
+
+        [JsonIgnore]
+        public IModel ModelContext { get; set; }
+
+        /// <summary>The file behind the entity: its Uri, taken relative to the model's folder unless it is rooted.</summary>
+        [JsonIgnore]
+        public string FullPath
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(Uri))
+                    return string.Empty;
+                if (Path.IsPathRooted(Uri) || ModelContext?.BaseFolder == null)
+                    return Uri;
+                return Path.Combine(ModelContext.BaseFolder, Uri);
+            }
+        }
+
+        /// <summary>Whether the entity has a place of its own on the canvas.</summary>
+        [JsonIgnore]
+        public bool IsRenderable => !ZPos.IsEmpty && ZPos.Width > 0 && ZPos.Height > 0;
+
+        public IEntity InitProps()
+        {
+            Props ??= new JObject();
+            return this;
+        }
+
+        /// <summary>The named value of Props converted to T, or the default when there is none.</summary>
+        public T GetProp<T>(string name, T defaultValue)
+        {
+            if (Props is JObject props && props.TryGetValue(name, out JToken value) && value.Type != JTokenType.Null)
+                return value.ToObject<T>();
+            return defaultValue;
+        }
+
+        /// <summary>Stamps the change and writes a new version through the model's storage.</summary>
+        public void SaveChanges(SemanticActionKinds semanticAction)
+        {
+            TLChange = LastModified = DateTime.UtcNow;
+            SemanticAction = semanticAction;
+            if (CurrentModelContext.UID != null)
+                UIdChanger = CurrentModelContext.UID;
+            (ModelContext as Model)?.Save(this, semanticAction, false);
+        }
+    }
+}

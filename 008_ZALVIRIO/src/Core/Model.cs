@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Semantic.Spatial.Collections;
+using Newtonsoft.Json;
+using ZALVIRIO.Semantic;
+using ZALVIRIO.Semantic.Core;
+using ZALVIRIO.Storage;
+
+namespace ZALVIRIO.Core
+{
+    /// <summary>
+    /// A space: its entities, indexed by id and by place, loaded from and saved to its storage provider
+    /// through its storage context.
+    /// </summary>
+    public class Model : BasePropertyChanged, IModel
+    {
+        private string _title;
+
+        public Model(ISystemInformationModel sim, ModelConfiguration configuration, ModelKind modelKind)
+        {
+            SIM = sim;
+            ModelKind = modelKind;
+            Configuration = configuration;
+            if (configuration?.StorageProvider != null)
+                StorageContext = new StorageContext(configuration.StorageProvider, this);
+        }
+
+        public string Id { get; set; }
+        public string Title { get => _title; set => SetProperty(value, ref _title); }
+        public EntityRef UID { get; set; }
+        public ModelKind ModelKind { get; set; }
+        public ModelConfiguration Configuration { get; }
+        public StorageContext StorageContext { get; }
+        public ISystemInformationModel SIM { get; }
+        public IEntity SpaceEntity { get; set; }
+        public DateTime DTLastSave { get; set; }
+
+        public bool IsRoot => ModelKind == ModelKind.MetaSpace;
+        public bool IsAppSpace => ModelKind == ModelKind.AppSpace;
+        public string BaseFolder => Configuration?.StorageProvider?.StorePath;
+
+        public SpatialRangeObservableCollection<IEntity> Entities { get; } = new SpatialRangeObservableCollection<IEntity>();
+        public Dictionary<string, IEntity> LookupIdEntity { get; } = new Dictionary<string, IEntity>();
+
+        /// <summary>Reads the model's records from its storage.</summary>
+        public bool Load() => StorageContext?.Load() ?? false;
+
+        /// <summary>Adds the entity to the model, unless it is there already, and saves it.</summary>
+        public void Add(IEntity entity)
+        {
+            AddToCollections(entity);
+            entity.SaveChanges(SemanticActionKinds.Create);
+        }
+
+        internal bool AddToCollections(IEntity entity)
+        {
+            if (entity == null || string.IsNullOrEmpty(entity.Id) || LookupIdEntity.ContainsKey(entity.Id))
+                return false;
+            entity.ModelContext = this;
+            entity.Index = Entities.Count;
+            LookupIdEntity.Add(entity.Id, entity);
+            Entities.Add(entity);
+            return true;
+        }
+
+        public IEntity GetEntityById(string id) => id != null && LookupIdEntity.TryGetValue(id, out var entity) ? entity : null;
+
+        public bool TryGetValue(string id, out IEntity entity)
+        {
+            entity = GetEntityById(id);
+            return entity != null;
+        }
+
+        /// <summary>
+        /// Takes a stored version of an entity into the model: a new entity is added, a known one takes the
+        /// stored values unless it has changed since. True when the model changed.
+        /// </summary>
+        public bool LoadEntityJson(string entityJson, bool enableNotifications)
+        {
+            var loaded = JsonConvert.DeserializeObject<Entity>(entityJson);
+            if (loaded?.Id == null)
+                return false;
+            if (LookupIdEntity.TryGetValue(loaded.Id, out var known))
+            {
+                if (known.TLChange >= loaded.TLChange)
+                    return false;
+                JsonConvert.PopulateObject(entityJson, known, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
+                if (enableNotifications)
+                    known.Changed(nameof(IEntity.ZPos));
+                return true;
+            }
+            return AddToCollections(loaded);
+        }
+
+        /// <summary>A stored version of an entity, read apart from the model.</summary>
+        public IEntity LoadEntityJson(string entityJson)
+        {
+            var entity = JsonConvert.DeserializeObject<Entity>(entityJson);
+            if (entity != null)
+                entity.ModelContext = this;
+            return entity;
+        }
+
+        public void Save(IEntity entity, SemanticActionKinds semanticAction, bool force)
+        {
+            StorageContext?.SaveEntity(entity, semanticAction, force);
+            DTLastSave = DateTime.UtcNow;
+        }
+    }
+}

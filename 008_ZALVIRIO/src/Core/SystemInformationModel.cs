@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Windows;
+using System.Windows.Threading;
+using ZALVIRIO.Configuration.Settings;
+using ZALVIRIO.Core.Apps;
+using ZALVIRIO.Plugins;
+using ZALVIRIO.Semantic.Core;
+using ZALVIRIO.Storage;
+
+namespace ZALVIRIO.Core
+{
+    /// <summary>What the system information model is started with.</summary>
+    public class SystemInformationModelConfiguration
+    {
+        public RootModelConfiguration RootModelConfiguration { get; set; }
+        public IConfigurationSettings ConfigurationSettings { get; set; }
+        public Dispatcher Dispatcher { get; set; }
+    }
+
+    /// <summary>
+    /// The root of all the program knows: the settings, the models (the metaspace of all spaces, the spaces and
+    /// the app spaces), the folders it keeps, the app registry and the plug-in host.
+    /// </summary>
+    public class SystemInformationModel : BasePropertyChanged, ISystemInformationModel
+    {
+        public const string SpaceKind = "DalviRia.Kinds.Space";
+        public const string AppSpaceKind = "DalviRia.Kinds.AppSpace";
+
+        public static SystemInformationModel Instance { get; private set; }
+
+        public SystemInformationModel(SystemInformationModelConfiguration configuration)
+        {
+            Configuration = configuration;
+            ConfigurationSettings = configuration.ConfigurationSettings;
+            Dispatcher = configuration.Dispatcher;
+            CurrentModelContext.UID = ConfigurationSettings?.UID;
+            foreach (var folder in new[] { PluginsFolderPath, ThirdPartyPluginsFolderPath, PluginsSettingsFolder })
+                Directory.CreateDirectory(folder);
+            Instance = this;
+        }
+
+        public SystemInformationModelConfiguration Configuration { get; }
+        public IConfigurationSettings ConfigurationSettings { get; }
+        public Dispatcher Dispatcher { get; }
+
+        /// <summary>The view that owns the model; its dispatcher is the UI's.</summary>
+        public DispatcherObject Owner { get; set; }
+        public ZALVIRIO.WPF.IFrame Frame { get; set; }
+
+        /// <summary>Values plug-ins share for the session.</summary>
+        public Dictionary<string, object> Session { get; } = new Dictionary<string, object>();
+        public object HostDataContext => this;
+        internal CallavioHost Host { get; private set; }
+
+        /// <summary>The program's own plug-ins, beside the program.</summary>
+        public string PluginsFolderPath => Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Plugins");
+        public string ThirdPartyPluginsFolderPath => Path.Combine(ConfigurationManager.RootFolderPath, "Plugins");
+        public string PluginsSettingsFolder => Path.Combine(ConfigurationManager.RootFolderPath, "PluginsSettings");
+
+        public List<IModel> Models { get; } = new List<IModel>();
+        IEnumerable<IModel> ISystemInformationModel.Models => Models;
+        public IModel RootModel { get; private set; }
+        public IModel CurrentModel { get; set; }
+
+        public RootModelConfiguration GetRootModelConfig() => Configuration.RootModelConfiguration;
+
+        /// <summary>Creates and loads the root model, the metaspace that holds the spaces.</summary>
+        public void Init()
+        {
+            var root = new Model(this, Configuration.RootModelConfiguration, ModelKind.MetaSpace)
+            {
+                Id = Guid.Empty.ToString(),
+                Title = "All Projects",
+                UID = ConfigurationSettings?.UID
+            };
+            RootModel = CurrentModel = root;
+            Models.Add(root);
+            root.Load();
+        }
+
+        public void LoadAppSpaceModels() => LoadSpaceModels(AppSpaceKind);
+
+        public void LoadChildProjectSpaceModels() => LoadSpaceModels(SpaceKind);
+
+        private void LoadSpaceModels(string kind)
+        {
+            foreach (var spaceEntity in RootModel.Entities.Where(e => e.Kind == kind && e.IsLive).ToList())
+                if (!Models.Any(m => m.Id == spaceEntity.Id))
+                    CreateAndLoadNewModel(spaceEntity);
+        }
+
+        public void InitializeAppManager() => new AppManager().Init(this, ConfigurationSettings);
+
+        /// <summary>Starts the plug-in host, which loads the kernel, app and processor plug-ins.</summary>
+        public void InitSALSubsystem() => Host = new CallavioHost(ConfigurationSettings.AppMode, Frame);
+
+        /// <summary>A new entity of a space: an entity of the root model that stands for the space and names its folder.</summary>
+        public IEntity CreateSpaceEntity(string title, string source, ModelKind modelKind, string accountId)
+        {
+            var entity = new Entity(Guid.NewGuid().ToString(), title, DateTime.UtcNow, Rect.Empty, modelKind == ModelKind.Space ? SpaceKind : AppSpaceKind)
+            {
+                Uri = source,
+                AppId = accountId
+            };
+            entity.InitProps();
+            entity.Props.ModelKind = modelKind.ToString();
+            entity.Props.SpaceFolder = Path.IsPathRooted(source ?? string.Empty)
+                ? source
+                : ConfigurationManager.GetValidSpacePath(Directory.CreateDirectory(Path.Combine(ConfigurationManager.RootFolderPath, "AppSpaces")).FullName, title);
+            return entity;
+        }
+
+        /// <summary>Creates the model of a space entity, with a store of the root model's kind in the space's folder, and loads it.</summary>
+        public IModel CreateAndLoadNewModel(IEntity spaceEntity)
+        {
+            string folder = spaceEntity.GetProp("SpaceFolder", spaceEntity.Uri);
+            var modelKind = (ModelKind)Enum.Parse(typeof(ModelKind), spaceEntity.GetProp("ModelKind", spaceEntity.Kind == SpaceKind ? nameof(ModelKind.Space) : nameof(ModelKind.AppSpace)));
+            Directory.CreateDirectory(folder);
+            var provider = (IStorageProvider)Activator.CreateInstance(Configuration.RootModelConfiguration.StorageProvider.GetType(), folder);
+            var configuration = new ModelConfiguration { StorageProvider = provider };
+            Configuration.RootModelConfiguration.ModelsConfigurations.Add(configuration);
+            var model = new Model(this, configuration, modelKind)
+            {
+                Id = spaceEntity.Id,
+                Title = spaceEntity.Title,
+                UID = ConfigurationSettings?.UID,
+                SpaceEntity = spaceEntity
+            };
+            Models.Add(model);
+            model.Load();
+            return model;
+        }
+
+        /// <summary>A new entity of the model, owned by the current user; it is saved when it is added or changed.</summary>
+        public IEntity CreateEntity(IModel model)
+        {
+            var entity = new Entity(Guid.NewGuid().ToString(), DateTime.UtcNow, Rect.Empty, null);
+            (model as Model)?.AddToCollections(entity);
+            return entity;
+        }
+
+        public bool TryResolve(string entityId, string modelId, out IEntity entity)
+        {
+            entity = Models.FirstOrDefault(m => m.Id == modelId)?.GetEntityById(entityId);
+            return entity != null;
+        }
+
+        public string GetValidSpacePath(string folder, string title) => ConfigurationManager.GetValidSpacePath(folder, title);
+    }
+}
