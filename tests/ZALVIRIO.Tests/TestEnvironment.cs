@@ -28,15 +28,40 @@ namespace ZALVIRIO.Tests
             };
         }
 
+        private readonly System.Collections.Generic.List<SystemInformationModel> _models = new System.Collections.Generic.List<SystemInformationModel>();
+
         public SystemInformationModel CreateSystemInformationModel(RootModelConfiguration root = null)
-            => new SystemInformationModel(new SystemInformationModelConfiguration
+        {
+            var sim = new SystemInformationModel(new SystemInformationModelConfiguration
             {
                 ConfigurationSettings = Settings,
                 RootModelConfiguration = root ?? new RootModelConfiguration()
             });
+            _models.Add(sim);
+            return sim;
+        }
+
+        /// <summary>Waits up to ten seconds for the condition, which background threads make true.</summary>
+        public static bool WaitFor(Func<bool> condition)
+        {
+            var until = DateTime.UtcNow.AddSeconds(10);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > until)
+                    return false;
+                System.Threading.Thread.Sleep(50);
+            }
+            return true;
+        }
 
         public void Dispose()
         {
+            foreach (var sim in _models)
+            {
+                sim.ShutdownInformationProcessors();
+                if (sim.FullTextSearchIndexer != null)
+                    sim.StopFullTextSearchIndexer();
+            }
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }
     }

@@ -95,7 +95,25 @@ namespace ZALVIRIO.Core
         IList<Property> Properties { get; set; }
         List<EntityRef> Related { get; set; }
         dynamic Props { get; set; }
+        EntityRef UIdChanger { get; set; }
+        string ClusterId { get; set; }
+        string FullText { get; set; }
+        string Checksum { get; set; }
+        string HoldingListId { get; set; }
+        IEntity HoldingList { get; }
+        bool IsPartOfList { get; }
+        bool IsHidden { get; set; }
+        bool IsNotInSpace { get; set; }
+        bool TopStatus { get; set; }
+        bool CanBePartOfVisualCluster { get; }
+        bool IsFullTextIndexable { get; }
+        double Distance { get; set; }
+        int RedCount { get; set; }
+        int YellowCount { get; set; }
+        int UnreadEmailCount { get; set; }
+        int UnreadDocumentsCount { get; set; }
         T GetProp<T>(string name, T defaultValue);
+        void Delete();
         IEntity InitProps();
         void SaveChanges(SemanticActionKinds semanticAction);
         void Changed(string propertyName);
@@ -114,8 +132,13 @@ namespace ZALVIRIO.Core
         SpatialRangeObservableCollection<IEntity> Entities { get; }
         ISystemInformationModel SIM { get; }
         DateTime DTLastSave { get; set; }
+        IEnumerable<IEntityList> Lists { get; }
+        System.Collections.ObjectModel.ObservableCollection<VisualCluster> VisualClusters { get; }
         void Add(IEntity entity);
         IEntity GetEntityById(string id);
+        bool ContainsEntityWithId(string id);
+        void NotifyEntityAddedToVisualCluster(IEntity entity, VisualCluster visualCluster);
+        void NotifyEntityRemovedFromVisualCluster(IEntity entity, VisualCluster visualCluster);
         bool TryGetValue(string id, out IEntity entity);
         bool LoadEntityJson(string entityJson, bool enableNotifications);
         IEntity LoadEntityJson(string entityJson);
@@ -125,6 +148,7 @@ namespace ZALVIRIO.Core
     {
         System.Windows.Threading.Dispatcher Dispatcher { get; }
         IConfigurationSettings ConfigurationSettings { get; }
+        ZALVIRIO.Plugins.ISemanticPipelineProcessor SemanticPipelineProcessor { get; }
         IModel RootModel { get; }
         IModel CurrentModel { get; }
         IEnumerable<IModel> Models { get; }
@@ -149,7 +173,6 @@ namespace ZALVIRIO.Core.Configuration
     {
         IModel Model { get; set; }
         EntityRef UID { get; set; }
-        string LocalAppData { get; }
     }
 }
 

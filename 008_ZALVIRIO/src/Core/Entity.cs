@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Windows;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -60,6 +61,18 @@ namespace ZALVIRIO.Core
         public EntityRef UIdOwner { get; set; }
         public EntityRef UIdChanger { get; set; }
 
+        public string ClusterId { get; set; }
+        public string FullText { get; set; }
+        public string Checksum { get; set; }
+        public string HoldingListId { get; set; }
+        public bool IsHidden { get; set; }
+        public bool IsNotInSpace { get; set; }
+        public bool TopStatus { get; set; }
+        public int RedCount { get; set; }
+        public int YellowCount { get; set; }
+        public int UnreadEmailCount { get; set; }
+        public int UnreadDocumentsCount { get; set; }
+
         public IList<Property> Properties { get; set; } = new List<Property>();
         public List<EntityRef> Related { get; set; } = new List<EntityRef>();
         public dynamic Props { get; set; }
@@ -85,6 +98,26 @@ namespace ZALVIRIO.Core
             }
         }
 
+        /// <summary>How far the entity is from the one the visual clusters indexer measures from.</summary>
+        [JsonIgnore]
+        public double Distance { get; set; }
+
+        /// <summary>The list entity that holds this one.</summary>
+        [JsonIgnore]
+        public IEntity HoldingList => ModelContext?.GetEntityById(HoldingListId);
+
+        [JsonIgnore]
+        public bool IsPartOfList => !string.IsNullOrEmpty(HoldingListId);
+
+        /// <summary>Whether the entity may join a visual cluster: topics name clusters and don't join them, and an app's kind may say no.</summary>
+        [JsonIgnore]
+        public bool CanBePartOfVisualCluster
+            => Kind != "DalviRia.Kinds.Topic"
+            && (ZALVIRIO.Core.Apps.AppManager.Instance?.AppEntityKindDefinitions?.FirstOrDefault(d => d.Kind == Kind)?.CanBePartOfVisualCluster ?? true);
+
+        [JsonIgnore]
+        public bool IsFullTextIndexable => IsLive && !IsHidden;
+
         /// <summary>Whether the entity has a place of its own on the canvas.</summary>
         [JsonIgnore]
         public bool IsRenderable => !ZPos.IsEmpty && ZPos.Width > 0 && ZPos.Height > 0;
@@ -101,6 +134,14 @@ namespace ZALVIRIO.Core
             if (Props is JObject props && props.TryGetValue(name, out JToken value) && value.Type != JTokenType.Null)
                 return value.ToObject<T>();
             return defaultValue;
+        }
+
+        /// <summary>Ends the entity's life and saves that.</summary>
+        public void Delete()
+        {
+            TLDeath = DateTime.UtcNow;
+            IsLive = false;
+            SaveChanges(SemanticActionKinds.Update);
         }
 
         /// <summary>Stamps the change and writes a new version through the model's storage.</summary>

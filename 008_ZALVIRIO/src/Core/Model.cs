@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Linq;
 using System.Semantic.Spatial.Collections;
 using Newtonsoft.Json;
 using ZALVIRIO.Semantic;
 using ZALVIRIO.Semantic.Core;
+using ZALVIRIO.Semantic.Spatial.Indexing;
 using ZALVIRIO.Storage;
 
 namespace ZALVIRIO.Core
@@ -24,6 +26,15 @@ namespace ZALVIRIO.Core
             Configuration = configuration;
             if (configuration?.StorageProvider != null)
                 StorageContext = new StorageContext(configuration.StorageProvider, this);
+            VisualClustersIndexer = new VisualClustersIndexer(new VisualClustersIndexerConfiguration
+            {
+                Model = this,
+                UID = CurrentModelContext.UID,
+                MetaspaceEpsilon = 400,
+                ProjectSpaceEpsilon = 300,
+                MidEpsilon = 450,
+                BigEpsilon = 600
+            });
         }
 
         public string Id { get; set; }
@@ -42,9 +53,22 @@ namespace ZALVIRIO.Core
 
         public SpatialRangeObservableCollection<IEntity> Entities { get; } = new SpatialRangeObservableCollection<IEntity>();
         public Dictionary<string, IEntity> LookupIdEntity { get; } = new Dictionary<string, IEntity>();
+        public List<IEntityList> Lists { get; } = new List<IEntityList>();
+        IEnumerable<IEntityList> IModel.Lists => Lists;
 
-        /// <summary>Reads the model's records from its storage.</summary>
-        public bool Load() => StorageContext?.Load() ?? false;
+        public VisualClustersIndexer VisualClustersIndexer { get; }
+        public ObservableCollection<VisualCluster> VisualClusters => VisualClustersIndexer.VisualClusters;
+
+        public event Action<IEntity, EventArgs> OnEntityAddedToVisualCluster;
+        public event Action<IEntity, EventArgs> OnEntityRemovedFromVisualCluster;
+
+        /// <summary>Reads the model's records from its storage, then its visual clusters from what was read.</summary>
+        public bool Load()
+        {
+            bool loaded = StorageContext?.Load() ?? false;
+            VisualClustersIndexer.TryReadIndex();
+            return loaded;
+        }
 
         /// <summary>Adds the entity to the model, unless it is there already, and saves it.</summary>
         public void Add(IEntity entity)
@@ -61,16 +85,32 @@ namespace ZALVIRIO.Core
             entity.Index = Entities.Count;
             LookupIdEntity.Add(entity.Id, entity);
             Entities.Add(entity);
+            if (entity.IsList)
+            {
+                var list = new EntityList { ListEntity = entity };
+                list.Entities.AddRange(Entities.Where(e => e.HoldingListId == entity.Id));
+                Lists.Add(list);
+            }
+            if (entity.IsPartOfList)
+                Lists.FirstOrDefault(l => l.ListEntity.Id == entity.HoldingListId)?.Entities.Add(entity);
             return true;
         }
 
         public IEntity GetEntityById(string id) => id != null && LookupIdEntity.TryGetValue(id, out var entity) ? entity : null;
+
+        public bool ContainsEntityWithId(string id) => GetEntityById(id) != null;
 
         public bool TryGetValue(string id, out IEntity entity)
         {
             entity = GetEntityById(id);
             return entity != null;
         }
+
+        public bool TryResolve(string id, out IEntity entity) => TryGetValue(id, out entity);
+
+        public void NotifyEntityAddedToVisualCluster(IEntity entity, VisualCluster visualCluster) => OnEntityAddedToVisualCluster?.Invoke(entity, EventArgs.Empty);
+
+        public void NotifyEntityRemovedFromVisualCluster(IEntity entity, VisualCluster visualCluster) => OnEntityRemovedFromVisualCluster?.Invoke(entity, EventArgs.Empty);
 
         /// <summary>
         /// Takes a stored version of an entity into the model: a new entity is added, a known one takes the
@@ -106,6 +146,9 @@ namespace ZALVIRIO.Core
         {
             StorageContext?.SaveEntity(entity, semanticAction, force);
             DTLastSave = DateTime.UtcNow;
+            // The indexer saves what it found with these two actions; those saves need no new indexing.
+            if ((semanticAction & (SemanticActionKinds.TextExtractionPipelineCompleted | SemanticActionKinds.TextExtractionPipelineFailed)) == 0)
+                (SIM as SystemInformationModel)?.FullTextSearchIndexer?.TryUpdateIndex(entity);
         }
     }
 }

@@ -7,6 +7,9 @@ using System.Windows.Threading;
 using ZALVIRIO.Configuration.Settings;
 using ZALVIRIO.Core.Apps;
 using ZALVIRIO.Plugins;
+using ZALVIRIO.Semantic.Ontology;
+using ZALVIRIO.Semantic.Processors;
+using ZALVIRIO.Semantic.Text.Indexing;
 using ZALVIRIO.Semantic.Core;
 using ZALVIRIO.Storage;
 
@@ -67,9 +70,22 @@ namespace ZALVIRIO.Core
 
         public RootModelConfiguration GetRootModelConfig() => Configuration.RootModelConfiguration;
 
-        /// <summary>Creates and loads the root model, the metaspace that holds the spaces.</summary>
+        public SemanticPipelineProcessor SemanticPipelineProcessor { get; private set; }
+        ISemanticPipelineProcessor ISystemInformationModel.SemanticPipelineProcessor => SemanticPipelineProcessor;
+        public FullTextSearchIndexer FullTextSearchIndexer { get; private set; }
+        public OntologyGraph OntologyGraph { get; private set; }
+        public List<AppEntityKindDefinition> AppEntityKindDefinitions => AppManager.Instance?.AppEntityKindDefinitions ?? new List<AppEntityKindDefinition>();
+
+        /// <summary>
+        /// Starts the semantic pipeline and the full-text indexer, then creates and loads the root model, the
+        /// metaspace that holds the spaces.
+        /// </summary>
         public void Init()
         {
+            SemanticPipelineProcessor = new SemanticPipelineProcessor(Dispatcher, this);
+            FullTextSearchIndexer = new FullTextSearchIndexer(new FullTextSearchIndexerConfiguration());
+            FullTextSearchIndexer.Start();
+
             var root = new Model(this, Configuration.RootModelConfiguration, ModelKind.MetaSpace)
             {
                 Id = Guid.Empty.ToString(),
@@ -149,5 +165,43 @@ namespace ZALVIRIO.Core
         }
 
         public string GetValidSpacePath(string folder, string title) => ConfigurationManager.GetValidSpacePath(folder, title);
+
+        /// <summary>Builds the ontology: the built-in kinds, then the kinds, relationships and properties the apps registered.</summary>
+        public void InitOntologyGraph()
+        {
+            OntologyGraph = new OntologyGraph();
+            OntologyGraph.RegisterKinds(AppEntityKindDefinitions.ToList());
+            OntologyGraph.RegisterRelationships(AppManager.Instance?.RelationshipDefinitions);
+            OntologyGraph.RegisterProperties(AppManager.Instance?.PropertyDefinitions);
+        }
+
+        /// <summary>Adds the user's own kinds, relationships and properties, kept in the Ontologies folder, to the ontology.</summary>
+        public void InitCustomOntology(IConfigurationSettings settings)
+        {
+            string folder = Directory.CreateDirectory(Path.Combine(ConfigurationManager.RootFolderPath, "Ontologies")).FullName;
+            CustomOntologyStorageContext.Load(Path.Combine(folder, "CustomKinds.json"), Path.Combine(folder, "CustomRelationships.json"), Path.Combine(folder, "CustomProperties.json"));
+        }
+
+        public bool TryGetKind(string kind, out Kind result)
+        {
+            result = OntologyGraph != null && OntologyGraph.TryGetKindNode(kind, out var node) ? node.Value : null;
+            return result != null;
+        }
+
+        public bool IsKindSameOrChildOf(string kind, string ancestorKind) => OntologyGraph?.IsKindSameOrChildOf(kind, ancestorKind) ?? kind == ancestorKind;
+
+        /// <summary>Queues every live entity of every model for the full-text index.</summary>
+        public bool TryBuildFullTextSearchIndex()
+        {
+            if (FullTextSearchIndexer == null)
+                return false;
+            foreach (var entity in Models.SelectMany(m => m.Entities).Where(e => e.IsLive).ToList())
+                FullTextSearchIndexer.TryUpdateIndex(entity);
+            return true;
+        }
+
+        public void StopFullTextSearchIndexer() => FullTextSearchIndexer?.Stop();
+
+        public void ShutdownInformationProcessors() => SemanticPipelineProcessor?.Shutdown();
     }
 }

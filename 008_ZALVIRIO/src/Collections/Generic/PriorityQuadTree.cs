@@ -3,6 +3,7 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
+using ZALVIRIO.Collections.Generic;
 
 namespace ZALVIRIO.Collections.Generic
 {
@@ -14,6 +15,10 @@ namespace ZALVIRIO.Collections.Generic
         IEnumerable<T> GetItemsIntersecting(Rect bounds);
     }
 
+}
+
+namespace System.Collections.Generic
+{
     /// <summary>
     /// A quadtree of items with bounds and a priority. Queries return the items inside or intersecting a rect,
     /// highest priority first.

@@ -189,7 +189,7 @@ namespace ZALVIRIO.Core.Apps
                 AppEntityKindDefinitions.Add(appKind);
 
                 if (OnEntityKindAdded != null)
-                    OnEntityKindAdded(this, new OnEntityKindAddedEventArgs(appKind.Kind, appKind.Template));
+                    OnEntityKindAdded(this, new OnEntityKindAddedEventArgs(appKind.Kind, (System.Windows.DataTemplate)appKind.Template));
 
                 Log.Info("Added new Entity Open Provider, Id: \"" + appKind.AppTitle + "\", for entity kind: \"" + appKind.Kind + "\"");
 
@@ -220,7 +220,7 @@ namespace ZALVIRIO.Core.Apps
                 AppEntityKindDefinitions.Add(updatedAppKind);
 
                 if (OnEntityKindAdded != null)
-                    OnEntityKindAdded(this, new OnEntityKindAddedEventArgs(updatedAppKind.Kind, updatedAppKind.Template));
+                    OnEntityKindAdded(this, new OnEntityKindAddedEventArgs(updatedAppKind.Kind, (System.Windows.DataTemplate)updatedAppKind.Template));
 
                 Log.Info("Added new Entity Open Provider, Id: \"" + updatedAppKind.AppTitle + "\", for entity kind: \"" + updatedAppKind.Kind + "\"");
 
@@ -254,7 +254,7 @@ namespace ZALVIRIO.Core.Apps
             if(_kind != null)
             {
                 if(_kind.DefaultThumbnail != null)
-                    return _kind.DefaultThumbnail;
+                    return (System.Windows.Media.ImageSource)_kind.DefaultThumbnail;
             }
 
             return new System.Windows.Media.Imaging.BitmapImage(new Uri("pack://application:,,,/ZALVIRIO.Core;component/Images/Default-Unknown-Document.png"));

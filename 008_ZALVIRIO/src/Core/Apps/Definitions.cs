@@ -26,13 +26,12 @@ namespace ZALVIRIO.Core.Apps
         public bool CanBePartOfVisualCluster { get; set; }
         public bool CanParticipateInTopographicClusterVisualization { get; set; }
         public ZoomableSpaceTemplateShapes Shape { get; set; }
-        // The WPF values are kept in object fields, so the definition loads where WPF does not run.
-        private object _defaultThumbnail;
-        private object _template;
+        // The thumbnail (an ImageSource) and the data template (a DataTemplate) are typed object, so definitions
+        // load, and are read and written as JSON, where WPF does not run.
         [Newtonsoft.Json.JsonIgnore]
-        public System.Windows.Media.ImageSource DefaultThumbnail { get => (System.Windows.Media.ImageSource)_defaultThumbnail; set => _defaultThumbnail = value; }
+        public object DefaultThumbnail { get; set; }
         [Newtonsoft.Json.JsonIgnore]
-        public System.Windows.DataTemplate Template { get => (System.Windows.DataTemplate)_template; set => _template = value; }
+        public object Template { get; set; }
     }
 
     /// <summary>A property that an app (or the ontology) defines for some kinds.</summary>

@@ -17,7 +17,8 @@ namespace ZALVIRIO.Semantic.Ontology
         KindMetadataAttribute,
         IComparable
     {
-        private ImageSource _thumbnail;
+        // Kept in an object field, so kinds load where WPF does not run.
+        private object _thumbnail;
         private ICallavioApp _provider;
         private string _shortName;
 
@@ -66,7 +67,7 @@ namespace ZALVIRIO.Semantic.Ontology
         {
             get
             {
-                return _thumbnail;
+                return (ImageSource)_thumbnail;
             }
             set
             {

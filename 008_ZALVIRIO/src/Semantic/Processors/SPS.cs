@@ -377,6 +377,7 @@ namespace ZALVIRIO.Semantic.Processors
 
         public static void Start(SemanticPipelineProcessor processor)
         {
+            stopped = false;
             var thread = new Thread(new ParameterizedThreadStart(Loop));
             thread.IsBackground = true;
             // Lowest priority background thread, so it never keeps the process alive and yields to

@@ -50,6 +50,9 @@ namespace ZALVIRIO.Semantic.Spatial.Indexing
             return false;
         }
 
+        // Kept apart, so that indexing needs WPF only when a message is shown.
+        private static void ShowMessage(string message) => MessageBox.Show(message);
+
         public static Rect CreateDefaultRectFromItsCenter(Point newRectCenter)
         {
             // The centre is shifted by half of the fixed 100x100 size. Centre (300, 350) gives a
@@ -209,7 +212,7 @@ namespace ZALVIRIO.Semantic.Spatial.Indexing
                 else
                 {
                     string message = $"A pizza is a lie. Failed to create a new visual cluster for '{entity.Title}'";
-                    MessageBox.Show(message);
+                    ShowMessage(message);
                     throw new Exception(message);
                 }                
             }
@@ -222,7 +225,7 @@ namespace ZALVIRIO.Semantic.Spatial.Indexing
             if (nearbyCluster == null)
             {
                 string message = $"A cake is a lie. Reported visual cluster, '{nearbyClusterTopic.Title}', doesn't exist anymore.";
-                MessageBox.Show(message);
+                ShowMessage(message);
                 throw new Exception(message);
             }            
             
@@ -459,7 +462,7 @@ namespace ZALVIRIO.Semantic.Spatial.Indexing
                         // reported and thrown instead of repaired.
                         string message = $"Love is a lie. Spatial Index is corrupted; there is a topic, '{topics.FirstOrDefault().Title}', " +
                             $"that doesn't have a corresponding visual cluster.";
-                        MessageBox.Show(message);
+                        ShowMessage(message);
                         throw new Exception(message);
                     }
                 }
@@ -475,7 +478,7 @@ namespace ZALVIRIO.Semantic.Spatial.Indexing
                     {
                         string message = $"Love is a lie. Spatial Index is corrupted; there is a topic, " +
                             $"'{entity.ClusterId}', that doesn't have a corresponding visual cluster.";
-                        MessageBox.Show(message);
+                        ShowMessage(message);
                         throw new Exception(message);
                     }
                 }
@@ -690,7 +693,7 @@ namespace ZALVIRIO.Semantic.Spatial.Indexing
                     else
                     {
                         string message = "Cluster is a lie. System detected a cluster nearby, but it wasn't found.";
-                        MessageBox.Show(message);
+                        ShowMessage(message);
                         throw new Exception(message);
                     }
                 }
@@ -708,7 +711,7 @@ namespace ZALVIRIO.Semantic.Spatial.Indexing
                 Log.Info(msg0);
                 Log.Info(msg1);
                 string message = $"Healthcare is a lie. One or more entities couldn't be healed for an unknown reason\n{msg0}\n{msg1}";
-                MessageBox.Show(message);
+                ShowMessage(message);
                 throw new Exception(message);
             }
         }
@@ -761,7 +764,7 @@ namespace ZALVIRIO.Semantic.Spatial.Indexing
                     if(knownVisualCluster == null)
                     {
                         string message = "Known Visual Cluster 'Unsorted' doesn't exist anymore. Exiting.";
-                        MessageBox.Show(message);
+                        ShowMessage(message);
                         throw new Exception(message);
                     }
 

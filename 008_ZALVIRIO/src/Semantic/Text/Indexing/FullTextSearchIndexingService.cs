@@ -35,7 +35,8 @@ namespace ZALVIRIO.Semantic.Text.Indexing
                 {
                     try
                     {
-                        if (_searcherManager.IsSearcherCurrent())
+                        // A searcher that no longer sees the latest commit is replaced.
+                        if (!_searcherManager.IsSearcherCurrent())
                         {
                             InitializeSearcher();
                         }
@@ -70,8 +71,12 @@ namespace ZALVIRIO.Semantic.Text.Indexing
 
                 _searcher = _searcherManager.Acquire();
             }
-            else if (_searcher == null)
+            else
             {
+                // Takes the manager's newest searcher, so what was indexed since the last one is found.
+                _searcherManager.MaybeRefreshBlocking();
+                if (_searcher != null)
+                    _searcherManager.Release(_searcher);
                 _searcher = _searcherManager.Acquire();
             }
         }
@@ -100,6 +105,7 @@ namespace ZALVIRIO.Semantic.Text.Indexing
             // applyAllDeletes is true, so searchers acquired from the manager see removals after a
             // commit.
             _searcherManager = new SearcherManager(_writer, true, null);
+            _searcher = null;
             
             stopped = false;
 

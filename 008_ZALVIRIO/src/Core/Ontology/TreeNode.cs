@@ -1,0 +1,21 @@
+namespace System.Collections.Generic
+{
+    /// <summary>A node of a tree: its value, its parent and its child nodes.</summary>
+    public class TreeNode<T>
+    {
+        public TreeNode(T value) => Value = value;
+
+        public T Value { get; set; }
+        public TreeNode<T> Parent { get; set; }
+        public List<TreeNode<T>> Nodes { get; } = new List<TreeNode<T>>();
+
+        public IEnumerable<TreeNode<T>> Siblings => Parent == null ? new TreeNode<T>[0] : (IEnumerable<TreeNode<T>>)Parent.Nodes.FindAll(n => n != this);
+
+        public TreeNode<T> Add(T value)
+        {
+            var node = new TreeNode<T>(value) { Parent = this };
+            Nodes.Add(node);
+            return node;
+        }
+    }
+}
