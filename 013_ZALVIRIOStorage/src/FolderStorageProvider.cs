@@ -51,7 +51,6 @@ namespace ZALVIRIO.Storage
         public void GarbageCollect(string fileName, IEntity entity)
         {
             string cfn = System.IO.Path.GetFileName(fileName);
-            string cfolder = System.IO.Path.GetDirectoryName(fileName);
             bool inclDateTime = false;
             string search = string.Empty;
             if (entity.IsList)
@@ -60,7 +59,7 @@ namespace ZALVIRIO.Storage
                 // any name of that exact length counts as timestamped.
                 if (cfn.Length == "e.list.???.????????-????-????-????-????????????.???????,???????,??????,??????.????????????????????.jsn".Length)
                 {
-                    search = string.Format("e.list.{0}.*.jsn", entity.Id);
+                    search = string.Format("e.list.???.{0}.*.jsn", entity.Id);
                     inclDateTime = true;
                 }
             }
@@ -68,7 +67,7 @@ namespace ZALVIRIO.Storage
             {
                 if (cfn.Length == "e.???.????????-????-????-????-????????????.???????,???????,??????,??????.????????????????????.jsn".Length)
                 {
-                    search = string.Format("e.{0}.*.jsn", entity.Id);
+                    search = string.Format("e.???.{0}.*.jsn", entity.Id);
                     inclDateTime = true;
                 }
             }
@@ -77,6 +76,7 @@ namespace ZALVIRIO.Storage
             if (inclDateTime)
             {
                 // only remove when we have a date/time
+                string cfolder = System.IO.Path.GetDirectoryName(fileName);
                 string[] filesToGC = System.IO.Directory.GetFiles(cfolder, search);
                 // Names are compared in lower case so that a file differing only in case from the
                 // kept one is not deleted.
@@ -99,7 +99,7 @@ namespace ZALVIRIO.Storage
         // ----------------------
         #region Constructors
 
-        public ModelKinds ModelKind { get; internal set; }
+        public ModelKind ModelKind { get; internal set; }
         public IStorageContext Context { get; set; }
         public FolderStorageProvider(string folderPath)
         {
@@ -318,6 +318,38 @@ namespace ZALVIRIO.Storage
             return records;
         }
 
+        /// <summary>
+        /// Writes each record (name, JSON) as a file of that name in the base folder, reporting progress; the
+        /// first record that can't be written stops the import with code 210.
+        /// </summary>
+        public void ImportStorageRecords(List<Tuple<string, string>> storageRecords, IMigrationProvider migrationProv, string spaceName, ModelKind spaceKind, out bool succeeded)
+        {
+            succeeded = false;
+            if (storageRecords == null)
+            {
+                migrationProv.ReportProgress(0, MigrationPhase.ImportingData, this, spaceName, spaceKind, 211);
+                return;
+            }
+            System.IO.Directory.CreateDirectory(BaseFolder);
+            int count = 0;
+            foreach (var record in storageRecords)
+            {
+                int progress = Convert.ToInt32(100m / storageRecords.Count * ++count);
+                try
+                {
+                    System.IO.File.WriteAllText(System.IO.Path.Combine(BaseFolder, System.IO.Path.GetFileName(record.Item1)), JsonUtility.NormalizeJsonString(record.Item2), Encoding.UTF8);
+                }
+                catch (Exception ex)
+                {
+                    Log.Exception("Record: " + record.Item1, ex);
+                    migrationProv.ReportProgress(progress, MigrationPhase.ImportingData, this, spaceName, spaceKind, 210);
+                    return;
+                }
+                migrationProv.ReportProgress(progress, MigrationPhase.ImportingData, this, spaceName, spaceKind);
+            }
+            succeeded = true;
+        }
+
         public void UpdateUIdForEntity(ZALVIRIO.Core.IEntity entity, ZALVIRIO.Semantic.EntityRef uid)
         {
             
@@ -337,7 +369,7 @@ namespace ZALVIRIO.Storage
         {
             string kind = ZALVIRIO.Constants.Kinds.GetKindDisplayNameSingular(entity.Kind);
             string typeOfSave = "";
-            typeOfSave = Constants.GetDescription(semanticAction);
+            typeOfSave = semanticAction.GetDescription();
 
             string logText = string.Empty;
             // A change made today is logged with its time only; older changes are logged with

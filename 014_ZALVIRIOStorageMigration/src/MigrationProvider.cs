@@ -4,9 +4,7 @@ using System.IO;
 using System.Threading.Tasks;
 using ZALVIRIO.Configuration.Settings;
 using ZALVIRIO.Core;
-using ZALVIRIO.Core.Logging;
 using ZALVIRIO.Storage.Migration;
-using ZALVIRIO.Storage.Models;
 
 namespace ZALVIRIO.Storage.Migration
 {

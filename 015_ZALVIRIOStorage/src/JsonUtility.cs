@@ -7,7 +7,7 @@ namespace ZALVIRIO.Storage;
 
 public class JsonUtility
 {
-    public static string NormalizeJsonString(string json, Formatting formatting)
+    public static string NormalizeJsonString(string json, Formatting formatting = Formatting.Indented)
     {
         // Parse requires a JSON object at the root, so an array or scalar throws.
         JObject original = JObject.Parse(json);

@@ -38,7 +38,7 @@ public class NextStorageProvider : IStorageProvider
             UseTerminalLogging, NumberOfPingTriesDuringStartup);
     }
 
-    public bool Exists => File.Exists(StorePath);
+    public bool Exists => Directory.Exists(StorePath);
 
     internal bool IsSaveRequired { get; set; }
     public int NumberOfPingTriesDuringStartup { get; set; }
@@ -176,7 +176,7 @@ public class NextStorageProvider : IStorageProvider
 
     public bool Load()
     {
-        // Load needs the base folder to exist, while Exists checks for a file at the same path.
+        // Load needs the base folder to exist.
         if (!Directory.Exists(this._baseFolder))
         {
             Log.Warning("Path not found: [{0}]", _baseFolder);
@@ -317,10 +317,8 @@ public class NextStorageProvider : IStorageProvider
 
         LoadKeysFromStore(_appSourceBoundListEntityStorageRecords, _listEntityStorageRecords, _entityStorageRecords);
 
-        // This aliases the field, so the AddRange calls below grow the app-source list itself. As
-        // a result, total counts the list and entity records twice, and calling this again adds
-        // duplicates.
-        var list1 = _appSourceBoundListEntityStorageRecords;
+        // A copy, so the AddRange calls below leave the app-source list as it is.
+        var list1 = new List<string>(_appSourceBoundListEntityStorageRecords);
 
         list1.AddRange(_listEntityStorageRecords);
         list1.AddRange(_entityStorageRecords);
@@ -373,11 +371,12 @@ public class NextStorageProvider : IStorageProvider
         {
             int count = 0;
             int percent = 0;
+            // This local shadows the field, so the instance opened here is separate from the one used
+            // by Load and is shut down before returning, also when the import fails.
+            RedisInstance _instance = null;
             try
             {
-                // This local shadows the field, so the instance opened here is separate from the
-                // one used by Load and is shut down before returning.
-                RedisInstance _instance = RedisEnvironmentManagement.CreateRedisInstance(StorePath!, false, false,
+                _instance = RedisEnvironmentManagement.CreateRedisInstance(StorePath!, false, false,
                     100);
 
                 foreach (var record in storageRecords)

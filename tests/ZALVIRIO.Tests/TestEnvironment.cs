@@ -58,6 +58,7 @@ namespace ZALVIRIO.Tests
         {
             foreach (var sim in _models)
             {
+                sim.ShutdownStorageContexts();
                 sim.ShutdownInformationProcessors();
                 if (sim.FullTextSearchIndexer != null)
                     sim.StopFullTextSearchIndexer();

@@ -58,7 +58,10 @@ namespace ZALVIRIO.Semantic.Core
     public enum EntityFragmentState { Connected, Const, Predicted }
 
     public enum LinkedItemNetworkOperationStatus { Off, InProgress }
+}
 
+namespace ZALVIRIO
+{
     public static class EnumExtensions
     {
         /// <summary>The text of the value's [Description], else its name.</summary>

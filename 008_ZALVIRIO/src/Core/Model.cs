@@ -42,7 +42,7 @@ namespace ZALVIRIO.Core
         public EntityRef UID { get; set; }
         public ModelKind ModelKind { get; set; }
         public ModelConfiguration Configuration { get; }
-        public StorageContext StorageContext { get; }
+        public IStorageContext StorageContext { get; internal set; }
         public ISystemInformationModel SIM { get; }
         public IEntity SpaceEntity { get; set; }
         public DateTime DTLastSave { get; set; }

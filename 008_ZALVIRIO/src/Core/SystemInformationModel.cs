@@ -203,5 +203,12 @@ namespace ZALVIRIO.Core
         public void StopFullTextSearchIndexer() => FullTextSearchIndexer?.Stop();
 
         public void ShutdownInformationProcessors() => SemanticPipelineProcessor?.Shutdown();
+
+        /// <summary>Closes every model's storage.</summary>
+        public void ShutdownStorageContexts()
+        {
+            foreach (var model in Models.OfType<Model>())
+                model.StorageContext?.Close();
+        }
     }
 }

@@ -24,6 +24,9 @@ namespace ZALVIRIO.Storage
     public interface IStorageContext
     {
         IModel Model { get; set; }
+        bool Load();
+        void SaveEntity(IEntity entity, SemanticActionKinds semanticAction, bool force);
+        void Close();
         void InitIndex();
         void AddStorageRecordKeyToIndex(string recordKey, StorageRecordKinds recordKind);
         bool AddEntity(string entityJson, bool enableNotifications);

@@ -553,9 +553,9 @@ namespace ZALVIRIO.WPF
                     MigrationProvider migrationProvider = new MigrationProvider();
                     var upgradeSources = migrationProvider.IdentifySources(ConfigurationSettings.UserId);
 
-                    // Migration is offered only when at least one source is owned by the user.
-                    // Other sources alone leave folder storage running.
-                    int numberOfUserOwnedSources = upgradeSources.Count(a => a.Item2 == ModelKind.User);
+                    // Migration is offered only when at least one source is owned by the user: the
+                    // metaspace or a space. App spaces alone leave folder storage running.
+                    int numberOfUserOwnedSources = upgradeSources.Count(a => a.Item2 == ModelKind.MetaSpace || a.Item2 == ModelKind.Space);
                     if (numberOfUserOwnedSources > 0)
                     {
                         _migrationInProgress = true;
