@@ -3,8 +3,6 @@ using System.IO;
 using System.IO.Compression;
 using ZALVIRIO;
 using ZALVIRIO.Core;
-using ZALVIRIO.Core.Contracts;
-using ZALVIRIO.Diagnostics;
 
 namespace ZALVIRIO.Semantic.Text.Extraction
 {

@@ -76,10 +76,9 @@ namespace ZALVIRIO.Semantic.Processors.Ontology
                         {
                             if (kindExtMap.Kinds.Count > 0)
                             {
-                                // The kind change and save run synchronously on the dispatcher
-                                // thread, so Succeeded is already set when the check below reads
-                                // it.
-                                dispatcher.Invoke(() =>
+                                // The kind change and save run synchronously on the UI thread,
+                                // so Succeeded is already set when the check below reads it.
+                                Platform.InvokeInUI(() =>
                                 {
                                     // Only the first listed kind is used when an extension maps to
                                     // several; an empty list never gets this far.

@@ -41,17 +41,27 @@ namespace ZALVIRIO.Tests
             return sim;
         }
 
-        /// <summary>Waits up to ten seconds for the condition, which background threads make true.</summary>
+        /// <summary>
+        /// Waits up to ten seconds for the condition, which background threads make true. With no UI dispatcher
+        /// (Mono's can't invoke across threads) they change what the condition reads as it reads it, so a
+        /// read that meets a change in progress is tried again.
+        /// </summary>
         public static bool WaitFor(Func<bool> condition)
         {
             var until = DateTime.UtcNow.AddSeconds(10);
-            while (!condition())
+            while (!Holds(condition))
             {
                 if (DateTime.UtcNow > until)
                     return false;
                 System.Threading.Thread.Sleep(50);
             }
             return true;
+        }
+
+        private static bool Holds(Func<bool> condition)
+        {
+            try { return condition(); }
+            catch (InvalidOperationException) { return false; }
         }
 
         public void Dispose()

@@ -112,8 +112,11 @@ namespace ZALVIRIO.Core
         int YellowCount { get; set; }
         int UnreadEmailCount { get; set; }
         int UnreadDocumentsCount { get; set; }
+        bool IsFTIndexingRequired { get; set; }
         T GetProp<T>(string name, T defaultValue);
         void Delete();
+        void Unpin();
+        bool AddRelatedEntity(IEntity target, string relation, string agentId = null, bool isDirected = false, bool isPredicted = false, double confidence = 1.0);
         IEntity InitProps();
         void SaveChanges(SemanticActionKinds semanticAction);
         void Changed(string propertyName);
@@ -135,6 +138,7 @@ namespace ZALVIRIO.Core
         IEnumerable<IEntityList> Lists { get; }
         System.Collections.ObjectModel.ObservableCollection<VisualCluster> VisualClusters { get; }
         void Add(IEntity entity);
+        bool AddRelatedEntity(IEntity source, IEntity target, string relation, string userId, bool isDirected, bool isPredicted, double confidence);
         IEntity GetEntityById(string id);
         bool ContainsEntityWithId(string id);
         void NotifyEntityAddedToVisualCluster(IEntity entity, VisualCluster visualCluster);
@@ -152,6 +156,10 @@ namespace ZALVIRIO.Core
         IModel RootModel { get; }
         IModel CurrentModel { get; }
         IEnumerable<IModel> Models { get; }
+        IEntity GetCurrentUserEntity();
+        IEntity CreateEntity(IModel model);
+        bool TryResolve(string entityId, string modelId, out IEntity entity);
+        bool ContainsLinkToEntity(IEntity entity, string relation, IEntity linkedEntity, string userId, EntityFragmentState state);
     }
 
     /// <summary>What a model is stored with.</summary>

@@ -68,6 +68,7 @@ namespace ZALVIRIO.Core
         public bool IsHidden { get; set; }
         public bool IsNotInSpace { get; set; }
         public bool TopStatus { get; set; }
+        public bool IsFTIndexingRequired { get; set; }
         public int RedCount { get; set; }
         public int YellowCount { get; set; }
         public int UnreadEmailCount { get; set; }
@@ -142,6 +143,38 @@ namespace ZALVIRIO.Core
             TLDeath = DateTime.UtcNow;
             IsLive = false;
             SaveChanges(SemanticActionKinds.Update);
+        }
+
+        /// <summary>Takes the entity off the canvas (out of its visual cluster, if it had one) and saves that.</summary>
+        public void Unpin()
+        {
+            IsNotInSpace = true;
+            if (!string.IsNullOrEmpty(ClusterId))
+                (ModelContext as Model)?.VisualClustersIndexer.CleanupAfterEntityWasUnpinned(this);
+            SaveChanges(SemanticActionKinds.Update);
+        }
+
+        /// <summary>
+        /// Relates the entity to the target: a reference to the target, with the relation, how sure it is and who
+        /// made it; false when the entity already has a live one of that relation to the target.
+        /// </summary>
+        public bool AddRelatedEntity(IEntity target, string relation, string agentId = null, bool isDirected = false, bool isPredicted = false, double confidence = 1.0)
+        {
+            if (target == null || Related.Any(r => r.EntityId == target.Id && r.Relation == relation && r.IsLive()))
+                return false;
+            var agent = string.IsNullOrEmpty(agentId) ? CurrentModelContext.UID : new EntityRef { EntityId = agentId };
+            Related.Add(new EntityRef
+            {
+                EntityId = target.Id,
+                ModelId = target.ModelContext?.Id,
+                Relation = relation,
+                Direction = isDirected ? RelationDirection.To : RelationDirection.NoDirection,
+                State = isPredicted ? EntityFragmentState.Predicted : EntityFragmentState.Connected,
+                Confidence = confidence,
+                UIdOwner = agent,
+                UIdChanger = agent
+            });
+            return true;
         }
 
         /// <summary>Stamps the change and writes a new version through the model's storage.</summary>

@@ -70,12 +70,21 @@ namespace ZALVIRIO.Core
             return loaded;
         }
 
-        /// <summary>Adds the entity to the model, unless it is there already, and saves it.</summary>
+        /// <summary>
+        /// Adds the entity to the model, unless it is there already, and saves it. A new file entity is
+        /// published on "/Incoming/Files/Generic/", where the processors take it up.
+        /// </summary>
         public void Add(IEntity entity)
         {
-            AddToCollections(entity);
+            bool added = AddToCollections(entity);
             entity.SaveChanges(SemanticActionKinds.Create);
+            if (added && entity.Kind == "DalviRia.Kinds.File")
+                SIM?.SemanticPipelineProcessor?.Publish(entity, "/Incoming/Files/Generic/", "Model");
         }
+
+        /// <summary>Relates the target to the source: the target receives the reference.</summary>
+        public bool AddRelatedEntity(IEntity source, IEntity target, string relation, string userId, bool isDirected, bool isPredicted, double confidence)
+            => target.AddRelatedEntity(source, relation, userId, isDirected, isPredicted, confidence);
 
         internal bool AddToCollections(IEntity entity)
         {

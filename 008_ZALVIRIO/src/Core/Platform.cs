@@ -14,7 +14,7 @@ namespace ZALVIRIO
             if (dispatcher == null || dispatcher.CheckAccess())
                 action();
             else
-                dispatcher.Invoke(action);
+                dispatcher.Invoke((Delegate)action);
         }
     }
 

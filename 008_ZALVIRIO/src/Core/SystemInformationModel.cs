@@ -158,6 +158,15 @@ namespace ZALVIRIO.Core
             return entity;
         }
 
+        /// <summary>The current user's entity in the root model, or one that stands for the user when there is none yet.</summary>
+        public IEntity GetCurrentUserEntity()
+            => RootModel?.GetEntityById(CurrentModelContext.UID?.EntityId)
+            ?? new Entity { Id = CurrentModelContext.UID?.EntityId ?? Guid.Empty.ToString(), Kind = "DalviRia.Kinds.UserIdentificator", Title = ConfigurationSettings?.UserTitle };
+
+        /// <summary>Whether the linked entity holds a live reference of that relation and state to the entity.</summary>
+        public bool ContainsLinkToEntity(IEntity entity, string relation, IEntity linkedEntity, string userId, EntityFragmentState state)
+            => linkedEntity.Related.Any(r => r.EntityId == entity.Id && r.Relation == relation && r.State == state && r.IsLive());
+
         public bool TryResolve(string entityId, string modelId, out IEntity entity)
         {
             entity = Models.FirstOrDefault(m => m.Id == modelId)?.GetEntityById(entityId);

@@ -5,6 +5,19 @@ namespace ZALVIRIO.Plugins
 {
     public delegate void OnPublishedDelegate(IEntity entity);
 
+    /// <summary>A plug-in that extracts the text of an entity's file.</summary>
+    public interface IFullTextSearchExtractionProcessor
+    {
+        bool CanExtractFromKind(string kind, string fullPath);
+        System.Threading.Tasks.Task<FullTextExtractionResult> TryExtract(IEntity entity);
+    }
+
+    public class FullTextExtractionResult
+    {
+        public bool Succeeded { get; set; }
+        public string FullText { get; set; }
+    }
+
     /// <summary>A processor plug-in of the semantic pipeline.</summary>
     public interface ICallavioProcessor
     {

@@ -10,7 +10,6 @@ using ZALVIRIO.Semantic.Core;
 using ZALVIRIO.Semantic.Entities.Extraction;
 using ZALVIRIO.Semantic.Properties.Extraction;
 using ZALVIRIO.Semantic.Text;
-using ZALVIRIO.Semantic.Text.Debug;
 using CallavioEntity = ZALVIRIO.Core.IEntity;
 
 namespace ZALVIRIO.Semantic.Processors.Ontology
@@ -172,9 +171,9 @@ namespace ZALVIRIO.Semantic.Processors.Ontology
                 var existingPropValue = docPropertiesWithPageCount.FirstOrDefault().Value;
 
                 try {
-                    // A stored value that is not a boxed int throws here and the update is
-                    // skipped.
-                    int existingPagesCount = (int)existingPropValue;
+                    // A value read back from storage is a long, so it is converted, not unboxed; a
+                    // value that is not a number throws here and the update is skipped.
+                    int existingPagesCount = Convert.ToInt32(existingPropValue);
                     if (existingPagesCount != pagesCount) {
                         docPropertiesWithPageCount.FirstOrDefault().Value = pagesCount;
                         // InitProps runs before SaveChanges after a property edit, as in the other
