@@ -1,5 +1,4 @@
 using LanguageDetection;
-using MahApps.Metro.Controls.Dialogs;
 using RestSharp;
 using System.Net;
 using System.Reflection;

@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using ZALVIRIO.Apps.DeepPavlov;
-using MahApps.Metro.Controls.Dialogs;
 
 namespace ZALVIRIO.Apps.DeepPavlov
 {

@@ -26,6 +26,7 @@ namespace ZALVIRIO.Tests
         }
 
         public IModel Model { get; set; }
+        public IStorageProvider StorageProvider => _provider;
         public bool Load() => _provider.Load();
         public void AddStorageRecordKeyToIndex(string recordKey, StorageRecordKinds recordKind) => _keys.Add(recordKey);
 

@@ -113,6 +113,13 @@ namespace ZALVIRIO.Core
         int UnreadEmailCount { get; set; }
         int UnreadDocumentsCount { get; set; }
         bool IsFTIndexingRequired { get; set; }
+        bool IsLinkedItemNoLongerAvailable { get; set; }
+        bool IsFileBacked { get; }
+        string ThumbnailUri { get; set; }
+        DateTime LastModified { get; set; }
+        EntityRef UIdOwner { get; set; }
+        DateTime TLBirth { get; set; }
+        DateTime TLDeath { get; set; }
         T GetProp<T>(string name, T defaultValue);
         void Delete();
         void Unpin();
@@ -134,6 +141,7 @@ namespace ZALVIRIO.Core
         IEntity SpaceEntity { get; set; }
         SpatialRangeObservableCollection<IEntity> Entities { get; }
         ISystemInformationModel SIM { get; }
+        IStorageContext StorageContext { get; }
         DateTime DTLastSave { get; set; }
         IEnumerable<IEntityList> Lists { get; }
         System.Collections.ObjectModel.ObservableCollection<VisualCluster> VisualClusters { get; }
@@ -156,6 +164,7 @@ namespace ZALVIRIO.Core
         IModel RootModel { get; }
         IModel CurrentModel { get; }
         IEnumerable<IModel> Models { get; }
+        List<ZALVIRIO.Core.Apps.AppEntityKindDefinition> AppEntityKindDefinitions { get; }
         IEntity GetCurrentUserEntity();
         IEntity CreateEntity(IModel model);
         bool TryResolve(string entityId, string modelId, out IEntity entity);

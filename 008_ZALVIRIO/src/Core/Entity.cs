@@ -69,6 +69,8 @@ namespace ZALVIRIO.Core
         public bool IsNotInSpace { get; set; }
         public bool TopStatus { get; set; }
         public bool IsFTIndexingRequired { get; set; }
+        public bool IsLinkedItemNoLongerAvailable { get; set; }
+        public string ThumbnailUri { get; set; }
         public int RedCount { get; set; }
         public int YellowCount { get; set; }
         public int UnreadEmailCount { get; set; }
@@ -118,6 +120,48 @@ namespace ZALVIRIO.Core
 
         [JsonIgnore]
         public bool IsFullTextIndexable => IsLive && !IsHidden;
+
+        /// <summary>Whether a file or a saved web page stands behind the entity.</summary>
+        [JsonIgnore]
+        public bool IsFileBacked => Kind == "DalviRia.Kinds.File" || Kind == "DalviRia.Kinds.WebPage" || !string.IsNullOrEmpty(FullPath) && File.Exists(FullPath);
+
+        /// <summary>What the thumbnail provider calls when the entity's thumbnail must be made again.</summary>
+        [JsonIgnore]
+        public Action<IEntity, bool> NotifyThumbnailToUpdate { get; set; }
+
+        // The thumbnails (ImageSources) are held weakly and typed object, so entities load where WPF does not run.
+        private WeakReference _thumbnail;
+        private WeakReference _largeThumbnail;
+
+        /// <summary>The entity's thumbnail, made by the thumbnail provider when first asked for or after it was cleared.</summary>
+        [JsonIgnore]
+        public object Thumbnail => GetThumbnail(ref _thumbnail, false);
+
+        [JsonIgnore]
+        public object LargeThumbnail => GetThumbnail(ref _largeThumbnail, true);
+
+        private object GetThumbnail(ref WeakReference cache, bool large)
+        {
+            object thumbnail = cache?.Target;
+            if (thumbnail == null && ZALVIRIO.WPF.ThumbnailProviderFactory.Instance != null)
+            {
+                thumbnail = ZALVIRIO.WPF.ThumbnailProviderFactory.Instance.GetThumbnail(this, large);
+                cache = new WeakReference(thumbnail);
+            }
+            return thumbnail;
+        }
+
+        public void ClearNormalThumbnail()
+        {
+            _thumbnail = null;
+            Changed(nameof(Thumbnail));
+        }
+
+        public void ClearLargeThumbnail()
+        {
+            _largeThumbnail = null;
+            Changed(nameof(LargeThumbnail));
+        }
 
         /// <summary>Whether the entity has a place of its own on the canvas.</summary>
         [JsonIgnore]

@@ -10,6 +10,7 @@ using ZALVIRIO.Plugins;
 using ZALVIRIO.Semantic.Ontology;
 using ZALVIRIO.Semantic.Processors;
 using ZALVIRIO.Semantic.Text.Indexing;
+using ZALVIRIO.Semantic;
 using ZALVIRIO.Semantic.Core;
 using ZALVIRIO.Storage;
 
@@ -166,6 +167,19 @@ namespace ZALVIRIO.Core
         /// <summary>Whether the linked entity holds a live reference of that relation and state to the entity.</summary>
         public bool ContainsLinkToEntity(IEntity entity, string relation, IEntity linkedEntity, string userId, EntityFragmentState state)
             => linkedEntity.Related.Any(r => r.EntityId == entity.Id && r.Relation == relation && r.State == state && r.IsLive());
+
+        public bool TryResolve(EntityRef entityRef, out IEntity entity) => TryResolve(entityRef?.EntityId, entityRef?.ModelId, out entity);
+
+        /// <summary>Whether a file is one of the user's own: not hidden or a system file, nor a temporary or shell file.</summary>
+        public bool FileShouldBeProcessed(string path)
+        {
+            string name = Path.GetFileName(path ?? string.Empty);
+            if (name.Length == 0 || name.StartsWith("~$") || name.StartsWith(".")
+                || new[] { ".tmp", ".temp", ".lnk", ".partial", ".crdownload" }.Contains(Path.GetExtension(name).ToLowerInvariant())
+                || new[] { "desktop.ini", "thumbs.db" }.Contains(name.ToLowerInvariant()))
+                return false;
+            return !File.Exists(path) || (File.GetAttributes(path) & (FileAttributes.Hidden | FileAttributes.System)) == 0;
+        }
 
         public bool TryResolve(string entityId, string modelId, out IEntity entity)
         {

@@ -24,6 +24,7 @@ namespace ZALVIRIO.Storage
     public interface IStorageContext
     {
         IModel Model { get; set; }
+        IStorageProvider StorageProvider { get; }
         bool Load();
         void SaveEntity(IEntity entity, SemanticActionKinds semanticAction, bool force);
         void Close();

@@ -510,7 +510,7 @@ namespace ZALVIRIO.WPF
                             }
                             else
                             {
-                                defaultThumbnailSource = kindDefinition.DefaultThumbnail;
+                                defaultThumbnailSource = (ImageSource)kindDefinition.DefaultThumbnail;
                                 if(defaultThumbnailSource != null)
                                 {
                                     // The freeze runs on the UI thread. The definition's image may
