@@ -16,6 +16,8 @@ using ZALVIRIO.Plugins;
 using SAL.Flatbed;
 using ZALVIRIO.WPF;
 using ZALVIRIO.Apps.Dandelion.Schemas;
+using Entity = ZALVIRIO.Apps.Dandelion.Schemas.Entity;
+using DataFormats = ZALVIRIO.WPF.Data.DataFormats;
 using System.Runtime.InteropServices;
 
 namespace ZALVIRIO.Apps.Dandelion

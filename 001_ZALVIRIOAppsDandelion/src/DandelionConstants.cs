@@ -26,6 +26,7 @@ namespace ZALVIRIO.Apps.Dandelion
 			internal static string ExtractOrgs = "ExtractOrgs";
 			internal static string ExtractPlaces = "ExtractPlaces";
 			internal static string ExtractionConfidence = "ExtractionConfidence";
+			internal static string BaseUrl = "DandelionBaseUrl";
 		}
 		#endregion
 

@@ -5,6 +5,7 @@ using System.Reflection;
 using System.Windows;
 using ZALVIRIO.Apps.Dandelion.Processor;
 using ZALVIRIO.Apps.Dandelion.Schemas;
+using Entity = ZALVIRIO.Apps.Dandelion.Schemas.Entity;
 using ZALVIRIO.Apps.Dandelion.Store;
 using ZALVIRIO.Configuration.Settings;
 using ZALVIRIO.Core;
@@ -25,7 +26,10 @@ namespace ZALVIRIO.Apps.Dandelion
         /// </summary>
         internal static EntityAnalysisMelneVex Instance;
 
-        private readonly Uri _baseDandelionUrl = new Uri("https://api.dandelion.eu");
+        // The service's address is a setting of the app; without one it is Dandelion's own.
+        private Uri _baseDandelionUrl =>
+            new Uri(_settings?.Settings != null && _settings.Settings.TryGetValue(DandelionConstants.Settings.BaseUrl, out var url) && url is string address
+                ? address : "https://api.dandelion.eu");
         internal IAppSettings _settings;
 
         internal ISystemInformationModel _SIM;

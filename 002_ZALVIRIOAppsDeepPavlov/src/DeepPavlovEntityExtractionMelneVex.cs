@@ -130,12 +130,12 @@ namespace ZALVIRIO.Apps.DeepPavlov
         }
 
         /// <summary>
-        /// Returns a bool task either way; when no account exists the task wraps ReturnFalse.
+        /// Returns a bool task either way; when no account exists it is a completed task of false.
         /// </summary>
         public Task<bool> TrySignInAsync()
         {
             if (!IsAdded)
-                return new Task<bool>(ReturnFalse);
+                return Task.FromResult(ReturnFalse());
             return TrySignIn(DeepPavlovSecret, DeepPavlovToken);
         }
 

@@ -165,6 +165,7 @@ namespace ZALVIRIO.Core
         IModel CurrentModel { get; }
         IEnumerable<IModel> Models { get; }
         List<ZALVIRIO.Core.Apps.AppEntityKindDefinition> AppEntityKindDefinitions { get; }
+        event EventHandler OnAllProjectSpacesLoaded;
         IEntity GetCurrentUserEntity();
         IEntity CreateEntity(IModel model);
         bool TryResolve(string entityId, string modelId, out IEntity entity);

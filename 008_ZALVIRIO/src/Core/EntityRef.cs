@@ -29,7 +29,16 @@ namespace ZALVIRIO.Semantic
         /// <summary>The entity id as a short folder-safe name: the GUID's digits alone.</summary>
         public static string IdToShortString(this EntityRef entityRef)
             => Guid.TryParse(entityRef?.EntityId, out var id) ? id.ToString("N") : entityRef?.EntityId ?? string.Empty;
+    }
+}
 
+namespace ZALVIRIO
+{
+    using ZALVIRIO.Semantic;
+
+    public static class EntityExtensions
+    {
+        /// <summary>A reference to the entity in its model.</summary>
         public static EntityRef ToEntityRef(this IEntity entity)
             => new EntityRef { EntityId = entity.Id, ModelId = entity.ModelContext?.Id, Confidence = 1.0, State = EntityFragmentState.Connected };
     }

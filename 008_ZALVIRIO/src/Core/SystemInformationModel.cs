@@ -100,7 +100,14 @@ namespace ZALVIRIO.Core
 
         public void LoadAppSpaceModels() => LoadSpaceModels(AppSpaceKind);
 
-        public void LoadChildProjectSpaceModels() => LoadSpaceModels(SpaceKind);
+        /// <summary>Loads the spaces of the root model, then tells the apps that all spaces are there.</summary>
+        public void LoadChildProjectSpaceModels()
+        {
+            LoadSpaceModels(SpaceKind);
+            OnAllProjectSpacesLoaded?.Invoke(this, EventArgs.Empty);
+        }
+
+        public event EventHandler OnAllProjectSpacesLoaded;
 
         private void LoadSpaceModels(string kind)
         {

@@ -99,11 +99,20 @@ namespace ZALVIRIO.Plugins
         Guid Id { get; }
         string Title { get; }
         List<IAppAccount> Accounts { get; }
+        string Publisher { get; }
+        Version Version { get; }
+        string Status { get; }
         IAppButtonInfo AppButtonInfo { get; }
+        bool AreMultipleAccountsAllowed { get; }
         bool IsAdded { get; }
+        bool IsSignedIn { get; }
         bool IsDataImportSupported { get; }
+        event AppAccountAddedEventHandler Added;
+        AppPaneBase GetAppPane(IAppAccount account);
+        IAppSettings GetCurrentAppSettings();
         bool ShowAddDialog();
         void ShowSettingsDialog();
+        bool TryRemove();
         void ProcessGenericNotification();
         void Shutdown();
     }

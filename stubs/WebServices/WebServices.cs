@@ -1,0 +1,195 @@
+// Local replacements of the web services the apps call, which can't be reached from here: Dandelion's entity
+// extraction and wiki search, and a DeepPavlov entity extraction service. Each answers on 127.0.0.1 in the
+// service's own shapes, computing its answer from the text it is sent: the entities are the text's capitalised
+// phrases, typed by simple cues. Start one with:  ZALVIRIO.WebServices dandelion <port> <token>
+//                                             ZALVIRIO.WebServices deeppavlov <port>
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Web;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+
+namespace ZALVIRIO.WebServices
+{
+    /// <summary>The entities of a text: its runs of capitalised words, typed by the words around them.</summary>
+    public static class TextAnalyzer
+    {
+        private static readonly Regex Phrase = new Regex(@"\b\p{Lu}[\p{L}\.'-]*(?:\s+(?:of|de|van|von|the)?\s*\p{Lu}[\p{L}\.'-]*)*");
+        private static readonly string[] OrganisationWords = { "Inc", "Ltd", "Corp", "Company", "University", "Bank", "Group", "Institute", "Council" };
+        private static readonly string[] PlaceCues = { "in", "at", "from", "to", "near" };
+        private static readonly string[] Sentence = { "The", "A", "An", "This", "That", "It", "He", "She", "We", "They", "I" };
+
+        public static IEnumerable<(string Title, string Type, double Confidence)> Entities(string text)
+        {
+            foreach (Match match in Phrase.Matches(text ?? string.Empty))
+            {
+                var words = match.Value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                if (Sentence.Contains(words[0]))
+                    words.RemoveAt(0);
+                if (words.Count == 0)
+                    continue;
+                string title = string.Join(" ", words);
+                string before = text.Substring(0, match.Index).TrimEnd().Split(' ').LastOrDefault()?.ToLowerInvariant();
+                string type = OrganisationWords.Any(w => words.Last().TrimEnd('.') == w) ? "Organisation"
+                    : PlaceCues.Contains(before) ? "Place"
+                    : words.Count >= 2 ? "Person"
+                    : "Thing";
+                yield return (title, type, type == "Thing" ? 0.5 : 0.8);
+            }
+        }
+
+        public static int IdOf(string title) => Math.Abs(title.ToLowerInvariant().Aggregate(17, (h, c) => unchecked(h * 31 + c))) % 10000000;
+
+        public static JObject Describe(string title, string type, string id)
+            => new JObject
+            {
+                ["id"] = id,
+                ["title"] = title,
+                ["types"] = new JArray("http://dbpedia.org/ontology/" + type),
+                ["abstract"] = title + " is mentioned in the text.",
+                ["image"] = new JObject { ["thumbnail"] = "" },
+                ["lod"] = new JObject
+                {
+                    ["dbpedia"] = "http://dbpedia.org/resource/" + title.Replace(' ', '_'),
+                    ["wikipedia"] = "http://en.wikipedia.org/wiki/" + title.Replace(' ', '_')
+                }
+            };
+    }
+
+    /// <summary>An HTTP server on 127.0.0.1 that answers each request with a status and a JSON body.</summary>
+    public abstract class LocalService : IDisposable
+    {
+        private readonly HttpListener _listener = new HttpListener();
+
+        protected LocalService(int port)
+        {
+            Port = port;
+            _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
+        }
+
+        public int Port { get; }
+        public string BaseAddress => $"http://127.0.0.1:{Port}";
+
+        public LocalService Start()
+        {
+            _listener.Start();
+            new Thread(Serve) { IsBackground = true }.Start();
+            return this;
+        }
+
+        private void Serve()
+        {
+            while (_listener.IsListening)
+            {
+                HttpListenerContext context;
+                try { context = _listener.GetContext(); }
+                catch (HttpListenerException) { return; }
+                catch (ObjectDisposedException) { return; }
+                string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                var (status, answer) = Answer(context.Request, body);
+                byte[] bytes = Encoding.UTF8.GetBytes(answer.ToString(Formatting.None));
+                context.Response.StatusCode = (int)status;
+                context.Response.ContentType = "application/json";
+                context.Response.ContentLength64 = bytes.Length;
+                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                context.Response.Close();
+            }
+        }
+
+        protected abstract (HttpStatusCode, JToken) Answer(HttpListenerRequest request, string body);
+
+        public void Dispose() => _listener.Close();
+
+        /// <summary>A free port on this machine.</summary>
+        public static int FreePort()
+        {
+            var probe = new System.Net.Sockets.TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        public static void Main(string[] args)
+        {
+            int port = args.Length > 1 ? int.Parse(args[1]) : FreePort();
+            using LocalService service = args.FirstOrDefault() == "deeppavlov" ? (LocalService)new DeepPavlovService(port) : new DandelionService(port, args.Length > 2 ? args[2] : "token");
+            service.Start();
+            Console.WriteLine("Listening on " + service.BaseAddress + "; Ctrl+C stops.");
+            Thread.Sleep(Timeout.Infinite);
+        }
+    }
+
+    /// <summary>Dandelion: entity extraction (/datatxt/nex/v1) and wiki search (/datagraph/wikisearch/v1), for one token.</summary>
+    public class DandelionService : LocalService
+    {
+        private readonly string _token;
+
+        public DandelionService(int port, string token) : base(port) => _token = token;
+
+        protected override (HttpStatusCode, JToken) Answer(HttpListenerRequest request, string body)
+        {
+            var form = HttpUtility.ParseQueryString(body);
+            string Value(string name) => form[name] ?? request.QueryString[name];
+            if (Value("token") != _token)
+                return (HttpStatusCode.Unauthorized, new JObject { ["error"] = true, ["message"] = "Invalid token" });
+            string text = Value("text") ?? string.Empty;
+            string path = request.Url.AbsolutePath.TrimEnd('/');
+            if (path == "/datatxt/nex/v1")
+            {
+                if (text.Length > 1048576)
+                    return (HttpStatusCode.RequestEntityTooLarge, new JObject());
+                return (HttpStatusCode.OK, new JObject { ["annotations"] = Items(text, withConfidence: true) });
+            }
+            if (path == "/datagraph/wikisearch/v1")
+            {
+                var items = Items(System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(text), withConfidence: false);
+                int limit = int.TryParse(Value("limit"), out int l) ? l : 50;
+                return (HttpStatusCode.OK, new JObject { ["entities"] = new JArray(items.Take(limit)) });
+            }
+            return (HttpStatusCode.NotFound, new JObject());
+        }
+
+        private static JArray Items(string text, bool withConfidence)
+            => new JArray(TextAnalyzer.Entities(text).GroupBy(e => e.Title).Select(g => Item(g.Key, g.First().Type, g.First().Confidence, withConfidence)));
+
+        private static JObject Item(string title, string type, double confidence, bool withConfidence)
+        {
+            var item = TextAnalyzer.Describe(title, type, null);
+            item["id"] = TextAnalyzer.IdOf(title);
+            if (withConfidence)
+                item["confidence"] = confidence;
+            return item;
+        }
+    }
+
+    /// <summary>DeepPavlov: entity extraction from the JSON text posted to its address.</summary>
+    public class DeepPavlovService : LocalService
+    {
+        public DeepPavlovService(int port) : base(port)
+        {
+        }
+
+        protected override (HttpStatusCode, JToken) Answer(HttpListenerRequest request, string body)
+        {
+            JObject query;
+            try { query = JObject.Parse(body); }
+            catch (JsonException) { return (HttpStatusCode.BadRequest, new JObject()); }
+            var items = new JArray(TextAnalyzer.Entities((string)query["text"]).GroupBy(e => e.Title).Select(g =>
+            {
+                var item = TextAnalyzer.Describe(g.Key, g.First().Type, "Q" + TextAnalyzer.IdOf(g.Key));
+                item["confidence"] = g.First().Confidence;
+                item["extras"] = new JArray();
+                return item;
+            }));
+            return (HttpStatusCode.OK, new JObject { ["annotations"] = items, ["entities"] = items.DeepClone() });
+        }
+    }
+}
