@@ -429,8 +429,8 @@ namespace ZALVIRIO.Apps.LocalFolders
                 // and sets it back to Off.
                 childEntity.LinkedItemNetworkOperationStatus = LinkedItemNetworkOperationStatus.InProgress;
 
-                childEntity.Props.DropboxFileHash = newHash;
-                childEntity.Props.DropboxFileSize = storedFileSize;
+                childEntity.Props.LocalFileHash = newHash;
+                childEntity.Props.LocalFileSize = storedFileSize;
 
                 childEntity.SaveChanges(SemanticActionKinds.Create | SemanticActionKinds.UpdateProperties |
                                         SemanticActionKinds.UpdateRelationships);
@@ -627,7 +627,7 @@ namespace ZALVIRIO.Apps.LocalFolders
 
                         Log.Info("New file, \"{0]\", was found and added to the list, \"{1}\", watching file's parent folder, in project space \"{2}\"", fileTitle, holdingListEntity.Title, holdingListEntity.ModelContext.Title);
 
-                        TryWatchShellItem(filePath, newlyFoundFile.Id, newlyFoundFile.ModelContext.Id, true);
+                        TryWatchShellItem(file.Item1, newlyFoundFile.Id, newlyFoundFile.ModelContext.Id, true);
                     }
                 });
             }
@@ -1594,6 +1594,8 @@ namespace ZALVIRIO.Apps.LocalFolders
                     if (newFullPath.IsDirectory())
                         isFolder = true;
 
+                    // The entity, and the watch below, follow the item to where it was moved.
+                    shellItemPath = newFullPath;
                     entity.Uri = shellItemPath;
 
                     entity.SaveChanges(SemanticActionKinds.Update | SemanticActionKinds.UpdateClassification |

@@ -121,24 +121,3 @@ namespace ZALVIRIO.Semantic.Text.Extraction
         internal static extern int LoadIFilter(string pwcsPath, [MarshalAs(UnmanagedType.IUnknown)] object pUnkOuter, [MarshalAs(UnmanagedType.IUnknown)] out object ppIUnk);
     }
 }
-
-namespace System.IO
-{
-    public static class FileInfoExtensions
-    {
-        /// <summary>Copies the file over any file at the destination; false when it can't be copied.</summary>
-        public static bool CopyFileUsingAlphaFS(string sourceFileName, string destFileName)
-        {
-            try
-            {
-                File.Copy(sourceFileName, destFileName, true);
-                return true;
-            }
-            catch (Exception exc) when (exc is IOException || exc is UnauthorizedAccessException)
-            {
-                ZALVIRIO.Log.Exception("Copy of " + sourceFileName, exc);
-                return false;
-            }
-        }
-    }
-}

@@ -71,7 +71,11 @@ namespace ZALVIRIO.Tests
                 sim.ShutdownStorageContexts();
                 sim.ShutdownInformationProcessors();
                 if (sim.FullTextSearchIndexer != null)
+                {
+                    // The indexer's thread dies on a job it is running when the index closes under it.
+                    WaitFor(() => sim.FullTextSearchIndexer.JobsInProgressCount == 0 && ZALVIRIO.Semantic.Text.Indexing.FullTextSearchIndexingService.Count == 0);
                     sim.StopFullTextSearchIndexer();
+                }
             }
             try { Directory.Delete(Root, true); } catch (IOException) { }
         }

@@ -113,6 +113,13 @@ namespace ZALVIRIO.Core
         int UnreadEmailCount { get; set; }
         int UnreadDocumentsCount { get; set; }
         bool IsFTIndexingRequired { get; set; }
+        LinkedItemNetworkOperationStatus LinkedItemNetworkOperationStatus { get; set; }
+        bool IsChanged { get; set; }
+        bool UnreadStatus { get; set; }
+        string HoldingAppSourceBoundListId { get; set; }
+        bool IsPartOfAppSourceBoundList { get; }
+        Dictionary<string, string> DefaultAppSourceBoundListsIds { get; set; }
+        string SystemWideUniqueId { get; }
         bool IsLinkedItemNoLongerAvailable { get; set; }
         bool IsFileBacked { get; }
         string ThumbnailUri { get; set; }
@@ -144,11 +151,17 @@ namespace ZALVIRIO.Core
         IStorageContext StorageContext { get; }
         DateTime DTLastSave { get; set; }
         IEnumerable<IEntityList> Lists { get; }
+        IEnumerable<IAppSourceBoundList> AppSourceBoundLists { get; }
+        IEntity AddEntityLinkToFile(string path, string title, string appRootFolder, IAppAccount account, Rect position, System.Windows.Threading.Dispatcher dispatcher, IEntity list, bool isToBeIncludedIntoList, bool isNotInSpace, bool save, bool skipIfLinked = false);
+        bool TryAddEntityToAppSourceBoundList(IEntity list, IEntity entity, bool save = false);
+        bool TryAddEntitiesToAppSourceBoundList(IEntity list, List<IEntity> entities, bool save);
+        bool TryAddEntitiesToList(IEntity list, List<IEntity> entities);
         System.Collections.ObjectModel.ObservableCollection<VisualCluster> VisualClusters { get; }
         void Add(IEntity entity);
         bool AddRelatedEntity(IEntity source, IEntity target, string relation, string userId, bool isDirected, bool isPredicted, double confidence);
         IEntity GetEntityById(string id);
         bool ContainsEntityWithId(string id);
+        bool ContainsKeyInLookupUriEntity(string uri);
         void NotifyEntityAddedToVisualCluster(IEntity entity, VisualCluster visualCluster);
         void NotifyEntityRemovedFromVisualCluster(IEntity entity, VisualCluster visualCluster);
         bool TryGetValue(string id, out IEntity entity);
@@ -166,6 +179,11 @@ namespace ZALVIRIO.Core
         IEnumerable<IModel> Models { get; }
         List<ZALVIRIO.Core.Apps.AppEntityKindDefinition> AppEntityKindDefinitions { get; }
         event EventHandler OnAllProjectSpacesLoaded;
+        event PropertyChangedEventHandler SystemPropertyChanged;
+        string GetValidSpacePath(string folder, string title);
+        bool FileShouldBeProcessed(string path);
+        ZALVIRIO.Core.Scheduling.TaskSchedulerFactory GetTaskSchedulerFactory();
+        void AddScheduledTask(ZALVIRIO.Core.Scheduling.ScheduledTask task);
         IEntity GetCurrentUserEntity();
         IEntity CreateEntity(IModel model);
         bool TryResolve(string entityId, string modelId, out IEntity entity);

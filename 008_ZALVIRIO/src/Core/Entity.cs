@@ -70,6 +70,22 @@ namespace ZALVIRIO.Core
         public bool TopStatus { get; set; }
         public bool IsFTIndexingRequired { get; set; }
         public bool IsLinkedItemNoLongerAvailable { get; set; }
+        public LinkedItemNetworkOperationStatus LinkedItemNetworkOperationStatus { get; set; }
+        public bool UnreadStatus { get; set; }
+        public string HoldingAppSourceBoundListId { get; set; }
+        /// <summary>For a space's entity: the ids of its default app-source-bound lists, by app.</summary>
+        public Dictionary<string, string> DefaultAppSourceBoundListsIds { get; set; }
+
+        /// <summary>Whether the entity has changes its user has not seen; not stored.</summary>
+        [JsonIgnore]
+        public bool IsChanged { get; set; }
+
+        [JsonIgnore]
+        public bool IsPartOfAppSourceBoundList => !string.IsNullOrEmpty(HoldingAppSourceBoundListId);
+
+        /// <summary>The entity's id with its model's: unique across all spaces.</summary>
+        [JsonIgnore]
+        public string SystemWideUniqueId => Id + "+" + ModelContext?.Id;
         public string ThumbnailUri { get; set; }
         public int RedCount { get; set; }
         public int YellowCount { get; set; }

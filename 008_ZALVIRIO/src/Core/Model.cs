@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using System.Semantic.Spatial.Collections;
+using System.Windows;
 using Newtonsoft.Json;
+using ZALVIRIO.Configuration.Settings;
 using ZALVIRIO.Semantic;
 using ZALVIRIO.Semantic.Core;
 using ZALVIRIO.Semantic.Spatial.Indexing;
@@ -55,6 +57,8 @@ namespace ZALVIRIO.Core
         public Dictionary<string, IEntity> LookupIdEntity { get; } = new Dictionary<string, IEntity>();
         public List<IEntityList> Lists { get; } = new List<IEntityList>();
         IEnumerable<IEntityList> IModel.Lists => Lists;
+        public List<IAppSourceBoundList> AppSourceBoundLists { get; } = new List<IAppSourceBoundList>();
+        IEnumerable<IAppSourceBoundList> IModel.AppSourceBoundLists => AppSourceBoundLists;
 
         public VisualClustersIndexer VisualClustersIndexer { get; }
         public ObservableCollection<VisualCluster> VisualClusters => VisualClustersIndexer.VisualClusters;
@@ -102,12 +106,97 @@ namespace ZALVIRIO.Core
             }
             if (entity.IsPartOfList)
                 Lists.FirstOrDefault(l => l.ListEntity.Id == entity.HoldingListId)?.Entities.Add(entity);
+            if (entity.IsAppSourceBoundList)
+            {
+                var list = new AppSourceBoundList { ListEntity = entity };
+                list.Entities.AddRange(Entities.Where(e => e.HoldingAppSourceBoundListId == entity.Id));
+                AppSourceBoundLists.Add(list);
+            }
+            if (entity.IsPartOfAppSourceBoundList)
+                AppSourceBoundLists.FirstOrDefault(l => l.ListEntity.Id == entity.HoldingAppSourceBoundListId)?.Entities.Add(entity);
+            return true;
+        }
+
+        /// <summary>
+        /// A file entity that links to the file (its path taken relative to the app's root folder when one is given),
+        /// owned by the account's app, put in the list when asked to, and saved when asked to. With skipIfLinked, a
+        /// live entity that already links the file is returned instead.
+        /// </summary>
+        public IEntity AddEntityLinkToFile(string path, string title, string appRootFolder, IAppAccount account, Rect position, System.Windows.Threading.Dispatcher dispatcher,
+            IEntity list, bool isToBeIncludedIntoList, bool isNotInSpace, bool save, bool skipIfLinked = false)
+        {
+            string uri = !string.IsNullOrEmpty(appRootFolder) && path.StartsWith(appRootFolder, StringComparison.OrdinalIgnoreCase) ? path.Substring(appRootFolder.Length).TrimStart('\\', '/') : path;
+            if (skipIfLinked)
+            {
+                var linked = Entities.FirstOrDefault(e => e.IsLive && e.Kind == "DalviRia.Kinds.File" && e.Uri == uri);
+                if (linked != null)
+                    return linked;
+            }
+            var entity = new Entity(Guid.NewGuid().ToString(), title, DateTime.UtcNow, position, "DalviRia.Kinds.File")
+            {
+                Uri = uri,
+                AppId = account?.AccountId,
+                IsNotInSpace = isNotInSpace
+            };
+            entity.InitProps();
+            if (!string.IsNullOrEmpty(appRootFolder))
+                entity.Props.AppRootFolder = appRootFolder;
+            if (list != null && isToBeIncludedIntoList)
+            {
+                if (list.IsAppSourceBoundList)
+                    entity.HoldingAppSourceBoundListId = list.Id;
+                else
+                    entity.HoldingListId = list.Id;
+            }
+            if (save)
+                Add(entity);
+            else
+                AddToCollections(entity);
+            return entity;
+        }
+
+        public bool TryAddEntityToAppSourceBoundList(IEntity list, IEntity entity, bool save = false)
+            => TryAddEntitiesToAppSourceBoundList(list, new List<IEntity> { entity }, save);
+
+        /// <summary>Puts the entities in the app-source-bound list (a list entity of the model), saving them when asked to.</summary>
+        public bool TryAddEntitiesToAppSourceBoundList(IEntity list, List<IEntity> entities, bool save)
+        {
+            var boundList = AppSourceBoundLists.FirstOrDefault(l => l.ListEntity.Id == list?.Id);
+            if (boundList == null)
+                return false;
+            foreach (var entity in entities.Where(e => e != null))
+            {
+                entity.HoldingAppSourceBoundListId = list.Id;
+                if (!boundList.Entities.Contains(entity))
+                    boundList.Entities.Add(entity);
+                if (save)
+                    entity.SaveChanges(SemanticActionKinds.UpdateRelationships);
+            }
+            return true;
+        }
+
+        /// <summary>Puts the entities in the list (a list entity of the model) and saves them.</summary>
+        public bool TryAddEntitiesToList(IEntity list, List<IEntity> entities)
+        {
+            var entityList = Lists.FirstOrDefault(l => l.ListEntity.Id == list?.Id);
+            if (entityList == null)
+                return false;
+            foreach (var entity in entities.Where(e => e != null))
+            {
+                entity.HoldingListId = list.Id;
+                if (!entityList.Entities.Contains(entity))
+                    entityList.Entities.Add(entity);
+                entity.SaveChanges(SemanticActionKinds.UpdateRelationships);
+            }
             return true;
         }
 
         public IEntity GetEntityById(string id) => id != null && LookupIdEntity.TryGetValue(id, out var entity) ? entity : null;
 
         public bool ContainsEntityWithId(string id) => GetEntityById(id) != null;
+
+        /// <summary>Whether a live entity of the model links to that Uri, whatever the case.</summary>
+        public bool ContainsKeyInLookupUriEntity(string uri) => Entities.Any(e => e.IsLive && string.Equals(e.Uri, uri, StringComparison.OrdinalIgnoreCase));
 
         public bool TryGetValue(string id, out IEntity entity)
         {

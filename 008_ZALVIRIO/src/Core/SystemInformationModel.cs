@@ -67,7 +67,33 @@ namespace ZALVIRIO.Core
         public List<IModel> Models { get; } = new List<IModel>();
         IEnumerable<IModel> ISystemInformationModel.Models => Models;
         public IModel RootModel { get; private set; }
-        public IModel CurrentModel { get; set; }
+
+        private IModel _currentModel;
+        /// <summary>The model the user is in; apps hear of a change through SystemPropertyChanged.</summary>
+        public IModel CurrentModel
+        {
+            get => _currentModel;
+            set
+            {
+                _currentModel = value;
+                SystemPropertyChanged?.Invoke(this, new System.ComponentModel.PropertyChangedEventArgs(nameof(CurrentModel)));
+            }
+        }
+
+        public event System.ComponentModel.PropertyChangedEventHandler SystemPropertyChanged;
+
+        private readonly List<ZALVIRIO.Core.Scheduling.ScheduledTask> _scheduledTasks = new List<ZALVIRIO.Core.Scheduling.ScheduledTask>();
+
+        public ZALVIRIO.Core.Scheduling.TaskSchedulerFactory GetTaskSchedulerFactory() => new ZALVIRIO.Core.Scheduling.TaskSchedulerFactory();
+
+        /// <summary>Starts the task on the UI dispatcher; it runs until the scheduled tasks are stopped.</summary>
+        public void AddScheduledTask(ZALVIRIO.Core.Scheduling.ScheduledTask task)
+        {
+            _scheduledTasks.Add(task);
+            task.Start(Dispatcher);
+        }
+
+        public void StopScheduledTasksExecution() => _scheduledTasks.ForEach(t => t.Stop());
 
         public RootModelConfiguration GetRootModelConfig() => Configuration.RootModelConfiguration;
 

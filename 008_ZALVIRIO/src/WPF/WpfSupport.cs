@@ -13,6 +13,7 @@ namespace ZALVIRIO.WPF.Data
     public static class DataFormats
     {
         public const string UnifiedListSearchToZoomableSpaceDragDropContainer = "ZALVIRIO.UnifiedListSearchToZoomableSpaceDragDropContainer";
+        public const string SharedFolderAppItemDataContainer = "ZALVIRIO.SharedFolderAppItemDataContainer";
     }
 
     public enum DataAction { Create, Add, Copy, Cut, Link, Move, Search, NavigateToEntityAction, AutoSuggestKeywordSearch_To_Create_FreeStandingOnCanvasLink }
