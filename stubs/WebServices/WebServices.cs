@@ -1,8 +1,10 @@
 // Local replacements of the web services the apps call, which can't be reached from here: Dandelion's entity
-// extraction and wiki search, and a DeepPavlov entity extraction service. Each answers on 127.0.0.1 in the
-// service's own shapes, computing its answer from the text it is sent: the entities are the text's capitalised
-// phrases, typed by simple cues. Start one with:  ZALVIRIO.WebServices dandelion <port> <token>
-//                                             ZALVIRIO.WebServices deeppavlov <port>
+// extraction and wiki search, a DeepPavlov entity extraction service, and the part of the Slack Web API the
+// Slack app calls. Each answers on 127.0.0.1 in the service's own shapes; the extraction services compute their
+// answers from the text they are sent: the entities are the text's capitalised phrases, typed by simple cues.
+// Start one with:  ZALVIRIO.WebServices dandelion <port> <token>
+//                  ZALVIRIO.WebServices deeppavlov <port>
+//                  ZALVIRIO.WebServices slack <port> <bot token> [channel ...]
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;
@@ -120,7 +122,10 @@ namespace ZALVIRIO.WebServices
         public static void Main(string[] args)
         {
             int port = args.Length > 1 ? int.Parse(args[1]) : FreePort();
-            using LocalService service = args.FirstOrDefault() == "deeppavlov" ? (LocalService)new DeepPavlovService(port) : new DandelionService(port, args.Length > 2 ? args[2] : "token");
+            string token = args.Length > 2 ? args[2] : "token";
+            using LocalService service = args.FirstOrDefault() == "deeppavlov" ? new DeepPavlovService(port)
+                : args.FirstOrDefault() == "slack" ? new SlackService(port, token, args.Skip(3).DefaultIfEmpty("general").ToArray())
+                : (LocalService)new DandelionService(port, token);
             service.Start();
             Console.WriteLine("Listening on " + service.BaseAddress + "; Ctrl+C stops.");
             Thread.Sleep(Timeout.Infinite);
@@ -190,6 +195,39 @@ namespace ZALVIRIO.WebServices
                 return item;
             }));
             return (HttpStatusCode.OK, new JObject { ["annotations"] = items, ["entities"] = items.DeepClone() });
+        }
+    }
+
+    /// <summary>The Slack Web API: auth.test for the bot token, and conversations.list of the channels it keeps (the bot is a member of each).</summary>
+    public class SlackService : LocalService
+    {
+        private readonly string _botToken;
+        private readonly string[] _channels;
+
+        public SlackService(int port, string botToken, params string[] channels) : base(port)
+        {
+            _botToken = botToken;
+            _channels = channels;
+        }
+
+        protected override (HttpStatusCode, JToken) Answer(HttpListenerRequest request, string body)
+        {
+            if (request.Headers["Authorization"] != "Bearer " + _botToken)
+                return (HttpStatusCode.OK, new JObject { ["ok"] = false, ["error"] = "invalid_auth" });
+            switch (request.Url.AbsolutePath.TrimEnd('/'))
+            {
+                case "/api/auth.test":
+                    return (HttpStatusCode.OK, new JObject { ["ok"] = true, ["url"] = BaseAddress + "/", ["team"] = "Workspace", ["user"] = "bot", ["team_id"] = "T1", ["user_id"] = "U1" });
+                case "/api/conversations.list":
+                    int limit = int.TryParse(HttpUtility.ParseQueryString(body)["limit"], out int l) ? l : 100;
+                    var channels = _channels.Take(limit).Select((name, i) => new JObject
+                    {
+                        ["id"] = "C" + (i + 1), ["name"] = name, ["is_channel"] = true, ["is_member"] = true, ["is_archived"] = false
+                    });
+                    return (HttpStatusCode.OK, new JObject { ["ok"] = true, ["channels"] = new JArray(channels), ["response_metadata"] = new JObject { ["next_cursor"] = "" } });
+                default:
+                    return (HttpStatusCode.OK, new JObject { ["ok"] = false, ["error"] = "unknown_method" });
+            }
         }
     }
 }

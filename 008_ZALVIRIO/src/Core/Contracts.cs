@@ -128,6 +128,7 @@ namespace ZALVIRIO.Core
         DateTime TLBirth { get; set; }
         DateTime TLDeath { get; set; }
         T GetProp<T>(string name, T defaultValue);
+        void AddTo(IModel model);
         void Delete();
         void Unpin();
         bool AddRelatedEntity(IEntity target, string relation, string agentId = null, bool isDirected = false, bool isPredicted = false, double confidence = 1.0);
@@ -158,6 +159,7 @@ namespace ZALVIRIO.Core
         bool TryAddEntitiesToList(IEntity list, List<IEntity> entities);
         System.Collections.ObjectModel.ObservableCollection<VisualCluster> VisualClusters { get; }
         void Add(IEntity entity);
+        void Save(bool force);
         bool AddRelatedEntity(IEntity source, IEntity target, string relation, string userId, bool isDirected, bool isPredicted, double confidence);
         IEntity GetEntityById(string id);
         bool ContainsEntityWithId(string id);
@@ -186,6 +188,8 @@ namespace ZALVIRIO.Core
         void AddScheduledTask(ZALVIRIO.Core.Scheduling.ScheduledTask task);
         IEntity GetCurrentUserEntity();
         IEntity CreateEntity(IModel model);
+        IEntity CreateSpaceEntity(string title, string source, ModelKind modelKind, string accountId);
+        IModel CreateAndLoadNewModel(IEntity spaceEntity);
         bool TryResolve(string entityId, string modelId, out IEntity entity);
         bool ContainsLinkToEntity(IEntity entity, string relation, IEntity linkedEntity, string userId, EntityFragmentState state);
     }

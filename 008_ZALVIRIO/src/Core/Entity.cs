@@ -197,6 +197,8 @@ namespace ZALVIRIO.Core
             return defaultValue;
         }
 
+        public void AddTo(IModel model) => model.Add(this);
+
         /// <summary>Ends the entity's life and saves that.</summary>
         public void Delete()
         {

@@ -240,6 +240,9 @@ namespace ZALVIRIO.Core
             return entity;
         }
 
+        /// <summary>Has the storage write out what it holds; the entities themselves are saved as they change.</summary>
+        public void Save(bool force) => StorageContext?.StorageProvider?.Save();
+
         public void Save(IEntity entity, SemanticActionKinds semanticAction, bool force)
         {
             StorageContext?.SaveEntity(entity, semanticAction, force);

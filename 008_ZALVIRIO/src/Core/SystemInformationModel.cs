@@ -238,6 +238,11 @@ namespace ZALVIRIO.Core
             CustomOntologyStorageContext.Load(Path.Combine(folder, "CustomKinds.json"), Path.Combine(folder, "CustomRelationships.json"), Path.Combine(folder, "CustomProperties.json"));
         }
 
+        /// <summary>Opens the ontology editor at a kind; the main view sets it.</summary>
+        public Action<string> ShowOntologyEditorForGivenKind { get; set; }
+
+        public void KindEdit(string kind) => ShowOntologyEditorForGivenKind?.Invoke(kind);
+
         public bool TryGetKind(string kind, out Kind result)
         {
             result = OntologyGraph != null && OntologyGraph.TryGetKindNode(kind, out var node) ? node.Value : null;

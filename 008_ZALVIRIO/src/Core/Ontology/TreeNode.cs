@@ -11,6 +11,21 @@ namespace System.Collections.Generic
 
         public IEnumerable<TreeNode<T>> Siblings => Parent == null ? new TreeNode<T>[0] : (IEnumerable<TreeNode<T>>)Parent.Nodes.FindAll(n => n != this);
 
+        private Predicate<object> _filter;
+
+        /// <summary>Which of the child nodes a view of them shows.</summary>
+        public Predicate<object> Filter
+        {
+            get => _filter;
+            set
+            {
+                _filter = value;
+                ApplyFilter();
+            }
+        }
+
+        private void ApplyFilter() => System.Windows.Data.CollectionViewSource.GetDefaultView(Nodes).Filter = _filter;
+
         public TreeNode<T> Add(T value)
         {
             var node = new TreeNode<T>(value) { Parent = this };

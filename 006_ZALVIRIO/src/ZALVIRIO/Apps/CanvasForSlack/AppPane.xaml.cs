@@ -17,8 +17,6 @@ using System.Windows.Navigation;
 using System.Windows.Threading;
 using ZALVIRIO.Configuration.Settings;
 using ZALVIRIO.Core.Apps;
-using ZALVIRIO.Models;
-using ZALVIRIO.WPF.Resources.Menus;
 using Application = System.Windows.Application;
 
 namespace ZALVIRIO.Apps.CanvasForSlack
