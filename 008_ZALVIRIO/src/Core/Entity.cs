@@ -249,4 +249,13 @@ namespace ZALVIRIO.Core
             (ModelContext as Model)?.Save(this, semanticAction, false);
         }
     }
+
+    public static class UserEntityExtensions
+    {
+        /// <summary>Whether the entity stands for a user account.</summary>
+        public static bool IsUserIdentifactor(this IEntity entity) => entity?.Kind == "DalviRia.Kinds.UserIdentificator";
+
+        /// <summary>Whether the entity stands for the user of this program.</summary>
+        public static bool IsCurrentUser(this IEntity entity) => entity.IsUserIdentifactor() && entity.Id == CurrentModelContext.UID?.EntityId;
+    }
 }

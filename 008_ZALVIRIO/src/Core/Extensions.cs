@@ -6,6 +6,9 @@ namespace ZALVIRIO
 {
     public static class GeometryExtensions
     {
+        /// <summary>Whether the rectangle has a real place and size.</summary>
+        public static bool IsDefined(this Rect rect) => !rect.IsEmpty && !double.IsNaN(rect.X) && !double.IsNaN(rect.Y) && !double.IsInfinity(rect.Width) && !double.IsInfinity(rect.Height);
+
         public static Point GetCenter(this Rect rect) => new Point(rect.X + rect.Width / 2, rect.Y + rect.Height / 2);
 
         public static double Distance(this Point from, Point to) => (to - from).Length;

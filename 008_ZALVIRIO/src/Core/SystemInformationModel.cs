@@ -238,8 +238,40 @@ namespace ZALVIRIO.Core
             CustomOntologyStorageContext.Load(Path.Combine(folder, "CustomKinds.json"), Path.Combine(folder, "CustomRelationships.json"), Path.Combine(folder, "CustomProperties.json"));
         }
 
-        /// <summary>Opens the ontology editor at a kind; the main view sets it.</summary>
+        // The main view sets these; they open its windows. (A delegate of its own keeps this class loadable where WPF is not.)
+        public delegate void EntityWindowAction(IEntity entity, System.Windows.Window owner);
+        /// <summary>Opens the ontology editor at a kind.</summary>
         public Action<string> ShowOntologyEditorForGivenKind { get; set; }
+        public EntityWindowAction ShowEntitySemanticProperties { get; set; }
+        public EntityWindowAction ShowEditDescriptionForEntity { get; set; }
+        public EntityWindowAction ShowEditKeyDateForEntity { get; set; }
+        public Action<IEntity> ShowEntityInGraphView { get; set; }
+        public Action<List<IEntity>> ShowEntitiesInGraphView { get; set; }
+        public Action<IEntity> ShowEntityInZoomableSpace { get; set; }
+        public Action ShowDefaultZoomableSpaceWindow { get; set; }
+        public Action CleanDefaultOntologyWindow { get; set; }
+
+        /// <summary>The entities of all loaded models.</summary>
+        public List<IEntity> AllEntities => Models.SelectMany(m => m.Entities).ToList();
+
+        /// <summary>The kind's name for people: that of the ontology, which holds the user's own kinds too, else the built-in or app one.</summary>
+        public string GetEntityKindDiplayName(string kind)
+            => TryGetKind(kind, out var found) && !string.IsNullOrEmpty(found.DisplayNameSingular) ? found.DisplayNameSingular : ZALVIRIO.Constants.Kinds.GetKindDisplayNameSingular(kind);
+
+        /// <summary>The entities the full-text index finds for the query, best first, with their scores.</summary>
+        public SortedDictionary<IEntity, double> Search(string query, int maxResults)
+        {
+            var scores = new Dictionary<IEntity, double>();
+            foreach (var result in FullTextSearchIndexer?.Search(query, maxResults) ?? new List<SearchResult>())
+                if (TryResolve(result.EntityId, result.ModelId, out var entity) && !scores.ContainsKey(entity))
+                    scores.Add(entity, result.Score);
+            var byScore = Comparer<IEntity>.Create((a, b) => a == b ? 0 : scores[b] != scores[a] ? scores[b].CompareTo(scores[a])
+                : string.CompareOrdinal(a.ModelContext?.Id + "/" + a.Id, b.ModelContext?.Id + "/" + b.Id));
+            var results = new SortedDictionary<IEntity, double>(byScore);
+            foreach (var pair in scores)
+                results.Add(pair.Key, pair.Value);
+            return results;
+        }
 
         public void KindEdit(string kind) => ShowOntologyEditorForGivenKind?.Invoke(kind);
 

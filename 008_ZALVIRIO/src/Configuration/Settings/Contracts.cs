@@ -78,5 +78,8 @@ namespace ZALVIRIO.Configuration.Settings
         public int NumberOfRedisPingTriesDuringStartup { get; set; } = 10;
         [Newtonsoft.Json.JsonIgnore]
         public string SettingsFilePath { get; set; }
+        /// <summary>Where the thumbnails of the user's own kinds are kept.</summary>
+        [Newtonsoft.Json.JsonIgnore]
+        public string OntologiesThumbsFolder => System.IO.Directory.CreateDirectory(System.IO.Path.Combine(ConfigurationManager.RootFolderPath, "Ontologies", "Thumbs")).FullName;
     }
 }

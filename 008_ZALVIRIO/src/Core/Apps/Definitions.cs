@@ -37,6 +37,19 @@ namespace ZALVIRIO.Core.Apps
     /// <summary>A property that an app (or the ontology) defines for some kinds.</summary>
     public class AppPropertyDefinition
     {
+        public AppPropertyDefinition()
+        {
+        }
+
+        public AppPropertyDefinition(string appId, string displayNameSingular, List<string> targetKinds, PropertyTypesEnum propertyType, bool isHidden)
+        {
+            AppId = appId;
+            PropertyKindDisplayNameSingular = displayNameSingular;
+            TargetKinds = targetKinds;
+            PropertyType = propertyType;
+            IsHidden = isHidden;
+        }
+
         public string AppId { get; set; }
         public string PropertyKind { get; set; }
         public string PropertyKindDisplayNameSingular { get; set; }

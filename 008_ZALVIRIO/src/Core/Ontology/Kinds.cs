@@ -10,6 +10,8 @@ namespace ZALVIRIO.Constants
     public static class Kinds
     {
         public const string Root = "DalviRia.Kinds.Kind";
+        public const string Topic = "DalviRia.Kinds.Topic";
+        public const string Space = "DalviRia.Kinds.Space";
 
         private static KindMetadataAttribute K(string aliases, string singular, string plural, string parent, bool hidden = false, bool isAbstract = false, bool dataOrganizational = false)
             => new KindMetadataAttribute(aliases, singular, plural, parent, hidden, isAbstract, ZoomableSpaceTemplateShapes.Point, dataOrganizational);
@@ -70,7 +72,17 @@ namespace ZALVIRIO.Constants
                 return BuiltInKindsDictionary[kind].DisplayNameSingular;
             return AppManager.Instance?.AppEntityKindDefinitions?.FirstOrDefault(d => d.Kind == kind)?.DisplayNameSingular ?? kind;
         }
+
+        /// <summary>A click on nothing clears the selection, one on a topic selects its cluster, one on anything else selects it.</summary>
+        public static KindSelection GetKindSelection(ZALVIRIO.Core.IEntity entity)
+        {
+            if (entity == null) return KindSelection.SelClearSingle;
+            return entity.Kind == Topic ? KindSelection.SelThisAsClusterOnly : KindSelection.SelThisSingle;
+        }
     }
+
+    /// <summary>What a click on an item of a kind selects.</summary>
+    public enum KindSelection { Item, Feature, Ignore, SelClearSingle, SelThisSingle, SelThisAsClusterOnly }
 
     /// <summary>Entities the program keeps in every space.</summary>
     public static class KnownEntities

@@ -26,6 +26,15 @@ namespace System.Collections.Generic
 
         private void ApplyFilter() => System.Windows.Data.CollectionViewSource.GetDefaultView(Nodes).Filter = _filter;
 
+        /// <summary>The nodes above this one, nearest first, each found from the one before by parentOf.</summary>
+        public IEnumerable<TreeNode<T>> GetAncestors(Func<TreeNode<T>, TreeNode<T>> parentOf)
+        {
+            for (var node = parentOf(this); node != null; node = parentOf(node))
+                yield return node;
+        }
+
+        public bool IsAncestorOf(TreeNode<T> node) => node != null && node.GetAncestors(n => n.Parent).Contains(this);
+
         public TreeNode<T> Add(T value)
         {
             var node = new TreeNode<T>(value) { Parent = this };

@@ -9,15 +9,11 @@ namespace System.Windows
 	using System.Windows.Controls;
 	using System.Windows.Data;
 
-	using ZALVIRIO.Foundation.Messaging;
 
-	using ZALVIRIO.Foundation.Planes;
 	using ZALVIRIO.Apps.Graph.Schemas;
 	using System.Windows.Controls.Dialogs;
-	using ZALVIRIO.Foundation.Storages;
 	using ZALVIRIO;
 	using ZALVIRIO.Core;
-	using ZALVIRIO.Shell;
 	using ZALVIRIO.Storage;
 
 	/// <summary>
@@ -114,19 +110,18 @@ namespace System.Windows
 	/// </summary>
 	public class DataVertexSizeConverter : System.Windows.Data.IValueConverter
 	{
-		static int radius = 15;
+		static double radius = 15;
 		static double r = 0.05;
 
 		public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
 		{
 			string param = parameter as string;
-			// Missing parameters and non-vertex values yield the int 0, not a double. An unknown
-			// parameter also returns 0.
-			if (string.IsNullOrEmpty(param)) return 0;
+			// Missing parameters, non-vertex values and unknown parameters yield 0.
+			if (string.IsNullOrEmpty(param)) return 0d;
 			DataVertex shape = value as DataVertex;
 			if (shape == null)
 			{
-				return 0;
+				return 0d;
 			}
 			VertexSizeKind type = VertexSizeKind.Width;
 			bool needsRefresh = false;
@@ -141,13 +136,13 @@ namespace System.Windows
 			{
 				type = VertexSizeKind.CenterPosition;
 			}
-			else return 0;
+			else return 0d;
 			switch (type)
 			{
 				case VertexSizeKind.Radius:
 					{
 						// With zero edges, 1.05^0 is 1, so this branch gives the same value as the
-						// formula below, returned as an int.
+						// formula below.
 						if (shape.EdgesCount == 0)
 						{
 							return radius;

@@ -50,8 +50,8 @@ namespace System.Windows
 				if (kinds.Count > 0)
 				{
 					var firstKind = kinds.FirstOrDefault();
-					result = firstKind.Template;
-					this.NameToDataTemplate.Add(firstKind.Kind, firstKind.Template);
+					result = (DataTemplate)firstKind.Template;
+					this.NameToDataTemplate.Add(firstKind.Kind, result);
 				}
 				else
 				{

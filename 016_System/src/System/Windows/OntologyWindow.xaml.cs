@@ -4,7 +4,6 @@ using GraphX.Controls;
 using System.Windows.Media.Animation;
 using ZALVIRIO.Core.Apps;
 using System.Windows.Controls.Views;
-using ZALVIRIO.Apps.Base;
 
 using System;
 using System.Collections.Generic;
@@ -122,9 +121,8 @@ namespace System.Windows
 		}
 	
 		/// <summary>
-		/// Wiring waits for Loaded so the named ontologyView exists. DataContextChanged is
-		/// subscribed before the assignment below, so that assignment triggers the first graph
-		/// load.
+		/// Wiring waits for Loaded so the named ontologyView exists. The kind set before Loaded
+		/// (the Frame sets it right after Show) is kept; without one the root kind is shown.
 		/// </summary>
 		private void OntologyWindow_Loaded(object sender, RoutedEventArgs e)
 		{
@@ -134,9 +132,9 @@ namespace System.Windows
 
 			ontologyView.ParentWindow = this;
 
-			// The DataContext is the root node's short name as a string, not a model object;
+			// The DataContext is a kind's short name as a string, not a model object;
 			// LoadOrUpdateOntologyGraph expects a string.
-			DataContext = _SIM.OntologyGraph.Root.Value.ShortName;
+			LoadOrUpdateOntologyGraph();
 			this.Closing += OntologyWindow_Closing;
 		}
 

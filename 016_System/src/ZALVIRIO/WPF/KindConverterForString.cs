@@ -26,7 +26,7 @@ namespace ZALVIRIO.WPF{
 			System.Globalization.TextInfo ti = new System.Globalization.CultureInfo("en-US", false).TextInfo;
 			if (value.GetType() == typeof(string)){
 				dName = (string)value;
-				SystemInformationModel.Instance.GetEntityKindDiplayName(dName);
+				dName = SystemInformationModel.Instance.GetEntityKindDiplayName(dName);
 			}
 
 			// ToTitleCase leaves all-uppercase words as they are; "file" becomes "File".

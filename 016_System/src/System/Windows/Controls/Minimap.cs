@@ -4,10 +4,7 @@ using System.Linq;
 
 using ZALVIRIO;
 using ZALVIRIO.Semantic.Spatial;
-using ZALVIRIO.Semantic.Services;
-using ZALVIRIO.Semantic.Services.Interfaces;
 using ZALVIRIO.Core;
-using ZALVIRIO.Meta.Objects.Entity;
 
 using System.Windows;
 using System.Windows.Media;

@@ -7,7 +7,7 @@ using ZALVIRIO.Core;
 using System.Windows.Controls.Primitives;
 using static System.Windows.Controls.Primitives.SelectorEx;
 using static System.Windows.UIHelper;
-using static ZALVIRIO.Constants;
+using ZALVIRIO.Constants;
 
 namespace System.Windows.Controls
 {

@@ -2,12 +2,10 @@ using System.Collections.Generic;
 using System.Linq;
 using ZALVIRIO.Core;
 using ZALVIRIO.Core.Apps;
-using ZALVIRIO.Extensions;
 using ZALVIRIO.Semantic.Ontology;
 using ZALVIRIO.WPF;
 using System.Windows.Input;
 using System.Windows.Interop;
-using ZALVIRIO.Core.Developer;
 
 namespace System.Windows.Controls.Dialogs {
     /// <summary>

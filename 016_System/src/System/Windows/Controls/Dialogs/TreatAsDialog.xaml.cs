@@ -8,11 +8,7 @@ using System.Windows.Input;
 using Microsoft.Win32;
 using ZALVIRIO.Semantic.Ontology;
 using ZALVIRIO.Core;
-using ZALVIRIO.Core.Logging;
-using ZALVIRIO.Core.Files;
 using ZALVIRIO.Core.Apps;
-using ZALVIRIO.WPF.EntityEditing;
-using ZALVIRIO.WPF.EntityViewing;
 
 namespace System.Windows.Controls.Dialogs
 {

@@ -3,8 +3,6 @@ using System.Windows.Controls;
 using Microsoft.Win32;
 using ZALVIRIO.Semantic.Ontology;
 using ZALVIRIO.Core;
-using ZALVIRIO.Core.Logging;
-using ZALVIRIO.Core.Files;
 using ZALVIRIO.Core.Apps;
 
 namespace System.Windows.Controls.Dialogs

@@ -2,10 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
-using ZALVIRIO.Core.Files;
-using ZALVIRIO.Core.Logging;
-using ZALVIRIO.WPF.EntityEditing;
-using ZALVIRIO.WPF.EntityViewing;
 using ZALVIRIO.Core;
 using ZALVIRIO.Semantic.Text;
 

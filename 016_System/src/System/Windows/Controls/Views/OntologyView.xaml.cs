@@ -5,6 +5,7 @@ using System.Linq;
 using System.Windows.Controls.Dialogs;
 using System.Windows.Data;
 using System.Windows.Input;
+using System.Windows.Media;
 
 using ZALVIRIO.Core;
 using ZALVIRIO.Core.Apps;
