@@ -60,6 +60,7 @@ namespace ZALVIRIO.Core
         public object Value { get; set; }
         public double Confidence { get; set; }
         public double Weight { get; set; }
+        public bool IsLive { get; set; } = true;
     }
 
     public interface IEntityList
@@ -117,7 +118,19 @@ namespace ZALVIRIO.Core
         bool IsChanged { get; set; }
         bool UnreadStatus { get; set; }
         string HoldingAppSourceBoundListId { get; set; }
-        bool IsPartOfAppSourceBoundList { get; }
+        bool IsPartOfAppSourceBoundList { get; set; }
+        DateTime Created { get; set; }
+        string Description { get; set; }
+        double ZLod { get; set; }
+        int ZIndex { get; set; }
+        bool IsKnown { get; set; }
+        bool IsTaggedAsImportant { get; set; }
+        bool IsCluster { get; }
+        bool ShowInSpace { get; set; }
+        bool IsBeingResized { get; set; }
+        bool IsStylusInputInProgress { get; set; }
+        object Tag { get; set; }
+        void Refresh();
         Dictionary<string, string> DefaultAppSourceBoundListsIds { get; set; }
         string SystemWideUniqueId { get; }
         bool IsLinkedItemNoLongerAvailable { get; set; }

@@ -80,8 +80,37 @@ namespace ZALVIRIO.Core
         [JsonIgnore]
         public bool IsChanged { get; set; }
 
+        /// <summary>Whether an app-source-bound list holds the entity; setting it false takes it out of that list.</summary>
         [JsonIgnore]
-        public bool IsPartOfAppSourceBoundList => !string.IsNullOrEmpty(HoldingAppSourceBoundListId);
+        public bool IsPartOfAppSourceBoundList
+        {
+            get => !string.IsNullOrEmpty(HoldingAppSourceBoundListId);
+            set { if (!value) HoldingAppSourceBoundListId = null; }
+        }
+
+        [JsonIgnore]
+        public DateTime Created { get => TLBirth; set => TLBirth = value; }
+        private string _description;
+        public string Description { get => _description; set => SetProperty(value, ref _description); }
+        public int ZIndex { get; set; }
+        public bool IsKnown { get; set; }
+        public bool IsTaggedAsImportant { get; set; }
+        [JsonIgnore]
+        public bool IsCluster => Kind == "DalviRia.Kinds.Topic";
+        private bool _showInSpace = true;
+        /// <summary>Whether the canvas shows the entity under the filters of the moment; not stored.</summary>
+        [JsonIgnore]
+        public bool ShowInSpace { get => _showInSpace; set => SetProperty(value, ref _showInSpace); }
+        [JsonIgnore]
+        public bool IsBeingResized { get; set; }
+        [JsonIgnore]
+        public bool IsStylusInputInProgress { get; set; }
+        /// <summary>What the view attaches to the entity; not stored.</summary>
+        [JsonIgnore]
+        public object Tag { get; set; }
+
+        /// <summary>Tells the views that all of the entity may have changed.</summary>
+        public void Refresh() => Changed(string.Empty);
 
         /// <summary>The entity's id with its model's: unique across all spaces.</summary>
         [JsonIgnore]
@@ -234,7 +263,8 @@ namespace ZALVIRIO.Core
                 State = isPredicted ? EntityFragmentState.Predicted : EntityFragmentState.Connected,
                 Confidence = confidence,
                 UIdOwner = agent,
-                UIdChanger = agent
+                UIdChanger = agent,
+                AgentIdChanger = agent?.EntityId
             });
             return true;
         }

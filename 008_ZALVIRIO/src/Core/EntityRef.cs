@@ -13,6 +13,8 @@ namespace ZALVIRIO.Semantic
         public RelationDirection Direction { get; set; }
         public double Confidence { get; set; }
         public EntityFragmentState State { get; set; }
+        /// <summary>The id of the agent (a user or a processor) that made the reference.</summary>
+        public string AgentIdChanger { get; set; }
 
         public bool IsLive()
         {

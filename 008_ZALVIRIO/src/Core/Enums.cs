@@ -76,7 +76,7 @@ namespace ZALVIRIO
 
 namespace ZALVIRIO.Semantic
 {
-    public enum RelationDirection { NoDirection, To, Outbound }
+    public enum RelationDirection { NoDirection, To, Outbound = To }
 }
 
 namespace ZALVIRIO.Semantic.Spatial
@@ -92,4 +92,20 @@ namespace ZALVIRIO.Core
 namespace ZALVIRIO.Core.Apps
 {
     public enum PropertyTypesEnum { ValueProperty, Text, Number, DoubleNumber, Time, Date, DateAndTime, text, numerical, number, time }
+}
+
+namespace ZALVIRIO.Core
+{
+    using ZALVIRIO.Semantic.Core;
+
+    /// <summary>The changes an entity panel saves, as the semantic actions they are.</summary>
+    public static class ChangeActions
+    {
+        public const SemanticActionKinds Updated = SemanticActionKinds.Update;
+        public const SemanticActionKinds PropertyChanged = SemanticActionKinds.UpdateProperties;
+        public const SemanticActionKinds PropertyDeleted = SemanticActionKinds.UpdateProperties;
+        // Every save reaches the pipeline and the store; these ask for nothing more.
+        public const SemanticActionKinds Propagate = SemanticActionKinds.None;
+        public const SemanticActionKinds Remote = SemanticActionKinds.None;
+    }
 }

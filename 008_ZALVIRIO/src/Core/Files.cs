@@ -115,7 +115,7 @@ namespace ZALVIRIO.Plugins
     public delegate void OnInformationStructureChangedEventHandler(object sender, WatcherEventArgs e);
 
     /// <summary>An app whose accounts reach folders of this computer, or folders a sync service shares.</summary>
-    public interface ISharedFolderApp
+    public interface ISharedFolderApp : ICallavioApp
     {
         bool IsShellItemRootedInAppRoot(string shellItemPath, out List<IAppAccount> accounts);
         bool TryGetSharedFolderAppItemDataContainerFromShellItem(string shellItemPath, IAppAccount account, out ZALVIRIO.WPF.Data.SharedFolderAppItemDataContainer container);
@@ -124,7 +124,6 @@ namespace ZALVIRIO.Plugins
     /// <summary>An app of this computer's folders, which watches the files and folders spaces link to.</summary>
     public interface ILocalFolderApp : ISharedFolderApp
     {
-        Guid Id { get; }
         event OnInformationStructureChangedEventHandler OnInformationStructureChanged;
         Task<bool> TryWatchShellItem(string shellItemPath, string entityId, string modelId, bool blockNewShellItemsScan);
     }

@@ -82,6 +82,9 @@ namespace ZALVIRIO.Core
 
         public event System.ComponentModel.PropertyChangedEventHandler SystemPropertyChanged;
 
+        /// <summary>A space was added to the models, or taken away.</summary>
+        public event OnProjectSpaceChangedEventHandler OnProjectSpaceChanged;
+
         private readonly List<ZALVIRIO.Core.Scheduling.ScheduledTask> _scheduledTasks = new List<ZALVIRIO.Core.Scheduling.ScheduledTask>();
 
         public ZALVIRIO.Core.Scheduling.TaskSchedulerFactory GetTaskSchedulerFactory() => new ZALVIRIO.Core.Scheduling.TaskSchedulerFactory();
@@ -180,6 +183,7 @@ namespace ZALVIRIO.Core
                 SpaceEntity = spaceEntity
             };
             Models.Add(model);
+            OnProjectSpaceChanged?.Invoke(this, new EntityEventArgs { Entity = spaceEntity, Action = EntityAction.Add });
             model.Load();
             return model;
         }
@@ -258,6 +262,20 @@ namespace ZALVIRIO.Core
         public string GetEntityKindDiplayName(string kind)
             => TryGetKind(kind, out var found) && !string.IsNullOrEmpty(found.DisplayNameSingular) ? found.DisplayNameSingular : ZALVIRIO.Constants.Kinds.GetKindDisplayNameSingular(kind);
 
+        /// <summary>The relationship's name for people, as seen from its source or, with fromTarget, from its target.</summary>
+        public string GetRelationshipDisplayName(EntityRef relationship, bool fromTarget) => GetRelationshipDisplayName(relationship?.Relation, fromTarget);
+
+        public string GetRelationshipDisplayName(string relation, bool fromTarget = false)
+        {
+            if (relation != null && OntologyGraph != null && OntologyGraph.RelationshipsIndex.TryGetValue(relation, out var definition))
+            {
+                var name = fromTarget ? definition.DescriptionFrom : definition.Description;
+                if (!string.IsNullOrEmpty(name))
+                    return name;
+            }
+            return relation;
+        }
+
         /// <summary>The entities the full-text index finds for the query, best first, with their scores.</summary>
         public SortedDictionary<IEntity, double> Search(string query, int maxResults)
         {
@@ -304,4 +322,14 @@ namespace ZALVIRIO.Core
                 model.StorageContext?.Close();
         }
     }
+
+    public enum EntityAction { Add, Remove }
+
+    public class EntityEventArgs : EventArgs
+    {
+        public IEntity Entity { get; set; }
+        public EntityAction Action { get; set; }
+    }
+
+    public delegate void OnProjectSpaceChangedEventHandler(object sender, EntityEventArgs e);
 }

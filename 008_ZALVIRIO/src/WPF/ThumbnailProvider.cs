@@ -127,7 +127,7 @@ namespace ZALVIRIO.WPF
         /// The settings argument is accepted but not used. Initialization only fills the built-in
         /// icon cache and Empty.
         /// </summary>
-        internal void Initialize(IConfigurationSettings settings)
+        public void Initialize(IConfigurationSettings settings)
         {
             InitBuilInKinds();
         }

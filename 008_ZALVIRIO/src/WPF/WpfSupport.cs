@@ -14,6 +14,8 @@ namespace ZALVIRIO.WPF.Data
     {
         public const string UnifiedListSearchToZoomableSpaceDragDropContainer = "ZALVIRIO.UnifiedListSearchToZoomableSpaceDragDropContainer";
         public const string SharedFolderAppItemDataContainer = "ZALVIRIO.SharedFolderAppItemDataContainer";
+        public const string DataContainer = "ZALVIRIO.DataContainer";
+        public const string AppSourceBoundFileSystemDataContainer = "ZALVIRIO.AppSourceBoundFileSystemDataContainer";
     }
 
     public enum DataAction { Create, Add, Copy, Cut, Link, Move, Search, NavigateToEntityAction, AutoSuggestKeywordSearch_To_Create_FreeStandingOnCanvasLink }
@@ -25,6 +27,22 @@ namespace ZALVIRIO.WPF.Data
         public DataAction Action { get; set; }
         public InputType InputType { get; set; }
         public List<EntityRef> EntityReferences { get; set; }
+    }
+
+    /// <summary>Entities of a space copied, cut or linked to be pasted or dropped in a space: their ids, the space's folder and where they lay.</summary>
+    public class AppSourceBoundFileSystemDataContainer
+    {
+        public DataAction Action { get; set; }
+        public List<string> EntitiesIds { get; set; }
+        public InputType InputType { get; set; }
+        public string ModelBase { get; set; }
+        public System.Windows.Point Offset { get; set; }
+    }
+
+    /// <summary>As AppSourceBoundFileSystemDataContainer, for entities taken from a list of the space.</summary>
+    public class DataContainer : AppSourceBoundFileSystemDataContainer
+    {
+        public IEntityList ParentList { get; set; }
     }
 }
 

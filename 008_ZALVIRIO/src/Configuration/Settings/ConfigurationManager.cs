@@ -37,9 +37,16 @@ namespace ZALVIRIO.Configuration.Settings
             Formatting = Formatting.Indented
         };
 
+        /// <summary>Whether the settings were not there when they were read: the program runs for the first time.</summary>
+        public static bool IsFirstRun { get; private set; }
+
+        /// <summary>Whether the user's account is reached online; no account service is reached from this program.</summary>
+        public static bool IsOnline => false;
+
         /// <summary>Reads the settings; false, with new settings, when there are none yet or they can't be read.</summary>
         public static bool TryGetSettings(out ConfigurationSettings settings)
         {
+            IsFirstRun = !File.Exists(SettingsFilePath);
             try
             {
                 if (File.Exists(SettingsFilePath))

@@ -58,6 +58,9 @@ namespace ZALVIRIO.Core.Apps
         public List<string> TargetKinds { get; set; }
         public bool IsHidden { get; set; }
         public bool IsCustomOntologyType { get; set; }
+
+        /// <summary>A property of this kind with the given value.</summary>
+        public Property CreateProperty(object value) => new Property { Id = PropertyKind, Value = value, Confidence = 1.0, Weight = 1.0 };
     }
 
     /// <summary>A relationship that an app (or the ontology) defines between pairs of kinds.</summary>

@@ -16,6 +16,11 @@ namespace ZALVIRIO.Core.Apps
 
         public virtual bool IsPaneVisible => IsVisible;
 
+        /// <summary>Readies the pane for its account once the host has placed it.</summary>
+        public virtual void Initialize()
+        {
+        }
+
         public virtual void ShowPane() => Visibility = System.Windows.Visibility.Visible;
 
         public virtual void HidePane() => Visibility = System.Windows.Visibility.Collapsed;
@@ -41,6 +46,8 @@ namespace ZALVIRIO.WPF.Controls
             add => AddHandler(SearchEvent, value);
             remove => RemoveHandler(SearchEvent, value);
         }
+
+        public bool HasText => !string.IsNullOrEmpty(Text);
 
         protected override void OnKeyDown(KeyEventArgs e)
         {

@@ -1,5 +1,4 @@
 using Microsoft.ApplicationInsights;
-using Microsoft.WindowsAPICodePack.Shell.PropertySystem;
 using QuikGraph;
 using Syncfusion.Windows.Controls.Navigation;
 using System;
@@ -23,16 +22,7 @@ using ZALVIRIO.Collections.ObjectModel;
 using ZALVIRIO.Configuration.Settings;
 using ZALVIRIO.Core;
 using ZALVIRIO.Core.Apps;
-using ZALVIRIO.Core.Experience;
-using ZALVIRIO.Core.Provisioning;
-using ZALVIRIO.Core.Search;
-using ZALVIRIO.Providers;
 using ZALVIRIO.Telemetry;
-using ZALVIRIO.Tools.Utilities;
-using ZALVIRIO.UI.UserControls;
-using Lib = ZALVIRIO.ApplicationLib.Command;
-using ZALVIRIO.UI.ViewModels;
-using ZALVIRIO.WPF.Shared;
 using System.Windows.Ink;
 
 

@@ -56,12 +56,6 @@ namespace ZALVIRIO.WPF {
         private static readonly string PipeName = "QuickLook.App.Pipe." + WindowsIdentity.GetCurrent().User?.Value;
         #endregion Fields and Properties
 
-        internal static void FilterByChangedInternally(DependencyObject d, DependencyPropertyChangedEventArgs e) {
-            Frame f = (Frame)d;
-            // Requires the frame to be inside a Window whenever FilterBy changes.
-            Window.GetWindow(f).Title = f.FilterBy.ToString();
-        }
-
 
         /// <summary>
         /// Adds the entity file on a worker thread, then shifts the placement rectangle to the right.

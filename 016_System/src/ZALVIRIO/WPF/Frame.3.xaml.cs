@@ -1,3 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using System.Windows.Threading;
+using ZALVIRIO.Core;
+using ZALVIRIO.Semantic.Core;
+using ZALVIRIO.Telemetry;
+using ZULog = ZALVIRIO.Log;
 using System.ComponentModel;
 using System.Windows.Controls.Primitives;
 using System.Windows.Data;

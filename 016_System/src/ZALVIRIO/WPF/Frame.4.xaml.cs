@@ -20,14 +20,14 @@ using System.Windows.Threading;
 using System.Windows.Media.Animation;
 using System.Windows.Input;
 using Exception = System.Exception;
-using static ZU.Log;
+using static ZALVIRIO.Log;
 using Rect = System.Windows.Rect;
 using Path = System.Windows.Shapes.Path;
 using System.Windows.Controls.Dialogs;
 using ZALVIRIO.Semantic.Core;
 using ZALVIRIO.Plugins;
 using ZALVIRIO.Semantic;
-using ZU.Telemetry;
+using ZALVIRIO.Telemetry;
 using ZALVIRIO.WPF.Data;
 using ZALVIRIO.Apps.Graph.Windows;
 using ZALVIRIO.Apps.Graph.Schemas;
@@ -444,7 +444,7 @@ namespace ZALVIRIO.WPF
             if (!Directory.Exists(baseFolder))
             {
                 var ee = new Exception("Base Folder the given ZU.Core.IEntity wasn't provided or no longer exists.");
-                ZU.Log.Exception(ee);
+                ZALVIRIO.Log.Exception(ee);
                 throw ee;
             }
 

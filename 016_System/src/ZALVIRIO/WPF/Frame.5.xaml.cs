@@ -12,24 +12,12 @@ using System.Windows.Media.Animation;
 using ZALVIRIO.Collections.ObjectModel;
 using ZALVIRIO.Configuration.Settings;
 using ZALVIRIO.Core;
-using ZALVIRIO.Core.Developer;
 using ZALVIRIO.Storage;
 using ZALVIRIO.WPF.Data;
 using Syncfusion.Windows.Tools.Controls;
-using ZALVIRIO.Configuration.Developer.CrashReporting;
-using ZALVIRIO.Storage.Environment;
-using ZALVIRIO.Semantic.Kinds;
-using ZALVIRIO.Storage.Model;
-using ZALVIRIO.Storage.Repositories;
-using ZALVIRIO.Extensions;
 using ZALVIRIO.Semantic;
 using IEntity = ZALVIRIO.Core.IEntity;
-using ZALVIRIO.Core.Activity.Application;
-using ZALVIRIO.Security;
-using ZALVIRIO.Synchronization;
-using ZALVIRIO.Synchronization.Environment;
 using ZALVIRIO.Telemetry;
-using ZALVIRIO.WPF.Resources;
 
 namespace ZALVIRIO.WPF
 {

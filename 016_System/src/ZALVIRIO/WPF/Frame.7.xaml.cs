@@ -66,7 +66,7 @@ namespace ZALVIRIO.WPF {
                                 return false;
                         }
                     } else
-                        if (SelectedAccountItems.Where(s => s.Key is AppAccount).All(s => ((AppAccount)s.Key).Id != accountId))
+                        if (SelectedAccountItems.Where(s => s.Key is AppAccount).All(s => ((AppAccount)s.Key).AccountId?.ToLowerInvariant() != accountId))
                         return false;
                 }
             }

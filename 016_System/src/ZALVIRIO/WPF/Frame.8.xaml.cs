@@ -1,8 +1,3 @@
-using GraphX.PCL.Common.Enums;
-using GraphX.PCL.Common.Interfaces;
-using GraphX.PCL.Logic.Algorithms.EdgeRouting;
-using GraphX.PCL.Logic.Algorithms.LayoutAlgorithms;
-using GraphX.PCL.Logic.Algorithms.OverlapRemoval;
 using GraphX.Controls;
 using GraphX.Controls.Models;
 using Microsoft.Win32;
@@ -33,25 +28,12 @@ using Syncfusion.Windows.Tools.Controls;
 using System.Windows.Controls.Dialogs;
 using ZALVIRIO.Core;
 using ZALVIRIO.Core.Apps;
-using ZALVIRIO.Core.Collections;     
-using ZALVIRIO.Core.Content;
-using ZALVIRIO.Core.Reality.Richness;
 using ZALVIRIO.Core.Update;
 using ZALVIRIO.Configuration.Settings;
-using ZALVIRIO.Core.Immersiveness;
-using ZALVIRIO.Core.Logic;
-using ZALVIRIO.Core.Directionality;
-using ZALVIRIO.UI;
-using ZALVIRIO.Core.Reality;
-using ZALVIRIO.ExtensionMethods;
 using System.Windows.Interop;
 using System.Windows.Threading;
-using ZALVIRIO.Core.Events;
-using ZALVIRIO.WPF.ViewModels;
-using ZALVIRIO.WPF.Visualization.Views;
 using System.Xaml.Schema;
 using ZALVIRIO.Configuration;
-using ZALVIRIO.LogNamespace;
 
 namespace ZALVIRIO.WPF
 {

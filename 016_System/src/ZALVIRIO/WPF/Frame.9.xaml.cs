@@ -7,48 +7,27 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 
 using System.Runtime.InteropServices;
-using Semiotic.ZOS.Runtime.ProcessMessaging;
 using System.Windows.Media.Effects;
 
 using System.Windows.Media;
 
 using System.ComponentModel;
-using ZALVIRIO.WPF.Shared;
-using ZALVIRIO.Core.UI;
-using ZALVIRIO.Diagnostics;
 using ZALVIRIO.Core.Apps;
-using ZALVIRIO.WPF.Shared.ModelPane;
 using ZALVIRIO.Telemetry;
 using ZALVIRIO.Core.Configuration;
 using System.Windows.Controls.Dialogs;
-using ZALVIRIO.Core.Spaces;
 using ZALVIRIO.Configuration.Settings;
-using ZALVIRIO.WPF.Shared.OntologyUI;
-using ZALVIRIO.Core.MessageEmitter;
-using ZALVIRIO.WPF.Shared.Space;
-using ZALVIRIO.Core.UI.UEO;
-using System.CompilerServices;
 using System.Windows.Shapes;
-using ZALVIRIO.WPF.Shared.Ontology;
 using ZALVIRIO.Semantic.Ontology;
-using ZALVIRIO.WPF.Shared.Source;
 using ZALVIRIO.Semantic.Text;
-using ZALVIRIO.Core.Worker;
 using ZALVIRIO.Storage;
 using ZALVIRIO.Storage.Migration;
 using System.Windows.Data;
 using System.Windows.Markup;
-using ZALVIRIO.Core.MessageEmitter.Filters;
 using System.Diagnostics;
 using ZALVIRIO.Semantic.Core;
-using ZALVIRIO.WPF.Shared.Search;
-using System.Windows.Extensions;
 using System.Windows.Media.Animation;
 using ZALVIRIO.Core;
-using DalviRia.Semiotic;
-using ZALVIRIO.Scripting.CSCompiler;
-using System.Keyboard;
-using ZALVIRIO.Core.Keyboard;
 
 
 namespace ZALVIRIO.WPF

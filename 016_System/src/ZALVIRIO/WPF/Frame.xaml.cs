@@ -34,14 +34,8 @@ namespace ZALVIRIO.WPF
 
     public partial class Frame : UserControl, IFrame
     {
-        SystemInformationModel? _SIM; 
-
-        public Model Model { get; set; }
-
         #region Context menu
         // ====================
-
-        public System.Collections.Generic.List<IEntity> MenuSelection;
 
         Point CopyFileBackedEntityToNewLocation(IEntity original,
            Point newCursorPosition)

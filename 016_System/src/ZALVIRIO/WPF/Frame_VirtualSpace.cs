@@ -12,7 +12,6 @@ using ZALVIRIO.Core;
 using ZALVIRIO.Core.Apps;
 using ZALVIRIO.Semantic.Core;
 using ZALVIRIO.Telemetry;
-using ZALVIRIO.Telemetry.ApplicationInsights;
 
 namespace ZALVIRIO.WPF
 {

@@ -13,7 +13,6 @@ using ZALVIRIO.Core;
 using ZALVIRIO.WPF;
 using ZALVIRIO.Configuration.Settings;
 using System.Threading;
-using ZALVIRIO.Core.Developer;
 
 namespace System.Windows.Controls.Dialogs
 {

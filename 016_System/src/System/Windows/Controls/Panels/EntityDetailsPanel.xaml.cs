@@ -19,20 +19,15 @@ using System.Windows.Media.Animation;
 using Syncfusion.Windows.Controls;
 
 using ZALVIRIO.Core;
-using ZALVIRIO.Core.Developer;
-using ZALVIRIO.Core.Files;
 using ZALVIRIO.Core.Apps;
 using ZALVIRIO.Items;
 using ZALVIRIO.Semantic.Core;
 using ZALVIRIO.Semantic.Ontology;
 using ZALVIRIO.Semantic.Text;
 using ZALVIRIO.Semantic;
-using ZALVIRIO.Semantic.Session;
 using ZALVIRIO.WPF;
 
 using System.Windows.Controls.Panels;
-using Microsoft.WindowsAPICodePack.Controls.WindowsPresentationFoundation;
-using Microsoft.WindowsAPICodePack.Dialogs.Controls;
 using Syncfusion.Windows.Tools.Controls;
 
 namespace System.Windows.Controls.Panels

@@ -312,7 +312,7 @@ namespace ZALVIRIO.Apps.Graph.Windows
             if (_originalPositions != null) _originalPositions.Clear();
             else _originalPositions = new Dictionary<IEntity, GraphX.Measure.Point>();
 
-            var oldPos = new GraphX.Measure.Point(GraphX.GraphAreaBase.GetX(selectedVertexControl), GraphX.GraphAreaBase.GetY(selectedVertexControl));
+            var oldPos = new GraphX.Measure.Point(GraphAreaBase.GetX(selectedVertexControl), GraphAreaBase.GetY(selectedVertexControl));
             var dataVertex = (selectedVertexControl.Vertex as DataVertex);
             var entity = dataVertex.Entity;
 
