@@ -170,6 +170,9 @@ namespace ZALVIRIO.Core
         bool TryAddEntityToAppSourceBoundList(IEntity list, IEntity entity, bool save = false);
         bool TryAddEntitiesToAppSourceBoundList(IEntity list, List<IEntity> entities, bool save);
         bool TryAddEntitiesToList(IEntity list, List<IEntity> entities);
+        bool TryRemoveEntityFromList(IEntity list, IEntity entity);
+        bool TryGetVisualCluster(IEntity entity, out VisualCluster visualCluster);
+        ZALVIRIO.Semantic.Spatial.Indexing.VisualClustersIndexer VisualClustersIndexer { get; }
         System.Collections.ObjectModel.ObservableCollection<VisualCluster> VisualClusters { get; }
         void Add(IEntity entity);
         void Save(bool force);

@@ -105,6 +105,12 @@ namespace ZALVIRIO.Core
         public bool IsBeingResized { get; set; }
         [JsonIgnore]
         public bool IsStylusInputInProgress { get; set; }
+        private bool _isSearchResult, _isActivityHighlighted;
+        /// <summary>Whether the search found the entity, and whether it is one the user is at work on; not stored.</summary>
+        [JsonIgnore]
+        public bool IsSearchResult { get => _isSearchResult; set => SetProperty(value, ref _isSearchResult); }
+        [JsonIgnore]
+        public bool IsActivityHighlighted { get => _isActivityHighlighted; set => SetProperty(value, ref _isActivityHighlighted); }
         /// <summary>What the view attaches to the entity; not stored.</summary>
         [JsonIgnore]
         public object Tag { get; set; }

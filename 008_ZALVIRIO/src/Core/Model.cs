@@ -37,6 +37,13 @@ namespace ZALVIRIO.Core
                 MidEpsilon = 450,
                 BigEpsilon = 600
             });
+            VisualClusters.CollectionChanged += (s, e) =>
+            {
+                if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Add)
+                    OnVisualClusterCreated?.Invoke(this, EventArgs.Empty);
+                else if (e.Action == System.Collections.Specialized.NotifyCollectionChangedAction.Remove)
+                    OnVisualClusterDeleted?.Invoke(this, EventArgs.Empty);
+            };
         }
 
         public string Id { get; set; }
@@ -66,6 +73,28 @@ namespace ZALVIRIO.Core
         public event Action<IEntity, EventArgs> OnEntityAddedToVisualCluster;
         public event Action<IEntity, EventArgs> OnEntityRemovedFromVisualCluster;
 
+        // What the main view listens to and sets.
+        public event Action<IEntity, EventArgs> OnEntityAdded;
+        public event Action<IEntity, EventArgs> OnEntityDeleted;
+        public event Action<IEntity, EventArgs> OnEntityPositionChanged;
+        public event EventHandler OnVisualClusterCreated;
+        public event EventHandler OnVisualClusterDeleted;
+        /// <summary>Hears of each change of an entity's property while FireChanged is set.</summary>
+        public Action<IEntity, string> EntityChanged { get; set; }
+        /// <summary>Hears of the changes that reach the model from its storage, made by others.</summary>
+        public Action<Notification> OnNotify { get; set; }
+        public bool FireChanged { get; set; } = true;
+        /// <summary>The level of detail the model is shown at: the canvas' scale.</summary>
+        public double Lod { get; set; } = 1.0;
+        private string _message;
+        /// <summary>What the view tells the user about the model, and the entity it is about.</summary>
+        public string Message { get => _message; set => SetProperty(value, ref _message); }
+        public IEntity MessageEntity { get; set; }
+        public List<IEntity> KnownEntities => Entities.Where(e => e.IsKnown).ToList();
+        private ZALVIRIO.Semantic.Spatial.Collections.SpatialRelationalObservableCollection<RelationData> _relationships;
+        /// <summary>The links between the model's entities, for the canvas that draws them.</summary>
+        public ZALVIRIO.Semantic.Spatial.Collections.SpatialRelationalObservableCollection<RelationData> Relationships => _relationships ??= new ZALVIRIO.Semantic.Spatial.Collections.SpatialRelationalObservableCollection<RelationData>(this);
+
         /// <summary>Reads the model's records from its storage, then its visual clusters from what was read.</summary>
         public bool Load()
         {
@@ -82,6 +111,8 @@ namespace ZALVIRIO.Core
         {
             bool added = AddToCollections(entity);
             entity.SaveChanges(SemanticActionKinds.Create);
+            if (added)
+                OnEntityAdded?.Invoke(entity, EventArgs.Empty);
             if (added && entity.Kind == "DalviRia.Kinds.File")
                 SIM?.SemanticPipelineProcessor?.Publish(entity, "/Incoming/Files/Generic/", "Model");
         }
@@ -96,6 +127,11 @@ namespace ZALVIRIO.Core
                 return false;
             entity.ModelContext = this;
             entity.Index = Entities.Count;
+            entity.PropertyChanged += (s, e) =>
+            {
+                if (FireChanged)
+                    EntityChanged?.Invoke(entity, e.PropertyName);
+            };
             LookupIdEntity.Add(entity.Id, entity);
             Entities.Add(entity);
             if (entity.IsList)
@@ -225,11 +261,24 @@ namespace ZALVIRIO.Core
                     return false;
                 JsonConvert.PopulateObject(entityJson, known, new JsonSerializerSettings { ObjectCreationHandling = ObjectCreationHandling.Replace });
                 if (enableNotifications)
+                {
                     known.Changed(nameof(IEntity.ZPos));
+                    Notify(known);
+                }
                 return true;
             }
-            return AddToCollections(loaded);
+            bool added = AddToCollections(loaded);
+            if (added && enableNotifications)
+                Notify(loaded);
+            return added;
         }
+
+        private void Notify(IEntity entity)
+            => OnNotify?.Invoke(new Notification(entity.Title, entity.Id, Id, entity.Title, entity.SemanticAction)
+            {
+                UIdOwner = ((ITimelined)entity).UIdOwner?.EntityId,
+                UIdChanger = entity.UIdChanger?.EntityId
+            });
 
         /// <summary>A stored version of an entity, read apart from the model.</summary>
         public IEntity LoadEntityJson(string entityJson)
@@ -240,6 +289,135 @@ namespace ZALVIRIO.Core
             return entity;
         }
 
+        /// <summary>The entities whose place holds the point; with onlyLive, those that are live alone.</summary>
+        public List<IEntity> GetEntitiesAt(Point point, bool onlyLive = true)
+            => Entities.Where(e => (!onlyLive || e.IsLive) && e.IsRenderable && e.ZPos.Contains(point)).ToList();
+
+        /// <summary>The folder of the sync service (Dropbox) that holds this space's folder, or none.</summary>
+        public string GetSyncRootFolder()
+            => ZALVIRIO.Sync.Providers.Files.DropboxFileSyncProvider.TryGetSyncRoot(out var root) && !string.IsNullOrEmpty(root)
+               && (BaseFolder ?? string.Empty).StartsWith(root, StringComparison.OrdinalIgnoreCase) ? root : string.Empty;
+
+        /// <summary>A list that an app's account fills (a linked folder, say), holding the given entities.</summary>
+        public IEntity CreateAppSourceBoundList(string title, string kind, Rect position, DateTime created, List<IEntity> entities, string id, string accountId)
+        {
+            var list = new Entity(id, title, created, position, kind) { IsAppSourceBoundList = true, AppId = accountId, UIdOwner = UID, UIdChanger = UID };
+            Add(list);
+            TryAddEntitiesToAppSourceBoundList(list, entities, true);
+            return list;
+        }
+
+        /// <summary>Takes the entity out of the list (or app-source-bound list) and saves it.</summary>
+        public bool TryRemoveEntityFromList(IEntity list, IEntity entity)
+        {
+            bool removed = false;
+            if (list == null || entity == null)
+                return false;
+            if (entity.HoldingListId == list.Id)
+            {
+                Lists.FirstOrDefault(l => l.ListEntity.Id == list.Id)?.Entities.Remove(entity);
+                entity.HoldingListId = null;
+                removed = true;
+            }
+            if (entity.HoldingAppSourceBoundListId == list.Id)
+            {
+                AppSourceBoundLists.FirstOrDefault(l => l.ListEntity.Id == list.Id)?.Entities.Remove(entity);
+                entity.HoldingAppSourceBoundListId = null;
+                removed = true;
+            }
+            if (removed)
+                entity.SaveChanges(SemanticActionKinds.Update);
+            return removed;
+        }
+
+        /// <summary>Puts the entity at its new place in the spatial index.</summary>
+        public bool TryUpdateSpatialIndex(IEntity entity)
+        {
+            var indexed = Entities.SpatialIndex.Where(t => t.Item2.Id == entity.Id).ToList();
+            indexed.ForEach(t => Entities.SpatialIndex.Remove(t));
+            if (entity.IsRenderable)
+                Entities.SpatialIndex.Insert(new Tuple<int, IEntity, Rect>(entity.Index, entity, entity.ZPos), entity.ZPos, 100d);
+            OnEntityPositionChanged?.Invoke(entity, EventArgs.Empty);
+            return true;
+        }
+
+        public bool TryUpdateVisualClustersIndex(IEntity entity) => VisualClustersIndexer.TryUpdateIndex(entity);
+
+        public bool TryUpdateVisualClustersIndex(List<IEntity> entities) => VisualClustersIndexer.TryUpdateIndex(entities);
+
+        public bool TryGetVisualCluster(IEntity entity, out VisualCluster visualCluster) => VisualClustersIndexer.TryGetVisualCluster(entity, out visualCluster);
+
+        private string LastUserPositionPath => string.IsNullOrEmpty(BaseFolder) ? null : System.IO.Path.Combine(BaseFolder, "LastUserPosition.json");
+
+        private class UserPosition
+        {
+            public Point Center { get; set; }
+            public Rect Viewbox { get; set; }
+            public double Scale { get; set; }
+        }
+
+        /// <summary>Where the user last looked in this space: the center, the scale and the part of the space seen.</summary>
+        public bool TryGetLastUserPosition(out Point center, out double scale, out Rect viewbox)
+        {
+            center = default; scale = 1; viewbox = Rect.Empty;
+            try
+            {
+                if (LastUserPositionPath == null || !System.IO.File.Exists(LastUserPositionPath))
+                    return false;
+                var position = JsonConvert.DeserializeObject<UserPosition>(System.IO.File.ReadAllText(LastUserPositionPath));
+                center = position.Center; scale = position.Scale; viewbox = position.Viewbox;
+                return scale > 0;
+            }
+            catch (Exception e)
+            {
+                Log.Exception(e);
+                return false;
+            }
+        }
+
+        public bool TrySaveLastUserPosition(Point center, Rect viewbox, double scale, SemanticActionKinds action)
+        {
+            try
+            {
+                if (LastUserPositionPath == null)
+                    return false;
+                System.IO.File.WriteAllText(LastUserPositionPath, JsonConvert.SerializeObject(new UserPosition { Center = center, Viewbox = viewbox, Scale = scale }));
+                return true;
+            }
+            catch (Exception e)
+            {
+                Log.Exception(e);
+                return false;
+            }
+        }
+
+        /// <summary>Marks the entity as found by the search, or not.</summary>
+        public bool TrySetEntityAsSearchResult(IEntity entity, bool isSearchResult)
+        {
+            if (!(entity is Entity e))
+                return false;
+            e.IsSearchResult = isSearchResult;
+            return true;
+        }
+
+        /// <summary>Marks the entity as one the user is at work on, or not.</summary>
+        public bool TryHighlightEntityAsActivity(IEntity entity, bool isActivity)
+        {
+            if (!(entity is Entity e))
+                return false;
+            e.IsActivityHighlighted = isActivity;
+            return true;
+        }
+
+        public void ClearSearchResultsHighlight()
+        {
+            foreach (var entity in Entities.OfType<Entity>().Where(e => e.IsSearchResult))
+                entity.IsSearchResult = false;
+        }
+
+        /// <summary>The view is done with the model: what it holds is written out.</summary>
+        public void Done() => Save(true);
+
         /// <summary>Has the storage write out what it holds; the entities themselves are saved as they change.</summary>
         public void Save(bool force) => StorageContext?.StorageProvider?.Save();
 
@@ -247,6 +425,8 @@ namespace ZALVIRIO.Core
         {
             StorageContext?.SaveEntity(entity, semanticAction, force);
             DTLastSave = DateTime.UtcNow;
+            if (!entity.IsLive)
+                OnEntityDeleted?.Invoke(entity, EventArgs.Empty);
             // The indexer saves what it found with these two actions; those saves need no new indexing.
             if ((semanticAction & (SemanticActionKinds.TextExtractionPipelineCompleted | SemanticActionKinds.TextExtractionPipelineFailed)) == 0)
                 (SIM as SystemInformationModel)?.FullTextSearchIndexer?.TryUpdateIndex(entity);

@@ -321,6 +321,125 @@ namespace ZALVIRIO.Core
             foreach (var model in Models.OfType<Model>())
                 model.StorageContext?.Close();
         }
+
+        /// <summary>Tells every app to stop.</summary>
+        public void ShutdownApps() => AppManager.Instance?.Shutdown();
+
+        /// <summary>How long the program took to start, in seconds.</summary>
+        public double BootTime { get; set; }
+
+        /// <summary>What the program is doing while it starts.</summary>
+        public event EventHandler<CurrentLoadingPhaseChangedEventArgs> CurrentLoadingPhaseChanged;
+
+        public void UpdateCurrentLoadingPhase(string phase)
+            => CurrentLoadingPhaseChanged?.Invoke(this, new CurrentLoadingPhaseChangedEventArgs { CurrentLoadingPhaseText = phase });
+
+        /// <summary>The configuration of the current model: its storage.</summary>
+        public ModelConfiguration CurrentModelConfiguration => (CurrentModel as Model)?.Configuration;
+
+        public void UpdateCurrentModel(string modelId) => CurrentModel = Models.FirstOrDefault(m => m.Id == modelId) ?? CurrentModel;
+
+        /// <summary>Makes the space saved most recently the current model.</summary>
+        public void SetLastChangedModelAsCurrent()
+            => CurrentModel = Models.Where(m => !m.IsRoot && !m.IsAppSpace).OrderByDescending(m => m.DTLastSave).FirstOrDefault() ?? CurrentModel;
+
+        /// <summary>The entity in the root model that stands for the space with the given id.</summary>
+        public IEntity GetEntityOfSpace(string modelId) => Models.FirstOrDefault(m => m.Id == modelId)?.SpaceEntity ?? RootModel?.GetEntityById(modelId);
+
+        /// <summary>The title of the user the reference names, or the user's id when the user is not known here.</summary>
+        public string GetUserEntityTitle(EntityRef userRef)
+            => (TryResolve(userRef?.EntityId, RootModel?.Id, out var user) ? user.Title : null) ?? userRef?.EntityId ?? string.Empty;
+
+        /// <summary>The current user's contact in the root model, made or brought up to date.</summary>
+        public IEntity CreateOrUpdateContactForCurrentUser(EntityRef uid, string userId, string userName)
+        {
+            if (RootModel == null || uid?.EntityId == null)
+                return null;
+            var contact = RootModel.GetEntityById(uid.EntityId);
+            if (contact == null)
+            {
+                contact = new Entity(uid.EntityId, userName ?? userId, DateTime.UtcNow, Rect.Empty, "DalviRia.Kinds.UserIdentificator") { Uri = userId, IsNotInSpace = true, UIdOwner = uid, UIdChanger = uid };
+                RootModel.Add(contact);
+            }
+            else if (!string.IsNullOrEmpty(userName) && contact.Title != userName)
+            {
+                contact.Title = userName;
+                contact.SaveChanges(SemanticActionKinds.Update);
+            }
+            return contact;
+        }
+
+        /// <summary>Opens the entity with the app or program its kind is opened with.</summary>
+        public void EntityOpen(IEntity entity) => AppManager.Instance?.OpenEntity(entity);
+
+        /// <summary>The entities that hold a live reference to the entity, with that reference; with subMembersOf, to the entities its list holds too.</summary>
+        public List<Tuple<IEntity, EntityRef>> GetReferencingEntitiesWithRelationships(IEntity entity, bool subMembersOf)
+        {
+            var targets = new List<IEntity> { entity };
+            if (subMembersOf)
+                targets.AddRange(Models.SelectMany(m => m.Entities).Where(e => e.HoldingListId == entity.Id || e.HoldingAppSourceBoundListId == entity.Id));
+            return Models.SelectMany(m => m.Entities).Where(e => e.IsLive)
+                .SelectMany(e => e.Related.Where(r => r.IsLive() && targets.Any(t => t.Id == r.EntityId && (r.ModelId == null || r.ModelId == t.ModelContext?.Id)))
+                .Select(r => Tuple.Create(e, r))).ToList();
+        }
+
+        /// <summary>The entities the entity holds a live reference to, with that reference.</summary>
+        public List<Tuple<IEntity, EntityRef>> GetReferencedEntitiesWithRelationships(IEntity entity)
+            => entity.Related.Where(r => r.IsLive()).Select(r => TryResolve(r.EntityId, r.ModelId ?? entity.ModelContext?.Id, out var target) ? Tuple.Create(target, r) : null)
+                .Where(t => t != null).ToList();
+
+        /// <summary>Ends the link between the two entities, from both ends: the reference and the one of the same relation back.</summary>
+        public bool RemoveLink(IEntity source, IEntity target, EntityRef relation, bool persist)
+        {
+            if (source == null || target == null || relation == null)
+                return false;
+            bool removed = EndReferences(source, r => r.EntityId == target.Id && r.Relation == relation.Relation)
+                         | EndReferences(target, r => r.EntityId == source.Id && r.Relation == relation.Relation);
+            if (removed && persist)
+            {
+                source.SaveChanges(SemanticActionKinds.UpdateRelationships);
+                target.SaveChanges(SemanticActionKinds.UpdateRelationships);
+            }
+            return removed;
+        }
+
+        /// <summary>Ends every link of the entity: its own references and the references others hold to it.</summary>
+        public bool RemoveAllLinks(IEntity entity, bool persist)
+        {
+            if (entity == null)
+                return false;
+            bool removed = EndReferences(entity, r => true);
+            foreach (var other in Models.SelectMany(m => m.Entities).Where(e => e != entity).ToList())
+                if (EndReferences(other, r => r.EntityId == entity.Id))
+                {
+                    removed = true;
+                    if (persist) other.SaveChanges(SemanticActionKinds.UpdateRelationships);
+                }
+            if (removed && persist)
+                entity.SaveChanges(SemanticActionKinds.UpdateRelationships);
+            return removed;
+        }
+
+        private static bool EndReferences(IEntity entity, Func<EntityRef, bool> which)
+        {
+            var live = entity.Related.Where(r => r.IsLive() && which(r)).ToList();
+            live.ForEach(r => r.TLDeath = DateTime.UtcNow);
+            return live.Count > 0;
+        }
+
+        /// <summary>Removes from every model the entities whose life has ended, and saves the models.</summary>
+        public void PerformCleanup()
+        {
+            foreach (var model in Models.OfType<Model>())
+            {
+                foreach (var dead in model.Entities.Where(e => !e.IsLive).ToList())
+                {
+                    model.Entities.Remove(dead);
+                    model.LookupIdEntity.Remove(dead.Id);
+                }
+                model.Save(true);
+            }
+        }
     }
 
     public enum EntityAction { Add, Remove }
