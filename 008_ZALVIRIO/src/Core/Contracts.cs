@@ -102,7 +102,7 @@ namespace ZALVIRIO.Core
         string Checksum { get; set; }
         string HoldingListId { get; set; }
         IEntity HoldingList { get; }
-        bool IsPartOfList { get; }
+        bool IsPartOfList { get; set; }
         bool IsHidden { get; set; }
         bool IsNotInSpace { get; set; }
         bool TopStatus { get; set; }

@@ -161,7 +161,11 @@ namespace ZALVIRIO.Core
         public IEntity HoldingList => ModelContext?.GetEntityById(HoldingListId);
 
         [JsonIgnore]
-        public bool IsPartOfList => !string.IsNullOrEmpty(HoldingListId);
+        public bool IsPartOfList
+        {
+            get => !string.IsNullOrEmpty(HoldingListId);
+            set { if (!value) HoldingListId = null; }
+        }
 
         /// <summary>Whether the entity may join a visual cluster: topics name clusters and don't join them, and an app's kind may say no.</summary>
         [JsonIgnore]

@@ -49,6 +49,7 @@ namespace ZALVIRIO.Semantic.Core
         SurfaceAdd = 1L << 35,
         Write = 1L << 36,
         CreateUpdateMarker = 1L << 37,
+        CallavioWareApp_InviteShare = 1L << 38,
         CreateUpdate = Create | Update,
         AllProperties = UpdateProperties | UpdateDescription | UpdateKeyDateInformation | Metadata,
         AllRelationships = UpdateRelationships | UpdateAssociations,

@@ -280,6 +280,17 @@ namespace System.IO
     using System.Linq;
     using ZALVIRIO;
 
+    public static class PathExtensions
+    {
+        /// <summary>The path relative to the root folder; the path itself when it lies outside it.</summary>
+        public static string GetRelativePath(string path, string root)
+        {
+            string folder = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+            string full = Path.GetFullPath(path);
+            return full.StartsWith(folder, StringComparison.OrdinalIgnoreCase) ? full.Substring(folder.Length) : path;
+        }
+    }
+
     public static class FileInfoExtensions
     {
         /// <summary>

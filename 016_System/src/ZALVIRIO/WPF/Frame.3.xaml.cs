@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Diagnostics;
+using System.Windows.Shapes;
 using System.Reflection;
 using System.Threading.Tasks;
 using System.Windows;

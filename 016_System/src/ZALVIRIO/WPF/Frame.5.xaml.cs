@@ -411,13 +411,13 @@ namespace ZALVIRIO.WPF
             {
                 if (appsPaneButtonBackIcon.Visibility == Visibility.Visible)
                 {
-                    HideAppsPane(doMoveToRoot: true);
+                    HideAppsPane(true);
                 }
                 else if (appsPaneButtonAddIcon.Visibility == Visibility.Visible)
                 {
                     if (appsPaneButton.IsChecked.GetValueOrDefault())
                     {
-                        HideAppsPane(doMoveToRoot: false);
+                        HideAppsPane(false);
                     }
                 }
             }            

@@ -246,7 +246,7 @@ namespace ZALVIRIO.WPF
                 // The apps pane is closed without animation only in its checked add-icon state, so
                 // it does not overlap the settings pane.
                 if (appsPaneButton.IsChecked.GetValueOrDefault() && appsPaneButtonAddIcon.Visibility == Visibility.Visible)
-                    HideAppsPane(useAnimation: false);
+                    HideAppsPane(false);
 
                 HidePopups();
 

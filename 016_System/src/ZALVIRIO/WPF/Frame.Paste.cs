@@ -82,7 +82,7 @@ namespace ZALVIRIO.WPF
                                 p = CanvasControl.GetCorrectPosition ();
                                 pointSet = true;
                             }
-                            else if (appSourceBoundFileSystemData.InputType == InputType.Touch)
+                            else if (appSourceBoundFileSystemData.InputType == InputType.Stylus)
                             {
                                 List<TouchDevice> tsc = CanvasControl.TouchesOver.ToList ();
 
@@ -537,7 +537,7 @@ namespace ZALVIRIO.WPF
                                     p = CanvasControl.GetCorrectPosition ();
                                     pointSet = true;
                                 }
-                                else if (dataContainer.InputType == InputType.Touch)
+                                else if (dataContainer.InputType == InputType.Stylus)
                                 {
                                     List<TouchDevice> tsc = CanvasControl.TouchesOver.ToList ();
                                     if (tsc.Count > 0)

@@ -245,7 +245,7 @@ namespace ZALVIRIO.WPF
             this.Telemetry(OperationKind.NavigateToEntity, entity.Kind);
         }
 
-        private void DoNavigateToSpace(IEntity item, Action action)
+        private void DoNavigateToSpace(IEntity item, Action action = null)
         {
             // Changes are saved before leaving, except when the root model is open.
             if (Model != null && !Model.IsRoot)
@@ -266,7 +266,7 @@ namespace ZALVIRIO.WPF
             }
         }
 
-        public void BeginNavigateToMetaspace(Action action)
+        public void BeginNavigateToMetaspace(Action action = null)
         {
             // Without a model, the end step runs at once and the action is invoked.
             if (Model == null)

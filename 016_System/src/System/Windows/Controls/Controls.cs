@@ -68,6 +68,8 @@ namespace System.Collections.Generic
             CollectionChanged?.Invoke(this, new NotifyCollectionChangedEventArgs(NotifyCollectionChangedAction.Add, new KeyValuePair<TKey, TValue>(key, value)));
         }
 
+        public void Add(KeyValuePair<TKey, TValue> pair) => Add(pair.Key, pair.Value);
+
         public new void Clear()
         {
             base.Clear();
