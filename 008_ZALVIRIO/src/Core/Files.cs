@@ -237,10 +237,19 @@ namespace Microsoft.Win32
     {
         private const int ChunkSize = 1 << 20;
 
-        public static void Copy(string source, string destination, object entity, Guid id, string appId, bool overwrite, bool createDestinationFolder, bool move,
+        public static void Copy(string source, string destination, Guid id, bool overwrite, bool createDestinationFolder, bool move,
             EventHandler<EntityCopyProgressChangedEventArgs> progressChanged)
+            => Copy(source, destination, id, overwrite, createDestinationFolder, move, null, progressChanged);
+
+        /// <summary>Copies the file of the entity with the given id and title.</summary>
+        public static void Copy(string source, string destination, Guid id, bool overwrite, bool createDestinationFolder, bool move, string title,
+            EventHandler<EntityCopyProgressChangedEventArgs> progressChanged)
+            => Copy(source, destination, null, id, null, overwrite, createDestinationFolder, move, progressChanged, title);
+
+        public static void Copy(string source, string destination, object entity, Guid id, string appId, bool overwrite, bool createDestinationFolder, bool move,
+            EventHandler<EntityCopyProgressChangedEventArgs> progressChanged, string title = null)
         {
-            var progress = new EntityCopyProgressChangedEventArgs { Id = id, Entity = entity, AppId = appId, Source = source, Destination = destination };
+            var progress = new EntityCopyProgressChangedEventArgs { Id = id, Entity = entity, AppId = appId, Title = title, Source = source, Destination = destination };
             try
             {
                 if (createDestinationFolder)

@@ -7,10 +7,13 @@ namespace ZALVIRIO
 {
     public static class Platform
     {
+        /// <summary>The dispatcher of the program's window, for the time before the system information model has one.</summary>
+        public static System.Windows.Threading.Dispatcher UIDispatcher { get; set; }
+
         /// <summary>Runs the action on the UI dispatcher of the system information model, or here when there is none or this is its thread.</summary>
         public static void InvokeInUI(Action action)
         {
-            var dispatcher = SystemInformationModel.Instance?.Dispatcher;
+            var dispatcher = SystemInformationModel.Instance?.Dispatcher ?? UIDispatcher;
             if (dispatcher == null || dispatcher.CheckAccess())
                 action();
             else
