@@ -177,6 +177,7 @@ namespace ZALVIRIO.WPF
             // the XAML loads see no settings from an earlier Frame; the parameterized constructor
             // assigns the real settings only after this constructor returns.
             InitializeComponent();
+            ConnectLayout();
 
             TimeSpan SpanSoFar;
 

@@ -353,7 +353,7 @@ namespace ZALVIRIO.WPF
             // DoOpenGraphView is the handler used to open them.
             kind.Kind = "DalviRia.Kinds.Views.GraphView";
             kind.ParentKind = "DalviRia.Kinds.Views.View";
-            kind.DefaultThumbnail = new BitmapImage(new Uri("pack://application:,,,/ZU.WPF.Resources;component/Images/GraphView.png"));
+            kind.DefaultThumbnail = new BitmapImage(new Uri("pack://application:,,,/ZALVIRIO.WPF;component/Images/GraphView.png"));
 
             AppManager.Instance.RegisterKind(DoOpenGraphView, kind);
         }

@@ -198,3 +198,20 @@ namespace System.Net
         }
     }
 }
+
+namespace ZALVIRIO.WPF
+{
+    /// <summary>A command that runs an action.</summary>
+    public class RelayCommand : System.Windows.Input.ICommand
+    {
+        private readonly Action<object> _execute;
+
+        public RelayCommand(Action<object> execute) { _execute = execute; }
+
+        public event EventHandler CanExecuteChanged { add { } remove { } }
+
+        public bool CanExecute(object parameter) => true;
+
+        public void Execute(object parameter) => _execute(parameter);
+    }
+}

@@ -50,7 +50,7 @@ namespace ZALVIRIO.WPF {
                 breadcrumbBarCurrentVisualClusterName.Visibility = Visibility.Collapsed;
             // The spatial collection is given the new scale before the canvas changes, so any
             // scale-dependent range queries match the view being set.
-            if (Model != null && Model.Entities is SpatialRangeObservableCollection<Entity> collection) {
+            if (Model != null && Model.Entities is SpatialRangeObservableCollection<IEntity> collection) {
                 collection.Scale = scale;
             }
             CanvasControl.Offset = offset;
@@ -515,7 +515,7 @@ namespace ZALVIRIO.WPF {
 
         private void InitAppsPane() {
             appsListView.ItemsSource = AppManager.Instance.Accounts;
-            zuTheme.Source = new Uri("pack://application:,,,/ZALVIRIO.PresentationFramework;component/Styles/ZUTheme.xaml", UriKind.RelativeOrAbsolute);
+            zuTheme.Source = new Uri("pack://application:,,,/ZALVIRIO.WPF;component/Styles/ZUTheme.xaml", UriKind.RelativeOrAbsolute);
             windowBarLeftToggleButtonStyle = zuTheme["WindowBarLeftToggleButtonStyle"] as Style;
             windowBarLeftAppSourceToggleButtonStyle = zuTheme["WindowBarLeftToggleButtonAppSourceStyle"] as Style;
             Log.Info("{0} apps found, preparing to load their accounts...", AppManager.Instance.Apps.Count);
