@@ -355,7 +355,14 @@ public partial class Frame : UserControl, IFrame
         if (entityData == null) return false;
         this.Telemetry(OperationKind.PinEntities, "");
 
-        if (entityData.Action == DataAction.Move)
+        // The lists and the apps' panes send Add, NavigateToEntityAction, Create or AutoSuggest…:
+        // entities of this space are placed as Move places them, those of other spaces as search
+        // results are.
+        var action = entityData.Action;
+        if (action != DataAction.Move && action != DataAction.Search)
+            action = entityData.EntityReferences.All(r => r.ModelId == Model.Id) ? DataAction.Move : DataAction.Search;
+
+        if (action == DataAction.Move)
         {
             // Move places entities that already belong to this space; entities from other spaces
             // are dropped from the list.
@@ -506,7 +513,7 @@ public partial class Frame : UserControl, IFrame
         // Search results can come from any space. Each one is matched to a local entity related to
         // it by the same entity id, model id and relation, or a new local proxy entity is made and
         // related as "SameEntity", and the proxies are placed the same way as for Move.
-        if (entityData.Action == DataAction.Search)
+        if (action == DataAction.Search)
         {
             Point dropPosition = default;
 

@@ -160,6 +160,7 @@ namespace ZALVIRIO.WPF
             // whichever order they arrive. The links canvas is not required.
             if (!IsFinallyLoaded && CanvasControl != null && ShadowControl != null )
             {
+                IsFinallyLoaded = true;
                 DoFinallyLoaded();
             }
         }
@@ -232,6 +233,8 @@ namespace ZALVIRIO.WPF
         private void rulesAndAlertsButton_Click(object sender, RoutedEventArgs e)
         {
             DoHamburgerMenuHide();
+            // A closed window can't be shown again, so a new one takes its place.
+            if (!_raasd.IsVisible) _raasd = new RulesAndAlertsSettingsDialog();
             _raasd.Show();
         }
 

@@ -397,17 +397,17 @@ namespace ZALVIRIO.WPF {
                 if(!IsShellHosted) {
                     searchPane.InitializeSearchPane(this,_SIM,this,MaxSearchResults);
                 }
-                // Binding and list setup run only when a last user position is stored; otherwise
-                // HiddenSpaceWaitLoad stays visible.
+                // The view goes to the last user position when one is stored; a new space opens where
+                // the canvas stands.
                 if(Model.TryGetLastUserPosition(out var p,out var s,out var rrr)) {
                     p=NavigateToPositionWithScale(p,s);
                    var c=CanvasControl.ActualViewbox.GetCenter();
                     ZULog.Info("New position is: {0},{1}",c.X,c.Y);
                     // Saves the center actually reached after navigation, not the stored point.
                     Model.TrySaveLastUserPosition(c,CanvasControl.ActualViewbox,CanvasControl.Scale,SemanticActionKinds.NavigateToPosition);
-                    HiddenSpaceWaitLoad.Visibility=Visibility.Collapsed;
-                    EndModelApply(false);
                 }
+                HiddenSpaceWaitLoad.Visibility=Visibility.Collapsed;
+                EndModelApply(false);
             }
         }
         void EndModelApply(bool showAllProjects=false) {
@@ -427,6 +427,7 @@ namespace ZALVIRIO.WPF {
             Model.OnVisualClusterCreated+=Model_OnVisualClusterCreated;
             Model.OnVisualClusterDeleted+=Model_OnVisualClusterDeleted;
             Model.EntityChanged=DoEntityChanged;
+            Model.OnNotify=DoNotify;
             DrawMinimap();
             UpdateCurrentViewport();
 

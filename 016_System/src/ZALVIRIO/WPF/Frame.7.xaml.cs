@@ -166,8 +166,8 @@ namespace ZALVIRIO.WPF {
 
         public void InitNotifications() {
             // While the frame is attached, model notifications route into DoNotify;
-            // DoneNotifications detaches the handler.
-            Model.OnNotify = DoNotify;
+            // DoneNotifications detaches the handler. Before a model is bound, ModelApply does it.
+            if (Model != null) Model.OnNotify = DoNotify;
             notificationsPane.SetDataSource(Notifications, this);
         }
 

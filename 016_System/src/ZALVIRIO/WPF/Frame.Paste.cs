@@ -36,7 +36,7 @@ namespace ZALVIRIO.WPF
         /// </summary>
         private bool DoSpacePasteOrLinkEntities (IDataObject data)
         {
-            bool result = false;
+            bool result = true;
 
             AppSourceBoundFileSystemDataContainer appSourceBoundFileSystemData = 
                 data.GetData (DataFormats.AppSourceBoundFileSystemDataContainer) 
@@ -64,6 +64,7 @@ namespace ZALVIRIO.WPF
 
                 if (result)
                 {
+                    result = false;
                     // Only the first id is handled, even when the container carries several.
                     string itemId = entitiesIds.FirstOrDefault ();
                     if (Model.LookupIdEntity.ContainsKey (itemId))
@@ -292,7 +293,7 @@ namespace ZALVIRIO.WPF
                     // New content needs somewhere to be saved. With no default lists or no live
                     // app-source-bound list, the paste is refused unless saving files directly
                     // into the space is enabled.
-                    if (Model.SpaceEntity.DefaultAppSourceBoundListsIds.Count == 0 || 
+                    if ((Model.SpaceEntity.DefaultAppSourceBoundListsIds?.Count ?? 0) == 0 || 
                         Model.AppSourceBoundLists.Where (a => a.ListEntity.IsLive).Count () == 0)
                     {
                         if (!ConfigurationSettings.SupportSavingFiles)

@@ -205,14 +205,13 @@ namespace ZALVIRIO.WPF
 			// computed by the caller.
 			var pos1 = new Rect(600, 300, 100, 100);
 			this.Telemetry(OperationKind.FollowLink, newSpace.Kind);
-			DoNavigateToSpace(newSpace, null);
-			// This is assigned after DoNavigateToSpace has been called. The folder list is
-			// therefore added only if navigation reports completion after this point. It goes into
-			// the new space, not the one being left.
+			// This is assigned before DoNavigateToSpace, which may finish at once, so the folder
+			// list goes into the new space, not the one being left.
 			OnFinishedNavigatingToSpace = () =>
 			{
 				AddListEntityForLinkToFolder(folderPath, title, accountId, appRootFolder, pos1, containerEntityKind);
 			};
+			DoNavigateToSpace(newSpace, null);
 		}
 
 		public void DoNavigateToSpaceWithZoomInAnimation(IEntity item, Action action)

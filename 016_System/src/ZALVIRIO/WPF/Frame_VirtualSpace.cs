@@ -639,7 +639,7 @@ namespace ZALVIRIO.WPF
             if (Model == null) return;
             // This hint shows only inside a space with default source-bound lists and no live,
             // renderable, in-space app entities.
-            if (!Model.IsRoot && Model.SpaceEntity.DefaultAppSourceBoundListsIds.Count > 0)
+            if (!Model.IsRoot && Model.SpaceEntity.DefaultAppSourceBoundListsIds?.Count > 0)
             {
                 int appEntitiesCount = Model.Entities
                     .Where(en => en.IsLive)
