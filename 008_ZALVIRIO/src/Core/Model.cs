@@ -351,9 +351,10 @@ namespace ZALVIRIO.Core
 
         private class UserPosition
         {
-            public Point Center { get; set; }
-            public Rect Viewbox { get; set; }
+            public double X { get; set; }
+            public double Y { get; set; }
             public double Scale { get; set; }
+            public double[] Viewbox { get; set; }
         }
 
         /// <summary>Where the user last looked in this space: the center, the scale and the part of the space seen.</summary>
@@ -365,7 +366,8 @@ namespace ZALVIRIO.Core
                 if (LastUserPositionPath == null || !System.IO.File.Exists(LastUserPositionPath))
                     return false;
                 var position = JsonConvert.DeserializeObject<UserPosition>(System.IO.File.ReadAllText(LastUserPositionPath));
-                center = position.Center; scale = position.Scale; viewbox = position.Viewbox;
+                center = new Point(position.X, position.Y); scale = position.Scale;
+                viewbox = position.Viewbox?.Length == 4 ? new Rect(position.Viewbox[0], position.Viewbox[1], position.Viewbox[2], position.Viewbox[3]) : Rect.Empty;
                 return scale > 0;
             }
             catch (Exception e)
@@ -381,7 +383,9 @@ namespace ZALVIRIO.Core
             {
                 if (LastUserPositionPath == null)
                     return false;
-                System.IO.File.WriteAllText(LastUserPositionPath, JsonConvert.SerializeObject(new UserPosition { Center = center, Viewbox = viewbox, Scale = scale }));
+                System.IO.Directory.CreateDirectory(BaseFolder);
+                var position = new UserPosition { X = center.X, Y = center.Y, Scale = scale, Viewbox = viewbox.IsEmpty ? null : new[] { viewbox.X, viewbox.Y, viewbox.Width, viewbox.Height } };
+                System.IO.File.WriteAllText(LastUserPositionPath, JsonConvert.SerializeObject(position));
                 return true;
             }
             catch (Exception e)
