@@ -143,11 +143,11 @@ namespace ZALVIRIO.WPF
             Trace.WriteLine("");
 
 
-            using (Log log = new Log("EntryPoint.Main()"))
+            using (ZALVIRIO.Log log = new ZALVIRIO.Log("EntryPoint.Main()"))
             {
                 if (Settings == null)
                 {
-                    Log.Error("Settings object was null, exiting");
+                    ZALVIRIO.Log.Error("Settings object was null, exiting");
                     Environment.Exit(102);
                 }
 
@@ -192,7 +192,7 @@ namespace ZALVIRIO.WPF
                             break;
                         }
                 }
-                Log.Info("Running in the App Mode: " + Settings.AppMode.ToString());
+                ZALVIRIO.Log.Info("Running in the App Mode: " + Settings.AppMode.ToString());
                 TelemetryClient.TrackEvent("App Mode: " + Settings.AppMode.ToString());
 
                 app = new SingleInstanceApplication();
@@ -202,7 +202,7 @@ namespace ZALVIRIO.WPF
 
                 if (app.MainWindow == null)
                 {
-                    Log.Error("Main Window is null, exiting");
+                    ZALVIRIO.Log.Error("Main Window is null, exiting");
                     Environment.Exit(103);
                 }
 
@@ -211,7 +211,7 @@ namespace ZALVIRIO.WPF
 
                 app.MainWindow.Show();
 
-                Log.Message(Log.Level.INFO, "preparing to run our window");
+                ZALVIRIO.Log.Message(ZALVIRIO.Log.Level.INFO, "preparing to run our window");
                 // This blocks until the WPF application shuts down. The relaunch exit codes kill
                 // the process inside app_Exit, so the lines below run only for other exit codes.
                 app.Run();
