@@ -29,7 +29,9 @@ namespace ZALVIRIO.WPF {
                 if (this.Start.Minute == 0) minute = "00";
                 else if (this.Start.Minute > 0 && this.Start.Minute < 10) minute = "0" + minute;
 
-                return this.Start.Hour.ToString() + ":" + minute + " " + af;
+                int hour = this.Start.Hour % 12;
+                if (hour == 0) hour = 12;
+                return hour.ToString() + ":" + minute + " " + af;
             }
         }
 

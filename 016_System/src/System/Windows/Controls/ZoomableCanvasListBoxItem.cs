@@ -32,7 +32,7 @@ namespace System.Windows.Controls
             if (!e.Handled)
             {
                 e.Handled = true;
-                HandleMouseButtonDownEx(System.Windows.Input.MouseButton.Left);
+                HandleMouseButtonDownEx(System.Windows.Input.MouseButton.Right);
             }
             base.OnMouseRightButtonDown(e);
         }

@@ -53,11 +53,14 @@ namespace System.Windows.Controls.Dialogs
         private double lastValue = 0.0;
         private DateTime startTime = DateTime.Now;
 
+        // Kept in a field, so the timer lives as long as the window.
+        private Timer _timer;
+
         public void Start()
         {
-            System.Timers.Timer timer = new Timer(100.0);
-            
-            timer.Start();
+            _timer = new Timer(100.0);
+            _timer.Elapsed += timer_Elapsed;
+            _timer.Start();
             IsStarted = true;
         }
 
@@ -352,6 +355,7 @@ namespace System.Windows.Controls.Dialogs
         /// </summary>
         void importFilesWorker_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
+            _timer?.Stop();
             this.Close();
         }
 
