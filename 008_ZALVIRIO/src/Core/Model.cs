@@ -333,10 +333,7 @@ namespace ZALVIRIO.Core
         /// <summary>Puts the entity at its new place in the spatial index.</summary>
         public bool TryUpdateSpatialIndex(IEntity entity)
         {
-            var indexed = Entities.SpatialIndex.Where(t => t.Item2.Id == entity.Id).ToList();
-            indexed.ForEach(t => Entities.SpatialIndex.Remove(t));
-            if (entity.IsRenderable)
-                Entities.SpatialIndex.Insert(new Tuple<int, IEntity, Rect>(entity.Index, entity, entity.ZPos), entity.ZPos, 100d);
+            Entities.Reindex(entity);
             OnEntityPositionChanged?.Invoke(entity, EventArgs.Empty);
             return true;
         }

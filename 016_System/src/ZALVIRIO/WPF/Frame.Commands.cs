@@ -173,8 +173,6 @@ namespace ZALVIRIO.WPF
             entityDetailsPanel.Visibility = Visibility.Visible;
         }
 
-        private void DoEntityShowProperties(object sender, RoutedEventArgs e) => DoEntityShowProperties(null, null);
-
         internal void ShowEntitySemanticProperties(IEntity entity, Window owner) => DoEntityShowProperties(entity, owner);
 
         /// <summary>Lets the user pick the entity to link this one with, then the relationship.</summary>

@@ -113,6 +113,19 @@ namespace System.Semantic.Spatial.Collections
             CollectionChanged += SpatialRangeObservableCollection_CollectionChanged;
         }
 
+        /// <summary>
+        /// Puts the entity at its place in the tree: any entry with the same Id is removed first, so each Id
+        /// keeps at most one entry, and an entity without a place gets none.
+        /// </summary>
+        public void Reindex(IEntity entity)
+        {
+            foreach (var inList in _tree.Where(t => t.Item2.Id == entity.Id).ToList())
+                _tree.Remove(inList);
+            // ZPos serves as the item's bounds, and every entity gets the same priority of 100.
+            if (entity.IsRenderable)
+                _tree.Insert(new Tuple<int, IEntity, Rect>(entity.Index, entity, entity.ZPos), entity.ZPos, 100d);
+        }
+
         private void SpatialRangeObservableCollection_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
             // AddRange raises a single Reset, so the tree is rebuilt from the whole collection.
@@ -126,20 +139,7 @@ namespace System.Semantic.Spatial.Collections
             {
                 var items = e.NewItems.OfType<IEntity>().Where(e1 => e1.IsRenderable).ToList();
                 foreach (var entity in items)
-                {
-                    // Any tree entry with the same Id is removed before inserting, so each Id
-                    // keeps at most one entry in the tree.
-                    var found = this.OfType<Entity>().Where(e1 => e1.Id == entity.Id).FirstOrDefault();
-                    if (found != null)
-                    {
-                        var inList = _tree.Where(t => t.Item2.Id == found.Id).FirstOrDefault();
-                        if (inList != null) _tree.Remove(inList);
-                    }
-                    // ZPos serves as the item's bounds, and every entity gets the same priority of
-                    // 100.
-                    var item = new Tuple<int, IEntity, Rect>(entity.Index, entity, entity.ZPos);
-                    _tree.Insert(item, entity.ZPos, 100d);
-                }
+                    Reindex(entity);
             }
             if (e.Action == NotifyCollectionChangedAction.Remove)
             {
