@@ -129,7 +129,7 @@ namespace ZALVIRIO.Apps.LocalFolders
 
         private void InitWatchedItemsList()
         {
-            foreach (var model in _SIM.Models.Where(m=> m.ModelKind == ModelKind.Data))
+            foreach (var model in _SIM.Models.Where(m=> m.ModelKind == ModelKind.Space))
             {
                 // Entity AppId holds the account id in lowercase form. Only live entities owned by
                 // this app's account are watched.
@@ -625,7 +625,7 @@ namespace ZALVIRIO.Apps.LocalFolders
                     {
                         holdingModel.TryAddEntityToAppSourceBoundList(ent, newlyFoundFile, true); //will add link file to a model, then add newly file to list                    
 
-                        Log.Info("New file, \"{0]\", was found and added to the list, \"{1}\", watching file's parent folder, in project space \"{2}\"", fileTitle, holdingListEntity.Title, holdingListEntity.ModelContext.Title);
+                        Log.Info("New file, \"{0}\", was found and added to the list, \"{1}\", watching file's parent folder, in project space \"{2}\"", fileTitle, holdingListEntity.Title, holdingListEntity.ModelContext.Title);
 
                         TryWatchShellItem(file.Item1, newlyFoundFile.Id, newlyFoundFile.ModelContext.Id, true);
                     }
@@ -793,7 +793,7 @@ namespace ZALVIRIO.Apps.LocalFolders
 
                     TryWatchShellItem(fullPath, existingEntity.Id, existingEntity.ModelContext.Id, true);
 
-                    Log.Info("New file, \"{0]\", was added to the list, \"{1}\", watching file's parent folder, in project space \"{2}\"", existingEntity.Title, existingEntity.ModelContext.Title);
+                    Log.Info("New file, \"{0}\", was added to the list, \"{1}\", watching file's parent folder, in project space \"{2}\"", existingEntity.Title, existingEntity.ModelContext.Title);
 
                     return;
                 }

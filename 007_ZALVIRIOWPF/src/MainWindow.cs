@@ -16,6 +16,7 @@ namespace ZALVIRIO.WPF
         private readonly Frame _frame;
         private readonly NotificationsManager _notifications = new NotificationsManager("DalviRia");
         private Window _splash;
+        private bool _shuttingDown;
 
         public MainWindow(IConfigurationSettings settings, TelemetryClient telemetryClient)
         {
@@ -38,6 +39,7 @@ namespace ZALVIRIO.WPF
                 _frame.InitCurrentUserAccount();
                 _splash?.Close();
                 Opacity = 1;
+                _frame.Activate();
             };
             _frame.OnNotificationAdded = _notifications.ShowNotification;
             _notifications.NotificationAction += (s, id, action) =>
@@ -45,8 +47,15 @@ namespace ZALVIRIO.WPF
                 if (action == NotificationActions.Activated)
                     _frame.DoTapOnNotification(this, _frame.Notifications.FirstOrDefault(n => n.Data == id));
             };
-            Activated += (s, e) => _frame.Activate();
-            Closing += (s, e) => _frame.Save();
+            // Closing ends the program through the Frame's shutdown (apps, stores, window placement), which closes
+            // the window again once this close is over.
+            Closing += (s, e) =>
+            {
+                if (_shuttingDown)
+                    return;
+                _shuttingDown = e.Cancel = true;
+                Dispatcher.BeginInvoke(new Action(() => _frame.DoShutdown(this, null)));
+            };
             Content = _frame;
         }
 

@@ -45,6 +45,10 @@ namespace ZALVIRIO.Tests
             Assert.Equal(env.Settings.UserId, settings.UserId);
             Assert.Equal(env.Settings.UID.EntityId, settings.UID.EntityId);
             Assert.True(sim.RootModel.IsRoot);
+            Assert.Empty(sim.Models);
+            sim.SetLastChangedModelAsCurrent();
+            Assert.Same(sim.RootModel, sim.CurrentModel);
+            Assert.Null(sim.CurrentModelConfiguration);
             Assert.NotNull(AppManager.Instance);
             Assert.True(sim.TryGetKind("DalviRia.Kinds.Documents.PdfDocument", out _));
             var plugins = sim.Host.Plugins.Select(p => p.Instance).ToList();

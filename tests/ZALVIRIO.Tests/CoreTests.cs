@@ -49,6 +49,12 @@ namespace ZALVIRIO.Tests
             Assert.Null(reread.LoadAssemblyParameter(kernel, "Missing"));
         }
 
+        /// <summary>The UI thread while it waits: what is posted back to it does not run.</summary>
+        private sealed class WaitingUiThreadContext : SynchronizationContext
+        {
+            public override void Post(SendOrPostCallback callback, object state) { }
+        }
+
         [Fact]
         public async Task AppSettingsWithAnAccountAreSavedAndReadBack()
         {
@@ -56,7 +62,20 @@ namespace ZALVIRIO.Tests
             var sim = env.CreateSystemInformationModel();
             sim.InitializeAppManager();
             string appId = Guid.NewGuid().ToString();
+            var previous = SynchronizationContext.Current;
 
+            // The apps wait on the UI thread for AppManager.GetAppSettings, which awaits the read. (An app can't be
+            // made here: the app interface names its WPF pane, which Mono can't load.)
+            SynchronizationContext.SetSynchronizationContext(new WaitingUiThreadContext());
+            try
+            {
+                async Task<IAppSettings> ReadAsTheAppManagerDoes() => (await ConfigurationManager.TryGetAppSettings(appId)).Item2;
+                Assert.True(ReadAsTheAppManagerDoes().Wait(TimeSpan.FromSeconds(5)));
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
             var (found, settings) = await ConfigurationManager.TryGetAppSettings(appId);
             Assert.True(found);
             Assert.Empty(settings.Accounts);

@@ -11,7 +11,7 @@ namespace ZALVIRIO.Tests
 {
     public class ProcessorTests
     {
-        /// <summary>The boot steps that bring the processors up: pipeline, apps registry, plug-in host, ontology.</summary>
+        /// <summary>The boot steps that bring the processors up (pipeline, apps registry, plug-in host, ontology), and a space.</summary>
         private static SystemInformationModel Start(TestEnvironment env)
         {
             var sim = env.CreateSystemInformationModel();
@@ -19,13 +19,14 @@ namespace ZALVIRIO.Tests
             sim.InitializeAppManager();
             sim.InitSALSubsystem();
             sim.InitOntologyGraph();
+            sim.Models.Add(new Model(sim, new ModelConfiguration(), ModelKind.Space) { Id = Guid.NewGuid().ToString() });
             return sim;
         }
 
         private static Entity AddFile(TestEnvironment env, SystemInformationModel sim, string path)
         {
             var file = new Entity(Guid.NewGuid().ToString(), Path.GetFileName(path), DateTime.UtcNow, new Rect(0, 0, 100, 100), "DalviRia.Kinds.File") { Uri = path };
-            sim.RootModel.Add(file);
+            sim.Models[0].Add(file);
             return file;
         }
 
@@ -62,7 +63,7 @@ namespace ZALVIRIO.Tests
             var report = AddFile(env, sim, path);
 
             Assert.True(TestEnvironment.WaitFor(() => report.Properties.Any(p => p.Id == "PageCount" && Convert.ToInt32(p.Value) == 7)));
-            var author = sim.RootModel.Entities.SingleOrDefault(e => e.Kind == "DalviRia.Kinds.People.Person");
+            var author = sim.Models[0].Entities.SingleOrDefault(e => e.Kind == "DalviRia.Kinds.People.Person");
             Assert.Equal("Ada Lovelace", author.Title);
             Assert.True(author.IsNotInSpace);
             Assert.Contains(author.Related, r => r.EntityId == report.Id && r.Relation == "IsAuthoredBy");
@@ -71,7 +72,7 @@ namespace ZALVIRIO.Tests
             report.Properties.Single(p => p.Id == "PageCount").Value = 3L;
             sim.SemanticPipelineProcessor.Publish(report, "/Classifications/Kinds/", "Tests");
             Assert.True(TestEnvironment.WaitFor(() => Convert.ToInt32(report.Properties.Single(p => p.Id == "PageCount").Value) == 7));
-            Assert.Single(sim.RootModel.Entities, e => e.Kind == "DalviRia.Kinds.People.Person");
+            Assert.Single(sim.Models[0].Entities, e => e.Kind == "DalviRia.Kinds.People.Person");
         }
 
         [Fact]

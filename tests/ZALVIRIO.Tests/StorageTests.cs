@@ -66,7 +66,7 @@ namespace ZALVIRIO.Tests
             var model = Open(sim, new FolderStorageProvider(folder));
             var note = NewNote("Plans", new Rect(-120, 40, 200, 100));
             model.Add(note);
-            note.Title = "Plans for May";
+            note.Title = "Plans for {May}";
             note.SaveChanges(SemanticActionKinds.Update);
             WaitUntilIndexed(folder);
             File.WriteAllText(Path.Combine(folder, "e.note.json.jsn"), "{\"Id\":\"" + Guid.NewGuid() + "\",\"Title\":\"Stray\"}");
@@ -84,7 +84,7 @@ namespace ZALVIRIO.Tests
             string folder = Directory.CreateDirectory(Path.Combine(env.Root, "Metaspace")).FullName;
             var sim = Start(env);
             var model = Open(sim, new NextStorageProvider(folder) { NumberOfPingTriesDuringStartup = 50 });
-            var note = NewNote("Budget", new Rect(10, 20, 200, 100));
+            var note = NewNote("Budget {2025}", new Rect(10, 20, 200, 100));
             model.Add(note);
             model.StorageContext.Close();
 

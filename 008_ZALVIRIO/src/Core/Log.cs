@@ -25,7 +25,13 @@ namespace ZALVIRIO
 
         private static void Write(string level, string format, object[] args)
         {
-            string text = args == null || args.Length == 0 ? format : string.Format(format, args);
+            string text = format;
+            if (args != null && args.Length > 0)
+            {
+                // Callers build the text with titles in it, which may hold braces: a line must not stop what it tells of.
+                try { text = string.Format(format, args); }
+                catch (FormatException) { text = format + " " + string.Join(", ", args); }
+            }
             Trace.WriteLine($"{DateTime.UtcNow:O} [{level}] {text}");
         }
 

@@ -57,7 +57,7 @@ namespace ZALVIRIO.Core
         public DateTime DTLastSave { get; set; }
 
         public bool IsRoot => ModelKind == ModelKind.MetaSpace;
-        public bool IsAppSpace => ModelKind == ModelKind.AppSpace;
+        public bool IsAppSpace => ModelKind == ModelKind.AppSpace || ModelKind == ModelKind.ZSpace;
         public string BaseFolder => Configuration?.StorageProvider?.StorePath;
 
         public SpatialRangeObservableCollection<IEntity> Entities { get; } = new SpatialRangeObservableCollection<IEntity>();
@@ -99,6 +99,8 @@ namespace ZALVIRIO.Core
         public bool Load()
         {
             bool loaded = StorageContext?.Load() ?? false;
+            // The store stamps the time of loading; the space was last saved when its newest entity was.
+            DTLastSave = Entities.Select(e => e.TLChange).DefaultIfEmpty().Max();
             VisualClustersIndexer.TryReadIndex();
             return loaded;
         }
@@ -184,10 +186,12 @@ namespace ZALVIRIO.Core
                 else
                     entity.HoldingListId = list.Id;
             }
-            if (save)
-                Add(entity);
+            // The canvas is bound to the entities, so they change on the thread of the dispatcher that is given.
+            Action add = () => { if (save) Add(entity); else AddToCollections(entity); };
+            if (dispatcher != null && !dispatcher.CheckAccess())
+                dispatcher.Invoke(add);
             else
-                AddToCollections(entity);
+                add();
             return entity;
         }
 

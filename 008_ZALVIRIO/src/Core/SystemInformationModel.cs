@@ -64,9 +64,11 @@ namespace ZALVIRIO.Core
         public string ThirdPartyPluginsFolderPath => Path.Combine(ConfigurationManager.RootFolderPath, "Plugins");
         public string PluginsSettingsFolder => Path.Combine(ConfigurationManager.RootFolderPath, "PluginsSettings");
 
+        /// <summary>The spaces and the app spaces; the root model is not one of them.</summary>
         public List<IModel> Models { get; } = new List<IModel>();
         IEnumerable<IModel> ISystemInformationModel.Models => Models;
         public IModel RootModel { get; private set; }
+        private IEnumerable<IModel> ModelsAndRoot => RootModel == null ? Models : Models.Prepend(RootModel);
 
         private IModel _currentModel;
         /// <summary>The model the user is in; apps hear of a change through SystemPropertyChanged.</summary>
@@ -123,7 +125,6 @@ namespace ZALVIRIO.Core
                 UID = ConfigurationSettings?.UID
             };
             RootModel = CurrentModel = root;
-            Models.Add(root);
             root.Load();
         }
 
@@ -220,7 +221,7 @@ namespace ZALVIRIO.Core
 
         public bool TryResolve(string entityId, string modelId, out IEntity entity)
         {
-            entity = Models.FirstOrDefault(m => m.Id == modelId)?.GetEntityById(entityId);
+            entity = ModelsAndRoot.FirstOrDefault(m => m.Id == modelId)?.GetEntityById(entityId);
             return entity != null;
         }
 
@@ -256,7 +257,7 @@ namespace ZALVIRIO.Core
         public Action CleanDefaultOntologyWindow { get; set; }
 
         /// <summary>The entities of all loaded models.</summary>
-        public List<IEntity> AllEntities => Models.SelectMany(m => m.Entities).ToList();
+        public List<IEntity> AllEntities => ModelsAndRoot.SelectMany(m => m.Entities).ToList();
 
         /// <summary>The kind's name for people: that of the ontology, which holds the user's own kinds too, else the built-in or app one.</summary>
         public string GetEntityKindDiplayName(string kind)
@@ -306,7 +307,7 @@ namespace ZALVIRIO.Core
         {
             if (FullTextSearchIndexer == null)
                 return false;
-            foreach (var entity in Models.SelectMany(m => m.Entities).Where(e => e.IsLive).ToList())
+            foreach (var entity in ModelsAndRoot.SelectMany(m => m.Entities).Where(e => e.IsLive).ToList())
                 FullTextSearchIndexer.TryUpdateIndex(entity);
             return true;
         }
@@ -318,7 +319,7 @@ namespace ZALVIRIO.Core
         /// <summary>Closes every model's storage.</summary>
         public void ShutdownStorageContexts()
         {
-            foreach (var model in Models.OfType<Model>())
+            foreach (var model in ModelsAndRoot.OfType<Model>())
                 model.StorageContext?.Close();
         }
 
@@ -334,10 +335,10 @@ namespace ZALVIRIO.Core
         public void UpdateCurrentLoadingPhase(string phase)
             => CurrentLoadingPhaseChanged?.Invoke(this, new CurrentLoadingPhaseChangedEventArgs { CurrentLoadingPhaseText = phase });
 
-        /// <summary>The configuration of the current model: its storage.</summary>
-        public ModelConfiguration CurrentModelConfiguration => (CurrentModel as Model)?.Configuration;
+        /// <summary>The configuration of the current space: its storage; none while the metaspace is current.</summary>
+        public ModelConfiguration CurrentModelConfiguration => CurrentModel is Model { IsRoot: false } model ? model.Configuration : null;
 
-        public void UpdateCurrentModel(string modelId) => CurrentModel = Models.FirstOrDefault(m => m.Id == modelId) ?? CurrentModel;
+        public void UpdateCurrentModel(string modelId) => CurrentModel = ModelsAndRoot.FirstOrDefault(m => m.Id == modelId) ?? CurrentModel;
 
         /// <summary>Makes the space saved most recently the current model.</summary>
         public void SetLastChangedModelAsCurrent()
@@ -377,8 +378,8 @@ namespace ZALVIRIO.Core
         {
             var targets = new List<IEntity> { entity };
             if (subMembersOf)
-                targets.AddRange(Models.SelectMany(m => m.Entities).Where(e => e.HoldingListId == entity.Id || e.HoldingAppSourceBoundListId == entity.Id));
-            return Models.SelectMany(m => m.Entities).Where(e => e.IsLive)
+                targets.AddRange(ModelsAndRoot.SelectMany(m => m.Entities).Where(e => e.HoldingListId == entity.Id || e.HoldingAppSourceBoundListId == entity.Id));
+            return ModelsAndRoot.SelectMany(m => m.Entities).Where(e => e.IsLive)
                 .SelectMany(e => e.Related.Where(r => r.IsLive() && targets.Any(t => t.Id == r.EntityId && (r.ModelId == null || r.ModelId == t.ModelContext?.Id)))
                 .Select(r => Tuple.Create(e, r))).ToList();
         }
@@ -409,7 +410,7 @@ namespace ZALVIRIO.Core
             if (entity == null)
                 return false;
             bool removed = EndReferences(entity, r => true);
-            foreach (var other in Models.SelectMany(m => m.Entities).Where(e => e != entity).ToList())
+            foreach (var other in ModelsAndRoot.SelectMany(m => m.Entities).Where(e => e != entity).ToList())
                 if (EndReferences(other, r => r.EntityId == entity.Id))
                 {
                     removed = true;
@@ -430,7 +431,7 @@ namespace ZALVIRIO.Core
         /// <summary>Removes from every model the entities whose life has ended, and saves the models.</summary>
         public void PerformCleanup()
         {
-            foreach (var model in Models.OfType<Model>())
+            foreach (var model in ModelsAndRoot.OfType<Model>())
             {
                 foreach (var dead in model.Entities.Where(e => !e.IsLive).ToList())
                 {

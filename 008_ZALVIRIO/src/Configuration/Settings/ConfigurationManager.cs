@@ -82,9 +82,12 @@ namespace ZALVIRIO.Configuration.Settings
 
         /// <summary>
         /// Reads an app's settings. An app with no settings yet gets new ones with no accounts; false only when
-        /// the stored settings can't be read.
+        /// the stored settings can't be read. It is done by the time it returns: the apps wait for it on the UI
+        /// thread, where a continuation posted back to that thread would never run.
         /// </summary>
-        public static Task<Tuple<bool, IAppSettings>> TryGetAppSettings(string appId) => Task.Run(() =>
+        public static Task<Tuple<bool, IAppSettings>> TryGetAppSettings(string appId) => Task.FromResult(ReadAppSettings(appId));
+
+        private static Tuple<bool, IAppSettings> ReadAppSettings(string appId)
         {
             string path = GetAppSettingsFilePath(appId);
             try
@@ -101,7 +104,7 @@ namespace ZALVIRIO.Configuration.Settings
                 Log.Exception("Settings of app " + appId + " could not be read", exc);
                 return new Tuple<bool, IAppSettings>(false, null);
             }
-        });
+        }
 
         public static Task<bool> TrySaveAppSettings(IAppSettings settings) => Task.Run(() =>
         {
