@@ -23,8 +23,10 @@ namespace Microsoft.WindowsAPICodePack.Shell
         public bool IsFileSystemObject => !ParsingName.StartsWith("::") && (File.Exists(ParsingName) || Directory.Exists(ParsingName));
         public bool IsLink => string.Equals(System.IO.Path.GetExtension(ParsingName), ".lnk", StringComparison.OrdinalIgnoreCase);
 
+        /// <summary>The folder that holds this one; a drive's is the computer.</summary>
         public virtual ShellObject Parent
-            => Directory.GetParent(ParsingName.TrimEnd('\\', '/')) is DirectoryInfo parent ? new ShellFolder(parent.FullName) : (ShellObject)KnownFolders.Computer;
+            => System.IO.Path.GetPathRoot(ParsingName) != ParsingName && Directory.GetParent(ParsingName.TrimEnd('\\', '/')) is DirectoryInfo parent
+                ? new ShellFolder(parent.FullName) : (ShellObject)KnownFolders.Computer;
 
         public string GetDisplayName(DisplayNameType type) => Name;
 

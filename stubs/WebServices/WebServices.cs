@@ -1,7 +1,8 @@
 // Local replacements of the web services the apps call, which can't be reached from here: Dandelion's entity
 // extraction and wiki search, a DeepPavlov entity extraction service, and the part of the Slack Web API the
 // Slack app calls. Each answers on 127.0.0.1 in the service's own shapes; the extraction services compute their
-// answers from the text they are sent: the entities are the text's capitalised phrases, typed by simple cues.
+// answers from the text they are sent: the entities are the text's capitalised phrases, typed by simple cues, and
+// Dandelion's wiki search finds among the entities it has extracted.
 // Start one with:  ZALVIRIO.WebServices dandelion <port> <token>
 //                  ZALVIRIO.WebServices deeppavlov <port>
 //                  ZALVIRIO.WebServices slack <port> <bot token> [channel ...]
@@ -20,42 +21,57 @@ using Newtonsoft.Json.Linq;
 
 namespace ZALVIRIO.WebServices
 {
-    /// <summary>The entities of a text: its runs of capitalised words, typed by the words around them.</summary>
+    /// <summary>The entities of a text: its runs of capitalised words, typed by the words around them, each with its sentence.</summary>
     public static class TextAnalyzer
     {
-        private static readonly Regex Phrase = new Regex(@"\b\p{Lu}[\p{L}\.'-]*(?:\s+(?:of|de|van|von|the)?\s*\p{Lu}[\p{L}\.'-]*)*");
+        // Within a sentence a full stop before the next word ends an abbreviation ("Dr. Smith"), so it joins the phrase.
+        private static readonly Regex Phrase = new Regex(@"\b\p{Lu}[\p{L}'-]*(?:\.\p{Lu}[\p{L}'-]*)*(?:\.?\s+(?:(?:of|de|van|von|the)\s+)?\p{Lu}[\p{L}'-]*(?:\.\p{Lu}[\p{L}'-]*)*)*");
+        private static readonly Regex SentenceBreak = new Regex(@"(?<=[.!?])(?<!\b(?:Mr|Mrs|Ms|Dr|Prof|St)\.)\s+|[\r\n]+");
         private static readonly string[] OrganisationWords = { "Inc", "Ltd", "Corp", "Company", "University", "Bank", "Group", "Institute", "Council" };
-        private static readonly string[] PlaceCues = { "in", "at", "from", "to", "near" };
-        private static readonly string[] Sentence = { "The", "A", "An", "This", "That", "It", "He", "She", "We", "They", "I" };
-
-        public static IEnumerable<(string Title, string Type, double Confidence)> Entities(string text)
+        private static readonly string[] PlaceCues = { "in", "at", "from", "to", "near", "в", "во", "на", "из" };
+        // Words that are capitalised only because they begin a sentence.
+        private static readonly string[] SentenceStarts =
         {
-            foreach (Match match in Phrase.Matches(text ?? string.Empty))
-            {
-                var words = match.Value.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-                if (Sentence.Contains(words[0]))
-                    words.RemoveAt(0);
-                if (words.Count == 0)
-                    continue;
-                string title = string.Join(" ", words);
-                string before = text.Substring(0, match.Index).TrimEnd().Split(' ').LastOrDefault()?.ToLowerInvariant();
-                string type = OrganisationWords.Any(w => words.Last().TrimEnd('.') == w) ? "Organisation"
-                    : PlaceCues.Contains(before) ? "Place"
-                    : words.Count >= 2 ? "Person"
-                    : "Thing";
-                yield return (title, type, type == "Thing" ? 0.5 : 0.8);
-            }
+            "The", "A", "An", "This", "That", "These", "Those", "It", "He", "She", "We", "They", "I", "His", "Her", "Its", "Our", "Their", "My",
+            "In", "At", "From", "To", "Near", "On", "After", "Before", "When", "While", "Then", "There", "Here", "But", "And", "So", "If", "As",
+            "Also", "Yesterday", "Today", "Tomorrow", "Last", "Next", "Every", "Some", "However", "Recently", "Finally",
+            "В", "Во", "На", "Из", "Вчера", "Сегодня", "Завтра", "Потом", "Когда", "Но", "И", "А", "Он", "Она", "Они", "Мы", "Это"
+        };
+
+        public static IEnumerable<(string Title, string Type, double Confidence, string Sentence)> Entities(string text)
+        {
+            foreach (string sentence in SentenceBreak.Split(text ?? string.Empty).Select(s => s.Trim()).Where(s => s.Length > 0))
+                foreach (Match match in Phrase.Matches(sentence))
+                {
+                    var words = match.Value.Split(new[] { ' ', '\t' }, StringSplitOptions.RemoveEmptyEntries).ToList();
+                    string before = sentence.Substring(0, match.Index).TrimEnd().Split(' ').LastOrDefault()?.ToLowerInvariant();
+                    if (match.Index == 0 && SentenceStarts.Contains(words[0]))
+                    {
+                        before = words[0].ToLowerInvariant();
+                        words.RemoveAt(0);
+                    }
+                    if (words.Count == 0)
+                        continue;
+                    string type = words.Any(w => OrganisationWords.Contains(w)) ? "Organisation"
+                        : PlaceCues.Contains(before) ? "Place"
+                        : words.Count >= 2 ? "Person"
+                        : "Thing";
+                    yield return (string.Join(" ", words), type, type == "Thing" ? 0.5 : 0.8, sentence);
+                }
         }
+
+        /// <summary>The language of a sentence, told by its script: Russian when it has Cyrillic letters, else English.</summary>
+        public static string LanguageOf(string text) => Regex.IsMatch(text ?? string.Empty, @"\p{IsCyrillic}") ? "ru" : "en";
 
         public static int IdOf(string title) => Math.Abs(title.ToLowerInvariant().Aggregate(17, (h, c) => unchecked(h * 31 + c))) % 10000000;
 
-        public static JObject Describe(string title, string type, string id)
+        public static JObject Describe(string title, string type, string id, string sentence)
             => new JObject
             {
                 ["id"] = id,
                 ["title"] = title,
                 ["types"] = new JArray("http://dbpedia.org/ontology/" + type),
-                ["abstract"] = title + " is mentioned in the text.",
+                ["abstract"] = sentence,
                 ["image"] = new JObject { ["thumbnail"] = "" },
                 ["lod"] = new JObject
                 {
@@ -94,14 +110,21 @@ namespace ZALVIRIO.WebServices
                 try { context = _listener.GetContext(); }
                 catch (HttpListenerException) { return; }
                 catch (ObjectDisposedException) { return; }
-                string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
-                var (status, answer) = Answer(context.Request, body);
-                byte[] bytes = Encoding.UTF8.GetBytes(answer.ToString(Formatting.None));
-                context.Response.StatusCode = (int)status;
-                context.Response.ContentType = "application/json";
-                context.Response.ContentLength64 = bytes.Length;
-                context.Response.OutputStream.Write(bytes, 0, bytes.Length);
-                context.Response.Close();
+                try
+                {
+                    string body = new StreamReader(context.Request.InputStream, Encoding.UTF8).ReadToEnd();
+                    var (status, answer) = Answer(context.Request, body);
+                    byte[] bytes = Encoding.UTF8.GetBytes(answer.ToString(Formatting.None));
+                    context.Response.StatusCode = (int)status;
+                    context.Response.ContentType = "application/json";
+                    context.Response.ContentLength64 = bytes.Length;
+                    context.Response.OutputStream.Write(bytes, 0, bytes.Length);
+                    context.Response.Close();
+                }
+                // A request the listener has already answered (one with no length, say) or a client gone.
+                catch (Exception exc) when (exc is ObjectDisposedException || exc is HttpListenerException || exc is IOException)
+                {
+                }
             }
         }
 
@@ -132,10 +155,15 @@ namespace ZALVIRIO.WebServices
         }
     }
 
-    /// <summary>Dandelion: entity extraction (/datatxt/nex/v1) and wiki search (/datagraph/wikisearch/v1), for one token.</summary>
+    /// <summary>
+    /// Dandelion: entity extraction (/datatxt/nex/v1) and wiki search (/datagraph/wikisearch/v1), for one token. The
+    /// search finds, in the language asked for, the entities extracted so far whose titles hold every word searched.
+    /// </summary>
     public class DandelionService : LocalService
     {
         private readonly string _token;
+        private readonly System.Collections.Concurrent.ConcurrentDictionary<string, (string Type, string Sentence, string Language)> _known
+            = new System.Collections.Concurrent.ConcurrentDictionary<string, (string, string, string)>();
 
         public DandelionService(int port, string token) : base(port) => _token = token;
 
@@ -151,25 +179,29 @@ namespace ZALVIRIO.WebServices
             {
                 if (text.Length > 1048576)
                     return (HttpStatusCode.RequestEntityTooLarge, new JObject());
-                return (HttpStatusCode.OK, new JObject { ["annotations"] = Items(text, withConfidence: true) });
+                var entities = TextAnalyzer.Entities(text).GroupBy(e => e.Title).Select(g => g.First()).ToList();
+                foreach (var entity in entities)
+                    _known.TryAdd(entity.Title, (entity.Type, entity.Sentence, TextAnalyzer.LanguageOf(entity.Sentence)));
+                return (HttpStatusCode.OK, new JObject { ["annotations"] = new JArray(entities.Select(e => Item(e.Title, e.Type, e.Sentence, e.Confidence))) });
             }
             if (path == "/datagraph/wikisearch/v1")
             {
-                var items = Items(System.Globalization.CultureInfo.InvariantCulture.TextInfo.ToTitleCase(text), withConfidence: false);
+                string lang = Value("lang") ?? "en";
+                var terms = text.ToLowerInvariant().Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
                 int limit = int.TryParse(Value("limit"), out int l) ? l : 50;
-                return (HttpStatusCode.OK, new JObject { ["entities"] = new JArray(items.Take(limit)) });
+                var found = _known.Where(k => k.Value.Language == lang && terms.Length > 0
+                        && terms.All(t => k.Key.ToLowerInvariant().Split(' ').Any(w => w.StartsWith(t))))
+                    .OrderBy(k => k.Key).Take(limit).Select(k => Item(k.Key, k.Value.Type, k.Value.Sentence, null));
+                return (HttpStatusCode.OK, new JObject { ["entities"] = new JArray(found) });
             }
             return (HttpStatusCode.NotFound, new JObject());
         }
 
-        private static JArray Items(string text, bool withConfidence)
-            => new JArray(TextAnalyzer.Entities(text).GroupBy(e => e.Title).Select(g => Item(g.Key, g.First().Type, g.First().Confidence, withConfidence)));
-
-        private static JObject Item(string title, string type, double confidence, bool withConfidence)
+        private static JObject Item(string title, string type, string sentence, double? confidence)
         {
-            var item = TextAnalyzer.Describe(title, type, null);
+            var item = TextAnalyzer.Describe(title, type, null, sentence);
             item["id"] = TextAnalyzer.IdOf(title);
-            if (withConfidence)
+            if (confidence != null)
                 item["confidence"] = confidence;
             return item;
         }
@@ -189,7 +221,7 @@ namespace ZALVIRIO.WebServices
             catch (JsonException) { return (HttpStatusCode.BadRequest, new JObject()); }
             var items = new JArray(TextAnalyzer.Entities((string)query["text"]).GroupBy(e => e.Title).Select(g =>
             {
-                var item = TextAnalyzer.Describe(g.Key, g.First().Type, "Q" + TextAnalyzer.IdOf(g.Key));
+                var item = TextAnalyzer.Describe(g.Key, g.First().Type, "Q" + TextAnalyzer.IdOf(g.Key), g.First().Sentence);
                 item["confidence"] = g.First().Confidence;
                 item["extras"] = new JArray();
                 return item;

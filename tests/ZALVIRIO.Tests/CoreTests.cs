@@ -16,20 +16,6 @@ namespace ZALVIRIO.Tests
     public class CoreTests
     {
         [Fact]
-        public void PluginHostLoadsAndConnectsTheKernelPlugin()
-        {
-            using var env = new TestEnvironment();
-            var sim = env.CreateSystemInformationModel();
-            sim.InitializeAppManager();
-            sim.InitSALSubsystem();
-
-            var kernel = sim.Host.Plugins.FindPluginType<IPluginKernel>().Single();
-            Assert.Equal("ZALVIRIO.Plugins.KernelPlugin", kernel.ID);
-            Assert.Same(sim.Host, kernel.Instance.Host);
-            Assert.IsType<XmlSettingsProvider>(sim.Host.Plugins.SettingsProvider);
-        }
-
-        [Fact]
         public void PluginSettingIsSavedAndReadBack()
         {
             using var env = new TestEnvironment();

@@ -57,7 +57,7 @@ namespace ZALVIRIO.Tests
         }
 
         [Fact]
-        public void UserPropertiesAndRelationshipsAreSavedAndLoadedBackButAppOnesAreNot()
+        public void UserKindsPropertiesAndRelationshipsAreSavedAndLoadedBackButAppOnesAreNot()
         {
             using var env = new TestEnvironment();
             var sim = CreateWithOntology(env);
@@ -66,6 +66,7 @@ namespace ZALVIRIO.Tests
                 PropertyKind = "depth", IsCustomOntologyType = true, MeasurementUnit = "m"
             };
             var pages = new AppPropertyDefinition { PropertyKind = "pagesCount", PropertyType = PropertyTypesEnum.Number, TargetKinds = new List<string>() };
+            sim.OntologyGraph.RegisterKinds(new List<AppEntityKindDefinition> { Kind("Custom.Kinds.Sailor", "DalviRia.Kinds.People.Person", "Sailor") });
             sim.OntologyGraph.RegisterProperties(new List<AppPropertyDefinition> { depth, pages });
             sim.OntologyGraph.RegisterRelationships(new List<AppRelationshipDefinition>
             {
@@ -79,6 +80,10 @@ namespace ZALVIRIO.Tests
 
             var reloaded = CreateWithOntology(env);
 
+            Assert.True(reloaded.TryGetKind("Custom.Kinds.Sailor", out var sailor));
+            Assert.True(sailor.IsCustomOntologyType);
+            Assert.Equal("Sailors", sailor.DisplayNamePlural);
+            Assert.True(reloaded.IsKindSameOrChildOf("Custom.Kinds.Sailor", "DalviRia.Kinds.Agent"));
             var property = reloaded.OntologyGraph.PropertiesIndex["depth"];
             Assert.Equal(PropertyTypesEnum.number, property.PropertyType);
             Assert.Equal("m", property.MeasurementUnit);

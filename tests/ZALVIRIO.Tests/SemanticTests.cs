@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using Xunit;
 using ZALVIRIO.Core;
-using ZALVIRIO.Core.Apps;
 
 namespace ZALVIRIO.Tests
 {
@@ -77,35 +76,6 @@ namespace ZALVIRIO.Tests
             var topic = model.GetEntityById(first.ClusterId);
             Assert.Equal("DalviRia.Kinds.Topic", topic.Kind);
             Assert.True(topic.ZPos.Bottom <= first.ZPos.Top);
-        }
-
-        [Fact]
-        public void CustomKindIsSavedAndLoadedBackIntoTheOntology()
-        {
-            using var env = new TestEnvironment();
-            var sim = env.CreateSystemInformationModel();
-            sim.InitializeAppManager();
-            sim.InitOntologyGraph();
-            sim.InitCustomOntology(env.Settings);
-            var kind = new AppEntityKindDefinition
-            {
-                Kind = "Custom.Kinds.Sailor", ParentKind = "DalviRia.Kinds.People.Person",
-                DisplayNameSingular = "Sailor", DisplayNamePlural = "Sailors", FullTextAliases = "sailor seaman", IsCustomOntologyType = true
-            };
-
-            sim.OntologyGraph.RegisterKinds(new List<AppEntityKindDefinition> { kind });
-            Assert.True(sim.OntologyGraph.TrySaveCustomOntologies());
-
-            var reloaded = env.CreateSystemInformationModel();
-            reloaded.InitializeAppManager();
-            reloaded.InitOntologyGraph();
-            Assert.False(reloaded.TryGetKind("Custom.Kinds.Sailor", out _));
-            reloaded.InitCustomOntology(env.Settings);
-            Assert.True(reloaded.TryGetKind("Custom.Kinds.Sailor", out var sailor));
-            Assert.True(sailor.IsCustomOntologyType);
-            Assert.Equal("Sailors", sailor.DisplayNamePlural);
-            Assert.True(reloaded.IsKindSameOrChildOf("Custom.Kinds.Sailor", "DalviRia.Kinds.Agent"));
-            Assert.False(reloaded.IsKindSameOrChildOf("Custom.Kinds.Sailor", "DalviRia.Kinds.File"));
         }
     }
 }

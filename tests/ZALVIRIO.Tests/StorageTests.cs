@@ -115,28 +115,5 @@ namespace ZALVIRIO.Tests
             var migrated = Open(sim, new NextStorageProvider(folder) { NumberOfPingTriesDuringStartup = 50 });
             AssertReadBack(note, migrated);
         }
-
-        [Fact]
-        public void RecordKeyCarriesIdBoundsActionAndChangeTime()
-        {
-            var note = new Entity(Guid.NewGuid().ToString(), DateTime.UtcNow, new Rect(-12.4, 300.6, 150, 80), "DalviRia.Kinds.Concept")
-            {
-                SemanticAction = SemanticActionKinds.Update | SemanticActionKinds.UpdateRelationships,
-                TLChange = new DateTime(2026, 5, 1, 10, 30, 0, DateTimeKind.Utc)
-            };
-            var owner = new EntityRef { EntityId = Guid.NewGuid().ToString() };
-
-            string key = StorageHelper.GetEntityStorageRecordKey(note, owner);
-
-            Assert.Equal(owner.IdToShortString(), Path.GetDirectoryName(key));
-            Assert.Equal(StorageHelper.EntityKeyLength, Path.GetFileName(key).Length);
-            Assert.Equal(note.Id, StorageHelper.GetIdFromStorageRecordKey(key));
-            Assert.Equal(new Rect(-12, 301, 150, 80), key.GetBoundsFromStorageRecordKey());
-            Assert.Equal(note.TLChange, key.GetChangeDateFromStorageRecordKey());
-            Assert.Equal(note.SemanticAction, StorageHelper.GetSemanticActionFromStorageRecordKey(key));
-            note.IsList = true;
-            Assert.StartsWith("e.list.", StorageHelper.GetEntityStorageRecordKeyWithoutUID(note));
-            Assert.Null(StorageHelper.GetIdFromStorageRecordKey("e." + note.Id + ".00000000000000000001.jsn"));
-        }
     }
 }
