@@ -66,6 +66,8 @@ namespace Syncfusion.Windows.Controls.Navigation
             Items = new UIElementCollectionHost(_panel);
             _popup = new Popup { Child = new Border { Child = _panel, Background = System.Windows.Media.Brushes.White }, PlacementTarget = this, StaysOpen = false };
             _popup.Closed += (o, e) => IsOpen = false;
+            // The items take the menu's data context (the commands they are bound to) through the popup.
+            AddLogicalChild(_popup);
         }
 
         public IList Items { get; }

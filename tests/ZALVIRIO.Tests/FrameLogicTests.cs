@@ -1,4 +1,5 @@
 using System;
+using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -7,6 +8,7 @@ using Newtonsoft.Json;
 using Xunit;
 using ZALVIRIO.Core;
 using ZALVIRIO.Semantic;
+using ZALVIRIO.Semantic.Collections;
 using ZALVIRIO.Semantic.Core;
 using ZALVIRIO.Storage;
 
@@ -120,6 +122,64 @@ namespace ZALVIRIO.Tests
         }
 
         [Fact]
+        public void CanvasIsGivenWhatTheSpaceShowsAndTheLinksBetweenByTheirPlaceInTheLists()
+        {
+            using var env = new TestEnvironment();
+            var sim = env.CreateSystemInformationModel();
+            var model = NewSpace(env, sim);
+            var deleted = Note("Deleted", new Rect(0, 400, 100, 100));
+            var shown = Note("Shown", new Rect(0, 0, 100, 100));
+            var linked = Note("Linked", new Rect(300, 0, 100, 100));
+            var unpinned = Note("Unpinned", new Rect(0, 200, 100, 100));
+            var hidden = Note("Hidden", new Rect(200, 200, 100, 100));
+            hidden.IsHidden = true;
+            var filtered = Note("Filtered", new Rect(400, 200, 100, 100));
+            var held = Note("Held", new Rect(600, 200, 100, 100));
+            held.HoldingListId = Guid.NewGuid().ToString();
+            foreach (var entity in new[] { deleted, shown, linked, unpinned, hidden, filtered, held })
+                model.Add(entity);
+            linked.AddRelatedEntity(shown, "Knows");
+            ISpatialItemsSource canvasItems = model.Entities;
+            int invalidated = 0;
+            canvasItems.QueryInvalidated += (s, e) => invalidated++;
+
+            deleted.Delete();
+            unpinned.Unpin();
+            filtered.ShowInSpace = false;
+            Assert.Equal(3, invalidated);
+            var view = new Rect(-50, -50, 1000, 1000);
+            IEntity[] Shown() => canvasItems.Query(view).Select(i => (IEntity)((IList)model.Entities)[i]).OrderBy(e => e.Title).ToArray();
+            Assert.Equal(new IEntity[] { linked, shown }, Shown());
+            ISpatialItemsSource links = model.Relationships;
+            var link = (RelationData)((IList)model.Relationships)[Assert.Single(links.Query(view))];
+            Assert.Same(linked, link.Source);
+            Assert.Same(shown, link.Target);
+
+            sim.PerformCleanup();
+            Assert.Equal(new IEntity[] { linked, shown }, Shown());
+        }
+
+        [Fact]
+        public void EntityDroppedAgainFindsTheProxyItHasInTheSpace()
+        {
+            using var env = new TestEnvironment();
+            var sim = env.CreateSystemInformationModel();
+            var appSpace = new Model(sim, new ModelConfiguration(), ModelKind.ZSpace) { Id = Guid.NewGuid().ToString() };
+            sim.Models.Add(appSpace);
+            var kind = Note("Sailor", Rect.Empty);
+            appSpace.Add(kind);
+            var model = NewSpace(env, sim);
+            var proxy = Note("Sailor", new Rect(0, 0, 100, 100));
+            model.Add(proxy);
+            proxy.AddRelatedEntity(kind, "SameEntity", isPredicted: true);
+
+            var dropped = kind.ToEntityRef();
+
+            // How the Frame looks for the proxy of a dropped entity before it makes one.
+            Assert.Same(proxy, model.Entities.Single(en => en.Related.Any(ef => ef.EntityId == dropped.EntityId && ef.ModelId == dropped.ModelId && ef.Relation == dropped.Relation)));
+        }
+
+        [Fact]
         public void ChangesReachingTheSpaceFromItsStoreAreTold()
         {
             using var env = new TestEnvironment();
@@ -138,7 +198,8 @@ namespace ZALVIRIO.Tests
 
             var notification = told.Single();
             Assert.Equal(note.Id, notification.EntityId);
-            Assert.Equal(model.Id, notification.SpaceId);
+            Assert.Equal(note.Id, notification.Data);
+            Assert.Equal(model.BaseFolder, notification.SpaceId);
             Assert.Equal("Shared note, edited", model.GetEntityById(note.Id).Title);
         }
     }

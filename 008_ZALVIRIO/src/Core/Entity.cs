@@ -297,5 +297,8 @@ namespace ZALVIRIO.Core
 
         /// <summary>Whether the entity stands for the user of this program.</summary>
         public static bool IsCurrentUser(this IEntity entity) => entity.IsUserIdentifactor() && entity.Id == CurrentModelContext.UID?.EntityId;
+
+        /// <summary>Whether the canvas shows the entity where it stands: it is pinned, not hidden or filtered out, and no list holds it.</summary>
+        public static bool IsShownInSpace(this IEntity entity) => !entity.IsNotInSpace && !entity.IsHidden && entity.ShowInSpace && !entity.IsPartOfList;
     }
 }

@@ -40,8 +40,8 @@ namespace ZALVIRIO
 
     public static class EntityExtensions
     {
-        /// <summary>A reference to the entity in its model.</summary>
+        /// <summary>A reference to the entity in its model, as the entity itself ("SameEntity"): the relation its proxy in another space keeps to it.</summary>
         public static EntityRef ToEntityRef(this IEntity entity)
-            => new EntityRef { EntityId = entity.Id, ModelId = entity.ModelContext?.Id, Confidence = 1.0, State = EntityFragmentState.Connected };
+            => new EntityRef { EntityId = entity.Id, ModelId = entity.ModelContext?.Id, Relation = "SameEntity", Confidence = 1.0, State = EntityFragmentState.Connected };
     }
 }

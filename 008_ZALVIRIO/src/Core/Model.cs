@@ -133,6 +133,9 @@ namespace ZALVIRIO.Core
             {
                 if (FireChanged)
                     EntityChanged?.Invoke(entity, e.PropertyName);
+                // A filter shows or hides the entity without saving it.
+                if (e.PropertyName == nameof(IEntity.ShowInSpace))
+                    Entities.NotifyQueryInvalidated();
             };
             LookupIdEntity.Add(entity.Id, entity);
             Entities.Add(entity);
@@ -278,7 +281,7 @@ namespace ZALVIRIO.Core
         }
 
         private void Notify(IEntity entity)
-            => OnNotify?.Invoke(new Notification(entity.Title, entity.Id, Id, entity.Title, entity.SemanticAction)
+            => OnNotify?.Invoke(new Notification(entity.Title, entity.Id, BaseFolder, entity.Id, entity.SemanticAction)
             {
                 UIdOwner = ((ITimelined)entity).UIdOwner?.EntityId,
                 UIdChanger = entity.UIdChanger?.EntityId
@@ -432,9 +435,14 @@ namespace ZALVIRIO.Core
             DTLastSave = DateTime.UtcNow;
             if (!entity.IsLive)
                 OnEntityDeleted?.Invoke(entity, EventArgs.Empty);
-            // The indexer saves what it found with these two actions; those saves need no new indexing.
+            // The indexer saves what it found with these two actions; those saves need no new indexing and show
+            // nothing new. Any other save may show or hide the entity (unpinned, hidden, deleted, put in a list) or a link.
             if ((semanticAction & (SemanticActionKinds.TextExtractionPipelineCompleted | SemanticActionKinds.TextExtractionPipelineFailed)) == 0)
+            {
                 (SIM as SystemInformationModel)?.FullTextSearchIndexer?.TryUpdateIndex(entity);
+                Entities.NotifyQueryInvalidated();
+                _relationships?.NotifyQueryInvalidated();
+            }
         }
     }
 }

@@ -438,6 +438,12 @@ namespace ZALVIRIO.Core
                     model.Entities.Remove(dead);
                     model.LookupIdEntity.Remove(dead.Id);
                 }
+                // An entity's index is its place in the collection, which the canvas asks for by that index.
+                for (int i = 0; i < model.Entities.Count; i++)
+                {
+                    model.Entities[i].Index = i;
+                    model.Entities.Reindex(model.Entities[i]);
+                }
                 model.Save(true);
             }
         }

@@ -585,13 +585,15 @@ namespace ZALVIRIO.WPF
         public event FilterByChangedEventHandler FilterByChanged;
 
         /// <summary>
-        /// This forwards the dependency property change to the CLR event, passing the frame as the
-        /// sender.
+        /// This names the window after the filter and forwards the dependency property change to the CLR event,
+        /// passing the frame as the sender.
         /// </summary>
         private static void FilterByChangedInternally(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             var frame = d as Frame;
             if (frame == null) return;
+            // Requires the frame to be inside a Window whenever FilterBy changes.
+            Window.GetWindow(frame).Title = frame.FilterBy.ToString();
             if (frame.FilterByChanged != null)
                 frame.FilterByChanged(d, e);
         }

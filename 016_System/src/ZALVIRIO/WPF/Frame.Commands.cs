@@ -163,14 +163,25 @@ namespace ZALVIRIO.WPF
             entity.SaveChanges(SemanticActionKinds.UpdateKeyDateInformation);
         }
 
+        /// <summary>Shows the entity's details and properties in a window of their own, over the owner, else over the main window.</summary>
         public void DoEntityShowProperties(IEntity entity, Window owner = null)
         {
             entity = entity ?? CommandTargets().FirstOrDefault();
+            DoMenuHide(this, null);
             if (entity == null)
                 return;
-            DoSelectEntity(entity);
-            entityDetailsPanel.DataContext = new List<IEntity> { entity };
-            entityDetailsPanel.Visibility = Visibility.Visible;
+            if (entity.ModelContext == Model)
+                DoSelectEntity(entity);
+            var window = new Window { Owner = owner ?? ParentWindow, Title = entity.Title, Width = 380, Height = 640, WindowStartupLocation = WindowStartupLocation.CenterOwner };
+            var panel = new System.Windows.Controls.Panels.EntityDetailsPanel { ParentWindow = window };
+            // The panel clears what it shows when it is loaded, so it is given the entity after that.
+            panel.Loaded += (s, e) =>
+            {
+                panel.DataContext = new List<IEntity> { entity };
+                panel.Expand();
+            };
+            window.Content = panel;
+            window.Show();
         }
 
         internal void ShowEntitySemanticProperties(IEntity entity, Window owner) => DoEntityShowProperties(entity, owner);
@@ -212,6 +223,18 @@ namespace ZALVIRIO.WPF
         {
             entity = (sender as FrameworkElement)?.DataContext as IEntity;
             return entity != null;
+        }
+
+        /// <summary>Makes a new empty space, named in the space dialog, and goes to it.</summary>
+        public void DoSpaceAddEmptySpace(object sender, RoutedEventArgs e)
+        {
+            DoMenuHide(sender, e);
+            var dialog = new ZALVIRIO.WPF.Configuration.Controls.AddSpaceDialog(false) { Owner = ParentWindow };
+            if (!dialog.ShowDialog().GetValueOrDefault())
+                return;
+            string spaces = Directory.CreateDirectory(Path.Combine(ZALVIRIO.Configuration.Settings.ConfigurationManager.RootFolderPath, "Spaces")).FullName;
+            string path = ZALVIRIO.Configuration.Settings.ConfigurationManager.GetValidSpacePath(spaces, dialog.SpaceName);
+            DoNavigateToSpace(CreateNewSpace(dialog.SpaceName, path, path, null, InputType.Mouse), null);
         }
 
         /// <summary>A new space of the user in the root model, with its own folder and model.</summary>
@@ -267,10 +290,15 @@ namespace ZALVIRIO.WPF
                 Process.Start("explorer.exe", Model.BaseFolder);
         }
 
-        public void DoLassoSelection(object sender, RoutedEventArgs e) => SwitchOnLassoSelectionMode();
+        public void DoLassoSelection(object sender, RoutedEventArgs e)
+        {
+            DoMenuHide(sender, e);
+            SwitchOnLassoSelectionMode();
+        }
 
         public void DoFind(object sender, RoutedEventArgs e)
         {
+            DoMenuHide(sender, e);
             if (OnDoFind != null) OnDoFind();
             else DoFocusOnSearch();
         }
@@ -288,6 +316,7 @@ namespace ZALVIRIO.WPF
 
         public void DoShowStats(object sender, RoutedEventArgs e)
         {
+            DoMenuHide(sender, e);
             MessageBox.Show(
                 "Items in this space: " + Model.Entities.Count(en => en.IsLive) + Environment.NewLine +
                 "Topics: " + Model.VisualClusters.Count + Environment.NewLine +

@@ -347,7 +347,7 @@ namespace ZALVIRIO.WPF
 
 		private static ObservableDictionary<object, string> _selectedAccountItems = new ObservableDictionary<object, string>();
 
-		private static ObservableDictionary<object, string> _availableKinds = new ObservableDictionary<object, string>();
+		private static ObservableDictionary<object, string> _availableKinds;
 
 		private static ObservableDictionary<object, string> _selectedKinds = new ObservableDictionary<object, string>();
 

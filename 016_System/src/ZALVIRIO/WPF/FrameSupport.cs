@@ -106,12 +106,8 @@ namespace System.Windows.Controls
 {
     public static class ZoomableCanvasExtensions
     {
-        /// <summary>Where the mouse is over the canvas, in the units of its content.</summary>
-        public static Point GetCorrectPosition(this ZoomableCanvas canvas)
-        {
-            var p = Mouse.GetPosition(canvas);
-            return new Point((p.X + canvas.Offset.X) / canvas.Scale, (p.Y + canvas.Offset.Y) / canvas.Scale);
-        }
+        /// <summary>Where the mouse is over the canvas, in the units of its content: the canvas's own transform (its scale and offset) makes it so.</summary>
+        public static Point GetCorrectPosition(this ZoomableCanvas canvas) => Mouse.GetPosition(canvas);
     }
 }
 

@@ -85,6 +85,7 @@ namespace System.Windows.Controls
             }
             LastSearchResults = _sim.Search(_externalSearch, _maxResults).Keys.ToList();
             ShowResults();
+            ShowSearchResults();
             OnSearch?.Invoke(true, _externalSearch);
             SearchResultsRetrieved?.Invoke();
         }

@@ -7,15 +7,11 @@ using ZALVIRIO.Core;
 namespace ZALVIRIO.Semantic.Spatial.Collections
 {
     /// <summary>A collection of entities indexed by their place, which a zoomable canvas queries for what is in view.</summary>
-    public interface ISpatialRangeObservableCollection<T>
+    public interface ISpatialRangeObservableCollection<T> : ZALVIRIO.Semantic.Collections.ISpatialItemsSource
     {
-        Rect Extent { get; }
         double Scale { get; set; }
         IPriorityQuadTree<Tuple<int, IEntity, Rect>> SpatialIndex { get; set; }
-        IEnumerable<int> Query(Rect bounds);
         List<IEntity> GetEntitiesWithinViewbox(Rect bounds);
         List<int> GetEntitiesIndicesWithinViewbox(Rect bounds);
-        event EventHandler ExtentChanged;
-        event EventHandler QueryInvalidated;
     }
 }

@@ -58,10 +58,10 @@ namespace System.Semantic.Spatial.Collections
                     qi.Add(item);
             }
 
-            // Only entities that are both live and renderable are returned.
+            // Only entities that are both live and renderable, and shown in the space, are returned.
             foreach (var item in qi)
                 if (item.Item2.IsLive)
-                    if (item.Item2.IsRenderable)
+                    if (item.Item2.IsRenderable && item.Item2.IsShownInSpace())
                         entities.Add(item.Item2);
 
             return entities;
@@ -82,7 +82,7 @@ namespace System.Semantic.Spatial.Collections
 
             foreach (var item in qi)
                 if (item.Item2.IsLive)
-                    if (item.Item2.IsRenderable)
+                    if (item.Item2.IsRenderable && item.Item2.IsShownInSpace())
                         indices.Add(item.Item1);
 
             return indices;
@@ -95,6 +95,9 @@ namespace System.Semantic.Spatial.Collections
         public event EventHandler ExtentChanged;
 
         public event EventHandler QueryInvalidated;
+
+        /// <summary>Tells the canvas that what its query answers may have changed: an entity was shown, hidden or moved.</summary>
+        public void NotifyQueryInvalidated() => QueryInvalidated?.Invoke(this, EventArgs.Empty);
 
         #endregion
 

@@ -695,6 +695,13 @@ namespace System.Windows.Controls.Panels
             }
         }
 
+        /// <summary>Opens the pane, as its toggle button does.</summary>
+        internal void Expand()
+        {
+            if (!_entityDetailsPaneVisible)
+                toggleVisibilityStateButton_Click(this, null);
+        }
+
         private void HideEntityDetailsPane()
         {
             this.BeginStoryboard((Storyboard)this.Resources["collapseStoryBoard"]);
