@@ -48,13 +48,17 @@ namespace ZALVIRIO.WPF
                     _frame.DoTapOnNotification(this, _frame.Notifications.FirstOrDefault(n => n.Data == id));
             };
             // Closing ends the program through the Frame's shutdown (apps, stores, window placement), which closes
-            // the window again once this close is over.
+            // the window again once this close is over; a close made by that shutdown itself can't be held back.
             Closing += (s, e) =>
             {
                 if (_shuttingDown)
                     return;
                 _shuttingDown = e.Cancel = true;
-                Dispatcher.BeginInvoke(new Action(() => _frame.DoShutdown(this, null)));
+                Dispatcher.BeginInvoke(new Action(() =>
+                {
+                    if (IsVisible)
+                        _frame.DoShutdown(this, null);
+                }));
             };
             Content = _frame;
         }

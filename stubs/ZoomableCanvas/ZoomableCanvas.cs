@@ -106,6 +106,13 @@ namespace System.Windows.Controls
             }
         }
 
+        // A larger canvas shows more of the content.
+        protected override void OnRenderSizeChanged(SizeChangedInfo sizeInfo)
+        {
+            base.OnRenderSizeChanged(sizeInfo);
+            InvalidateMeasure();
+        }
+
         // The source may tell from another thread.
         private void OnQueryInvalidated(object sender, EventArgs e) => Dispatcher.BeginInvoke(new Action(InvalidateMeasure));
 
