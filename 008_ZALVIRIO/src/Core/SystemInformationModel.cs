@@ -342,7 +342,7 @@ namespace ZALVIRIO.Core
 
         /// <summary>Makes the space saved most recently the current model.</summary>
         public void SetLastChangedModelAsCurrent()
-            => CurrentModel = Models.Where(m => !m.IsRoot && !m.IsAppSpace).OrderByDescending(m => m.DTLastSave).FirstOrDefault() ?? CurrentModel;
+            => CurrentModel = Models.Where(m => !m.IsAppSpace).OrderByDescending(m => m.DTLastSave).FirstOrDefault() ?? CurrentModel;
 
         /// <summary>The entity in the root model that stands for the space with the given id.</summary>
         public IEntity GetEntityOfSpace(string modelId) => Models.FirstOrDefault(m => m.Id == modelId)?.SpaceEntity ?? RootModel?.GetEntityById(modelId);
@@ -440,10 +440,11 @@ namespace ZALVIRIO.Core
                 }
                 // An entity's index is its place in the collection, which the canvas asks for by that index.
                 for (int i = 0; i < model.Entities.Count; i++)
-                {
-                    model.Entities[i].Index = i;
-                    model.Entities.Reindex(model.Entities[i]);
-                }
+                    if (model.Entities[i].Index != i)
+                    {
+                        model.Entities[i].Index = i;
+                        model.Entities.Reindex(model.Entities[i]);
+                    }
                 model.Save(true);
             }
         }

@@ -320,7 +320,7 @@ namespace ZALVIRIO.WPF
             MessageBox.Show(
                 "Items in this space: " + Model.Entities.Count(en => en.IsLive) + Environment.NewLine +
                 "Topics: " + Model.VisualClusters.Count + Environment.NewLine +
-                "Spaces: " + _SIM.Models.Count(m => !m.IsRoot) + Environment.NewLine +
+                "Spaces: " + _SIM.Models.Count + Environment.NewLine +
                 "Items in the full-text index: " + _SIM.FullTextSearchIndexer?.TotalIndexedEntitiesCount + Environment.NewLine +
                 "Started in " + _SIM.BootTime.ToString("0.0") + " s", "DalviRia");
         }
