@@ -23,12 +23,9 @@ namespace ZALVIRIO.Tests
             return sim;
         }
 
-        private static Entity AddFile(TestEnvironment env, SystemInformationModel sim, string path)
-        {
-            var file = new Entity(Guid.NewGuid().ToString(), Path.GetFileName(path), DateTime.UtcNow, new Rect(0, 0, 100, 100), "DalviRia.Kinds.File") { Uri = path };
-            sim.Models[0].Add(file);
-            return file;
-        }
+        /// <summary>Links the file into the space the way a drop and Local Folders do.</summary>
+        private static IEntity AddFile(TestEnvironment env, SystemInformationModel sim, string path)
+            => sim.Models[0].AddEntityLinkToFile(path, Path.GetFileName(path), string.Empty, null, new Rect(0, 0, 100, 100), sim.Dispatcher, null, false, false, true);
 
         [Fact]
         public void PictureFileIsClassifiedAsAPicture()

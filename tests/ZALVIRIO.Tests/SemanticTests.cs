@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Windows;
 using Xunit;
 using ZALVIRIO.Core;
@@ -43,13 +44,22 @@ namespace ZALVIRIO.Tests
             var other = new List<IEntity>();
             var entity = new Entity(Guid.NewGuid().ToString(), "Report", DateTime.UtcNow, new Rect(0, 0, 10, 10), "DalviRia.Kinds.File");
 
-            Assert.True(sim.SemanticPipelineProcessor.Subscribe(e => { lock (received) received.Add(e); }, "/Incoming/Files/Generic/", "Test Subscriber"));
+            bool handedOn = false;
+            Assert.True(sim.SemanticPipelineProcessor.Subscribe(e =>
+            {
+                lock (received) received.Add(e);
+                // As a processor that saves on the UI thread: it publishes from another thread and waits for it.
+                var publisher = new Thread(() => sim.SemanticPipelineProcessor.Publish(e, "/Classifications/Kinds/", "Tests"));
+                publisher.Start();
+                handedOn = publisher.Join(5000);
+            }, "/Incoming/Files/Generic/", "Test Subscriber"));
             sim.SemanticPipelineProcessor.Subscribe(e => { lock (other) other.Add(e); }, "/Classifications/Kinds/", "Other Subscriber");
             sim.SemanticPipelineProcessor.Publish(entity, "/incoming/files/generic/", "Tests");
 
-            Assert.True(TestEnvironment.WaitFor(() => { lock (received) return received.Count == 1; }));
-            Assert.Same(entity, received[0]);
-            Assert.Empty(other);
+            Assert.True(TestEnvironment.WaitFor(() => { lock (other) return other.Count == 1; }));
+            Assert.True(handedOn);
+            Assert.Same(entity, received.Single());
+            Assert.Same(entity, other.Single());
         }
 
         [Fact]

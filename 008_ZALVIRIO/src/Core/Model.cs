@@ -192,7 +192,7 @@ namespace ZALVIRIO.Core
             // The canvas is bound to the entities, so they change on the thread of the dispatcher that is given.
             Action add = () => { if (save) Add(entity); else AddToCollections(entity); };
             if (dispatcher != null && !dispatcher.CheckAccess())
-                dispatcher.Invoke(add);
+                dispatcher.Invoke((Delegate)add);
             else
                 add();
             return entity;

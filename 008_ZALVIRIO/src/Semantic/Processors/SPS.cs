@@ -367,7 +367,7 @@ namespace ZALVIRIO.Semantic.Processors
         {
             if (topicEntity != null)
             {
-                // Publishers enqueue from any thread; the loop drains under the same lock.
+                // Publishers enqueue from any thread; the loop dequeues under the same lock.
                 lock (ToAdd)
                 {
                     ToAdd.Enqueue(topicEntity);
@@ -420,13 +420,15 @@ namespace ZALVIRIO.Semantic.Processors
                     continue;
                 }
 
-                // The lock is held for the whole drain, so callbacks run while Add callers block;
-                // a callback that publishes from another thread waits until the drain ends.
-                lock (ToAdd)
+                // The lock is held only to take an entity, so a callback may publish, or wait on a
+                // thread that publishes, while it runs.
+                if (ToAdd.Count > 0)
                 {
                     while (ToAdd.Count > 0)
                     {
-                        var topicEntity = ToAdd.Dequeue();
+                        TopicEntity topicEntity;
+                        lock (ToAdd)
+                            topicEntity = ToAdd.Dequeue();
                         var subscribers = processor.Subscribers
                             .Where(s => s.Topic.ToLowerInvariant() == topicEntity.Topic.ToLowerInvariant())
                             .ToList();

@@ -366,6 +366,7 @@ namespace ZALVIRIO.WPF
 
                 applicationsPanel.Visibility = Visibility.Visible;
                 InitAppsPane();
+                InitWelcomeScreen();
 
                 DateTime Step14Done = DateTime.UtcNow;
                 SpanSoFar = Step14Done - Step11Done;

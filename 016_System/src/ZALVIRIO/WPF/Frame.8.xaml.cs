@@ -423,7 +423,7 @@ namespace ZALVIRIO.WPF
 
         private void FullTextSearchIndexer_PropertyChanged(object sender, PropertyChangedEventArgs e)
         {
-            UpdateSearchCountStatus();
+            Dispatcher.BeginInvoke(new Action(UpdateSearchCountStatus));
         }
 
         private void backButtonFromOptionsMenu_Click(object sender, RoutedEventArgs e)
