@@ -51,7 +51,7 @@ namespace Syncfusion.Windows.Controls.Input
 
 namespace Syncfusion.Windows.Controls.Navigation
 {
-    /// <summary>A menu around a point, shown as a popup of its items while IsOpen.</summary>
+    /// <summary>A menu around a point, shown as a popup of its items while IsOpen (its owner closes it).</summary>
     [ContentProperty(nameof(Items))]
     public class SfRadialMenu : Control
     {
@@ -64,7 +64,7 @@ namespace Syncfusion.Windows.Controls.Navigation
         public SfRadialMenu()
         {
             Items = new UIElementCollectionHost(_panel);
-            _popup = new Popup { Child = new Border { Child = _panel, Background = System.Windows.Media.Brushes.White }, PlacementTarget = this, StaysOpen = false };
+            _popup = new Popup { Child = new Border { Child = _panel, Background = System.Windows.Media.Brushes.White }, PlacementTarget = this, StaysOpen = true };
             _popup.Closed += (o, e) => IsOpen = false;
             // The items take the menu's data context (the commands they are bound to) through the popup.
             AddLogicalChild(_popup);

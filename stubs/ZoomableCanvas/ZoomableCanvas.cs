@@ -3,12 +3,14 @@
 // visible part of the content (ActualViewbox) is Offset/Scale wide ActualSize/Scale. When the list's items source is
 // one of the program's spatial collections (ISpatialItemsSource), only the items its Query returns for the visible
 // part are realized, and they are queried again when the view moves or the source says its answer changed; any other
-// source has all its items realized. It does not virtualize beyond that.
+// source has all its items realized. It does not virtualize beyond that. A child whose Canvas.Left/Top changes is
+// arranged again at its new place.
 namespace System.Windows.Controls
 {
     using System.Collections;
     using System.Collections.Generic;
     using System.Collections.Specialized;
+    using System.ComponentModel;
     using System.Linq;
     using System.Windows.Controls.Primitives;
     using System.Windows.Media;
@@ -124,6 +126,27 @@ namespace System.Windows.Controls
                 && args.ItemUICount > 0)
                 RemoveInternalChildRange(position.Index, args.ItemUICount);
         }
+
+        // The children stand at their Canvas.Left/Top, which only a Canvas parent is told of: the panel follows them itself.
+        private static readonly DependencyPropertyDescriptor[] PositionProperties =
+        {
+            DependencyPropertyDescriptor.FromProperty(Canvas.LeftProperty, typeof(UIElement)),
+            DependencyPropertyDescriptor.FromProperty(Canvas.TopProperty, typeof(UIElement))
+        };
+
+        protected override void OnVisualChildrenChanged(DependencyObject visualAdded, DependencyObject visualRemoved)
+        {
+            base.OnVisualChildrenChanged(visualAdded, visualRemoved);
+            foreach (var property in PositionProperties)
+            {
+                if (visualAdded != null)
+                    property.AddValueChanged(visualAdded, OnChildMoved);
+                if (visualRemoved != null)
+                    property.RemoveValueChanged(visualRemoved, OnChildMoved);
+            }
+        }
+
+        private void OnChildMoved(object sender, EventArgs e) => InvalidateArrange();
 
         protected override Size ArrangeOverride(Size arrangeSize)
         {

@@ -43,7 +43,7 @@ namespace ZALVIRIO.Tests
             Assert.Equal(new IEntity[] { note }, model.GetEntitiesAt(new Point(150, 150)));
 
             note.ZPos = new Rect(1000, 1000, 100, 100);
-            model.TryUpdateSpatialIndex(note);
+            note.SaveChanges(SemanticActionKinds.Forward);
             Assert.Empty(model.GetEntitiesAt(new Point(150, 150)));
             Assert.Equal(new[] { note.Index }, model.Entities.Query(new Rect(990, 990, 50, 50)));
             Assert.Equal(new[] { note }, moved);

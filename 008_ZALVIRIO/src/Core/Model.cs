@@ -435,6 +435,9 @@ namespace ZALVIRIO.Core
             DTLastSave = DateTime.UtcNow;
             if (!entity.IsLive)
                 OnEntityDeleted?.Invoke(entity, EventArgs.Empty);
+            // A move is saved as Forward: the entity is found at its new place from then on.
+            if ((semanticAction & SemanticActionKinds.Forward) != 0)
+                TryUpdateSpatialIndex(entity);
             // The indexer saves what it found with these two actions; those saves need no new indexing and show
             // nothing new. Any other save may show or hide the entity (unpinned, hidden, deleted, put in a list) or a link.
             if ((semanticAction & (SemanticActionKinds.TextExtractionPipelineCompleted | SemanticActionKinds.TextExtractionPipelineFailed)) == 0)

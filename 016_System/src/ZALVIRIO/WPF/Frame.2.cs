@@ -558,7 +558,7 @@ public partial class Frame : UserControl, IFrame
                 // Clone the incoming entity
                 // relate incoming entity to the clone 
                 // add the clone to the current model
-                var resolvedToAddEntities = Model.Entities.Where(en => en.Related.Any(ef => ef.EntityId == item.EntityId && ef.ModelId == item.ModelId && ef.Relation == item.Relation)).ToList();
+                var resolvedToAddEntities = Model.Entities.Where(en => en.IsLive && en.Related.Any(ef => ef.EntityId == item.EntityId && ef.ModelId == item.ModelId && ef.Relation == item.Relation)).ToList();
 
                 ZALVIRIO.Core.IEntity foreignEntity = null;
 

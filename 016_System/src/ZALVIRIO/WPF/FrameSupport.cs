@@ -106,8 +106,17 @@ namespace System.Windows.Controls
 {
     public static class ZoomableCanvasExtensions
     {
-        /// <summary>Where the mouse is over the canvas, in the units of its content: the canvas's own transform (its scale and offset) makes it so.</summary>
-        public static Point GetCorrectPosition(this ZoomableCanvas canvas) => Mouse.GetPosition(canvas);
+        [System.Runtime.InteropServices.DllImport("user32.dll")]
+        private static extern bool GetCursorPos(out CursorPoint point);
+
+        private struct CursorPoint { public int X, Y; }
+
+        /// <summary>
+        /// Where the pointer is over the canvas now, in the units of its content: the canvas's own transform (its scale and
+        /// offset) makes it so. It is asked of the system, as WPF's mouse position stands still during a drag and drop.
+        /// </summary>
+        public static Point GetCorrectPosition(this ZoomableCanvas canvas)
+            => GetCursorPos(out var p) ? canvas.PointFromScreen(new Point(p.X, p.Y)) : Mouse.GetPosition(canvas);
     }
 }
 
