@@ -40,6 +40,8 @@ namespace ZALVIRIO.Apps.Dandelion {
             }
             else {
                 this.tbValueWelcomeText.Visibility = Visibility.Visible;
+                Email = String.Empty;
+                AppUserId = String.Empty;
                 this.buttonOK.IsEnabled = false;
             }
         }
@@ -54,6 +56,7 @@ namespace ZALVIRIO.Apps.Dandelion {
                 }
             }
             else {
+                UserPassword = String.Empty;
                 this.buttonOK.IsEnabled = false;
             }
         }
