@@ -35,6 +35,8 @@ namespace ZALVIRIO.Apps.Dandelion
 
         private Point itemMouseDragStartPoint;
 
+        private bool isDraggingEntities;
+
         [DllImport("user32.dll")]
         private static extern uint GetMessageExtraInfo();
         private void foundDandelionEntitiesListView_PreviewMouseDown(object sender, MouseButtonEventArgs e)
@@ -130,35 +132,43 @@ namespace ZALVIRIO.Apps.Dandelion
                     Math.Abs(diff.Y) > SystemParameters.MinimumVerticalDragDistance)
                 {
                     var item = uielement.TryFindParent<ListViewItem>();
-                    if (item == null)
+                    if (item == null || isDraggingEntities)
                         return;
 
-                    var entities = new List<EntityRef>();
-                    foreach (var item_ in entitiesListView.SelectedItems)
+                    isDraggingEntities = true;
+                    try
                     {
-                        if (!(item_ is DandelionEntity dandelionEntity))
-                            continue;
+                        var entities = new List<EntityRef>();
+                        foreach (var item_ in entitiesListView.SelectedItems.Cast<object>().ToList())
+                        {
+                            if (!(item_ is DandelionEntity dandelionEntity))
+                                continue;
 
-                        // Each selected entity is resolved in turn with an await. Any for which no
-                        // workspace entity comes back is left out, so the payload may be empty yet
-                        // the drag still starts.
-                        var iTuple = await dandelionApp.Processor.GetOrCreateEntityFromDandelionEntity(XRayedEntity, dandelionApp.Id.ToString(), dandelionEntity);
-                        if (iTuple.Item2 == null)
-                            continue;
-                        entities.Add(iTuple.Item2.ToEntityRef());
+                            // Each selected entity is resolved in turn with an await. Any for which no
+                            // workspace entity comes back is left out, so the payload may be empty yet
+                            // the drag still starts.
+                            var iTuple = await dandelionApp.Processor.GetOrCreateEntityFromDandelionEntity(XRayedEntity, dandelionApp.Id.ToString(), dandelionEntity);
+                            if (iTuple.Item2 == null)
+                                continue;
+                            entities.Add(iTuple.Item2.ToEntityRef());
+                        }
+
+                        var container = new UnifiedListSearchToZoomableSpaceDragDropContainer();
+                        container.Action = DataAction.Create;
+                        container.InputType = InputType.Mouse;
+                        container.EntityReferences = entities;
+                        var dragData = new DataObject(DataFormats.UnifiedListSearchToZoomableSpaceDragDropContainer, container);
+
+                        // DoDragDrop blocks until the drop finishes or is cancelled, so the selection
+                        // is cleared only afterwards.
+                        DragDrop.DoDragDrop(entitiesListView, dragData, DragDropEffects.Move);
+
+                        entitiesListView.SelectedItems.Clear(); //make it a good experience.
                     }
-
-                    var container = new UnifiedListSearchToZoomableSpaceDragDropContainer();
-                    container.Action = DataAction.Create;
-                    container.InputType = InputType.Mouse;
-                    container.EntityReferences = entities;
-                    var dragData = new DataObject(DataFormats.UnifiedListSearchToZoomableSpaceDragDropContainer, container);
-
-                    // DoDragDrop blocks until the drop finishes or is cancelled, so the selection
-                    // is cleared only afterwards.
-                    DragDrop.DoDragDrop(entitiesListView, dragData, DragDropEffects.Move);
-
-                    entitiesListView.SelectedItems.Clear(); //make it a good experience.
+                    finally
+                    {
+                        isDraggingEntities = false;
+                    }
                 }
             }
         }
@@ -521,7 +531,7 @@ namespace ZALVIRIO.Apps.Dandelion
                 // The first entity wins over a later one whose title differs only in case, so
                 // "Paris" then "PARIS" keeps one row. Rows with a null or empty title are never
                 // matched.
-                bool exists = foundEntities.Where(f => string.IsNullOrEmpty(f.Title) == false).Any(f => f.Title.ToLowerInvariant() == de.Title.ToLowerInvariant());
+                bool exists = foundEntities.Where(f => string.IsNullOrEmpty(f.Title) == false).Any(f => f.Title.ToLowerInvariant() == de.Title?.ToLowerInvariant());
                 if (!exists)
                 {
                     foundEntities.Add(de);
@@ -596,7 +606,7 @@ namespace ZALVIRIO.Apps.Dandelion
                 // Same kind filter and case-insensitive title deduplication as the X-Ray path.
                 if (de.ZetaKind == "owl:Thing")
                     continue;
-                bool exists = foundEntities.Where(f => string.IsNullOrEmpty(f.Title) == false).Any(f => f.Title.ToLowerInvariant() == de.Title.ToLowerInvariant());
+                bool exists = foundEntities.Where(f => string.IsNullOrEmpty(f.Title) == false).Any(f => f.Title.ToLowerInvariant() == de.Title?.ToLowerInvariant());
                 if (!exists)
                 {
                     foundEntities.Add(de);
