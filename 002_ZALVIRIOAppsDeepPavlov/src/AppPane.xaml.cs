@@ -20,6 +20,7 @@ namespace ZALVIRIO.Apps.DeepPavlov
         private         ZALVIRIO.Configuration.Settings.IAppAccount appAccount;
         private   readonly DeepPavlovEntityExtractionMelneVex   DeepPavlovApp;
         private                                      bool   _DeepPavlovPaneVisible;
+        private                                      bool   entityDragInProgress;
         #endregion
 
         #region Event Handlers
@@ -106,9 +107,11 @@ namespace ZALVIRIO.Apps.DeepPavlov
                 {
                     var lbi2 = uielement.TryFindParent<ListViewItem>();
                     if (lbi2 == null) return;
+                    if (entityDragInProgress) return;
+                    entityDragInProgress = true;
 
                     List<ZALVIRIO.Semantic.EntityRef> entities = new List<ZALVIRIO.Semantic.EntityRef>();
-                    foreach (var item in entitiesListView.SelectedItems)
+                    foreach (var item in entitiesListView.SelectedItems.Cast<object>().ToList())
                     {
                         var DeepPavlovEntity = item as ZALVIRIO.Apps.DeepPavlov.Schemas.DPELEntity;
                         if (DeepPavlovEntity == null) continue;
@@ -135,6 +138,7 @@ namespace ZALVIRIO.Apps.DeepPavlov
                     System.Windows.DragDrop.DoDragDrop(entitiesListView, dragData, System.Windows.DragDropEffects.Move);
 
                     entitiesListView.SelectedItems.Clear();
+                    entityDragInProgress = false;
                 }
             }
         }
@@ -273,6 +277,10 @@ namespace ZALVIRIO.Apps.DeepPavlov
                     FTEState = FullTextExtractionStates.FullTextExtractedFailed;
                 }
             }
+            else
+            {
+                FTEState = FullTextExtractionStates.FullTextExtractedFailed;
+            }
             if (FTEState == FullTextExtractionStates.FullTextExtractedSuccess)
             {
                 foundEntitiesTitleTextBlock.Text = "Looking for entities inside...";
@@ -398,7 +406,7 @@ namespace ZALVIRIO.Apps.DeepPavlov
                     // empty titles are never matched as existing.
                     var exists = foundEntities
                         .Where(f => !string.IsNullOrEmpty(f.Title))
-                        .Any(f => f.Title.ToLowerInvariant() == dpe.Title.ToLowerInvariant());
+                        .Any(f => f.Title.ToLowerInvariant() == dpe.Title?.ToLowerInvariant());
                     if (!exists)
                     {
                         foundEntities.Add(dpe);
@@ -422,7 +430,7 @@ namespace ZALVIRIO.Apps.DeepPavlov
                                 {
                                     var exists2 = foundEntities
                         .Where(f => !string.IsNullOrEmpty(f.Title))
-                        .Any(f => f.Title.ToLowerInvariant() == dpe2.Title.ToLowerInvariant());
+                        .Any(f => f.Title.ToLowerInvariant() == dpe2.Title?.ToLowerInvariant());
                                     if (!exists2)
                                     {
                                         foundEntities.Add(dpe2);
