@@ -31,6 +31,7 @@ namespace ZALVIRIO.Apps.OntologyApp
         private readonly OntologyMelneVex OntologyApp;
         private ZALVIRIO.Configuration.Settings.IAppAccount appAccount;
         private bool _OntologyAppPaneVisible = false;
+        private bool _dragInProgress = false;
         private ICollectionView? treeCollectionView;
 
         #endregion Fields
@@ -216,15 +217,19 @@ namespace ZALVIRIO.Apps.OntologyApp
                 if (Math.Abs(diff.X) > SystemParameters.MinimumHorizontalDragDistance ||
                     Math.Abs(diff.Y) > SystemParameters.MinimumVerticalDragDistance)
                 {
+                    if (_dragInProgress) return;
                     var item = originalSource.TryFindParent<ListViewItem>();
                     if (item == null) return;
 
+                    _dragInProgress = true;
+                    try
+                    {
                     var entities = new List<ZALVIRIO.Semantic.EntityRef>();
 
                     // Each selected kind is turned into an entity through the store; kinds whose
                     // result carries no entity (Item2 null) are dropped, so the drag can carry
                     // fewer references than were selected, or none.
-                    foreach (var item_ in OntologyAppEntitiesListView.SelectedItems)
+                    foreach (var item_ in OntologyAppEntitiesListView.SelectedItems.Cast<object>().ToList())
                     {
                         var OntologyAppEntity = item_ as TreeNode<ZALVIRIO.Semantic.Ontology.Kind>;
                         if (OntologyAppEntity is null) continue;
@@ -257,6 +262,11 @@ namespace ZALVIRIO.Apps.OntologyApp
                     // makes the Count check above stop further drags until items are selected
                     // again.
                     OntologyAppEntitiesListView.SelectedItems.Clear();
+                    }
+                    finally
+                    {
+                        _dragInProgress = false;
+                    }
                 }
             }
         }
@@ -304,9 +314,13 @@ namespace ZALVIRIO.Apps.OntologyApp
                 if (Math.Abs(diff.X) > SystemParameters.MinimumHorizontalDragDistance ||
                     Math.Abs(diff.Y) > SystemParameters.MinimumVerticalDragDistance)
                 {
+                    if (_dragInProgress) return;
                     var item = originalSource.TryFindParent<TreeViewItem>();
                     if (item == null) return;
 
+                    _dragInProgress = true;
+                    try
+                    {
                     var entities = new List<ZALVIRIO.Semantic.EntityRef>();
 
                     // The TreeView has a single selection, so exactly one kind is dragged: the
@@ -337,6 +351,11 @@ namespace ZALVIRIO.Apps.OntologyApp
 
                     // drag set data
                     DragDrop.DoDragDrop(entitiesTreeView, dragData, DragDropEffects.Move);
+                    }
+                    finally
+                    {
+                        _dragInProgress = false;
+                    }
                 }
             }
         }
