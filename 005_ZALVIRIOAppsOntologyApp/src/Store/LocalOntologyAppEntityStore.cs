@@ -95,8 +95,7 @@ namespace ZALVIRIO.Apps.OntologyApp.Store
 			IEntity extractedEntity = await GetEntity(kind);
 	
 
-			// GetEntity returns null for zero or several matches, so both cases create a new
-			// entry.
+			// GetEntity returns null when no entry matches, so a new entry is created.
 			if (extractedEntity == null)
 			{
 				extractedEntity = CreateEntity(kind);
@@ -142,7 +141,7 @@ namespace ZALVIRIO.Apps.OntologyApp.Store
 			var copy = AppSpace.Entities.ToList();
 			found = copy.Where(e => e.Uri == kind.ShortName).ToList();
 
-			if (found.Count == 1)
+			if (found.Count > 0)
 			{
 				IEntity localOntologyAppItem = found.FirstOrDefault();
 				Log.Info("Found entity with the same ShortName:" + kind.ShortName);
