@@ -48,6 +48,8 @@ namespace ZALVIRIO.Apps.CanvasForSlack
             else
             {
                 tbValueWelcomeText.Visibility = Visibility.Visible;
+                this.Email = string.Empty;
+                this.AppUserId = string.Empty;
                 buttonOK.IsEnabled = false;
             }
         }
@@ -61,6 +63,7 @@ namespace ZALVIRIO.Apps.CanvasForSlack
             }
             else
             {
+                this.UserPassword = string.Empty;
                 buttonOK.IsEnabled = false;
             }
         }
@@ -69,7 +72,7 @@ namespace ZALVIRIO.Apps.CanvasForSlack
 
         /// <summary>
         /// Only an ok reply to the auth test makes DialogResult true. A failed check or any
-        /// exception leaves it false, and the dialog closes either way.
+        /// exception shows the error and keeps the dialog open.
         /// </summary>
         private async void buttonOK_Click(object sender, RoutedEventArgs e)
         {
@@ -114,9 +117,12 @@ namespace ZALVIRIO.Apps.CanvasForSlack
                 }));
             }
 
-            this.DialogResult = result;
+            if (result)
+            {
+                this.DialogResult = result;
 
-            this.Close();
+                this.Close();
+            }
         }
 
         private void tbSlackWorkspaceUri_TextChanged(object sender, TextChangedEventArgs e)
@@ -130,6 +136,7 @@ namespace ZALVIRIO.Apps.CanvasForSlack
             else
             {
                 tbSlackWelcomeText.Visibility = Visibility.Visible;
+                this.SlackWorkspaceUri = string.Empty;
                 buttonOK.IsEnabled = false;
             }
         }
@@ -143,13 +150,14 @@ namespace ZALVIRIO.Apps.CanvasForSlack
             }
             else
             {
+                this.SocketAPIToken = string.Empty;
                 buttonOK.IsEnabled = false;
             }
         }
 
         /// <summary>
-        /// OK is enabled only when all four values are non-empty. Each handler stores only
-        /// non-empty text.
+        /// OK is enabled only when all four values are non-empty. Each handler stores its
+        /// box's text, or an empty value once the box is cleared.
         /// </summary>
         private void ValidateInput()
         {
