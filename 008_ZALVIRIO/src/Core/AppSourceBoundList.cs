@@ -32,7 +32,7 @@ namespace ZALVIRIO.Core
             if (obj != null)
             {
                 AppSourceBoundList c = obj as AppSourceBoundList;
-                if (c != null && ListEntity.ModelContext.UID != null && c.ListEntity.ModelContext.UID != null)
+                if (c != null && ListEntity.ModelContext?.UID != null && c.ListEntity.ModelContext?.UID != null)
                 {
                     if (ListEntity.Id == c.ListEntity.Id && ListEntity.ModelContext.Id == c.ListEntity.ModelContext.Id) return 0;
                     else return 1;
