@@ -29,7 +29,7 @@ namespace ZALVIRIO.Core
                 EntityList c = obj as EntityList;
                 // Returns 0 only for matching entity and context Ids, 1 otherwise, and -1 for
                 // null, a non-EntityList object or a null context UID.
-                if (c != null && ListEntity.ModelContext.UID != null && c.ListEntity.ModelContext.UID != null)
+                if (c != null && ListEntity.ModelContext?.UID != null && c.ListEntity.ModelContext?.UID != null)
                 {
                     if (ListEntity.Id == c.ListEntity.Id && ListEntity.ModelContext.Id == c.ListEntity.ModelContext.Id) return 0;
                     else return 1;
