@@ -77,13 +77,13 @@ namespace ZALVIRIO.Plugins
 
                 foreach (AssemblyName assemblyName in assemblyList)
                 {
-                    if (assemblyName.FullName.Substring(0, assemblyName.FullName.IndexOf(",")) == args.Name.Substring(0, args.Name.IndexOf(",")))
+                    if (assemblyName.FullName.Split(',')[0] == args.Name.Split(',')[0])
                     {
                         // The path is built from the requested name, so it points to the matching
                         // file only when the file name equals the assembly name.
                         assemblyPath = SystemInformationModel.Instance.PluginsFolderPath;
                         assemblyPath += @"\";
-                        assemblyPath += args.Name.Substring(0, args.Name.IndexOf(",")) + ".dll";
+                        assemblyPath += args.Name.Split(',')[0] + ".dll";
                         break;
                     }
                 }
