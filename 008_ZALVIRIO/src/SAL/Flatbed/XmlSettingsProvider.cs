@@ -346,7 +346,7 @@ namespace SAL.Flatbed
                 Directory.CreateDirectory(pluginFolder);
 
             // An existing blob with this key is overwritten.
-            using (FileStream fs = File.Create(Path.Combine(pluginFolder, key), (int)value.Length))
+            using (FileStream fs = File.Create(Path.Combine(pluginFolder, key)))
             {
                 byte[] buffer = new byte[value.Length];
                 // The stream is rewound so its whole content is written whatever the caller's
