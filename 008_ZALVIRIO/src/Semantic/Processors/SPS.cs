@@ -169,7 +169,10 @@ namespace ZALVIRIO.Semantic.Processors
             // TryAddSubscriberToTopic finds it.
             PublishTopic(topic, subscriberName, false);
 
-            _Subscribers.Add(subscriber);
+            lock (_Subscribers)
+            {
+                _Subscribers.Add(subscriber);
+            }
 
             TryAddSubscriberToTopic(topic, subscriber);
 
@@ -429,14 +432,26 @@ namespace ZALVIRIO.Semantic.Processors
                         TopicEntity topicEntity;
                         lock (ToAdd)
                             topicEntity = ToAdd.Dequeue();
-                        var subscribers = processor.Subscribers
-                            .Where(s => s.Topic.ToLowerInvariant() == topicEntity.Topic.ToLowerInvariant())
-                            .ToList();
+                        var subscriberList = processor.Subscribers;
+                        List<Subscriber> subscribers;
+                        lock (subscriberList)
+                        {
+                            subscribers = subscriberList
+                                .Where(s => s.Topic.ToLowerInvariant() == topicEntity.Topic.ToLowerInvariant())
+                                .ToList();
+                        }
 
                         foreach (var subscriber in subscribers)
                         {
-                            // An exception from a callback is not caught and ends the loop thread.
-                            subscriber.Callback(topicEntity.Entity);
+                            // An exception from a callback is logged and does not end the loop thread.
+                            try
+                            {
+                                subscriber.Callback(topicEntity.Entity);
+                            }
+                            catch (Exception ex)
+                            {
+                                Log.Warning("Subscriber \"" + subscriber.Name + "\" failed on topic \"" + topicEntity.Topic + "\": " + ex.Message);
+                            }
                         }
 
                         Log.Message(Log.Level.Debug, "= [TopicQueueProcessingService] Topic entity \"" + topicEntity.Entity.Title + "\" sent to " + subscribers.Count.ToString() + " \"" + topicEntity.Topic + "\" subscribers.");
