@@ -40,17 +40,17 @@ namespace ZALVIRIO.Semantic.Spatial.Collections
         {
             get
             {
-                // An all-zero rect is treated as "not yet computed", so the extent is built from
-                // the tree once and cached; later inserts do not widen it.
-                if (_extent == new Rect(0, 0, 0, 0))
+                // The extent is rebuilt from the tree on each read, so later inserts widen it;
+                // an empty tree keeps the all-zero rect.
+                var extent = Rect.Empty;
+                foreach (var tuple in _tree)
                 {
-                    foreach (var tuple in _tree)
-                    {
-                        // Rect.Union mutates the field in place, so the cached extent grows
-                        // without reassignment.
-                        _extent.Union(tuple.Item3);
-                    }
+                    // Rect.Union mutates the local in place, so the extent grows
+                    // without reassignment.
+                    extent.Union(tuple.Item3);
                 }
+
+                if (!extent.IsEmpty) _extent = extent;
 
                 return _extent;
             }
