@@ -159,6 +159,8 @@ namespace ZALVIRIO.Semantic.Spatial.Indexing
             {
                 // Get old cluster
                 VisualCluster oldCluster = VisualClusters.Where(v => v.Topic.Id == entity.ClusterId).FirstOrDefault();
+                if (oldCluster != null && IsEntityNearbyVisualCluster(entity, oldCluster))
+                    return true;
                 // ClusterId is cleared and saved before any old-cluster cleanup runs. If no
                 // matching cluster is found, the entity is simply left unclustered and the nearby
                 // search below decides where it goes.
@@ -436,10 +438,7 @@ namespace ZALVIRIO.Semantic.Spatial.Indexing
                 // but doesn't hold it actually
                 if (!string.IsNullOrEmpty(entity.ClusterId) && nearestEntities.Count == 0)
                 {
-                    if (TryCreateNewVisualCluster(entity, out VisualCluster emptyTopicedCluster))
-                        return VisualClusteringState.IsPartOfVisualCluster;
-                    else
-                        return VisualClusteringState.IsNotPartOfVisualCluster;
+                    return VisualClusteringState.IsNotPartOfVisualCluster;
                 }
                 else if (nearestEntities.Count == 0)
                     return VisualClusteringState.IsNotPartOfVisualCluster;
@@ -495,8 +494,8 @@ namespace ZALVIRIO.Semantic.Spatial.Indexing
             }
             entity.ClusterId = newCluster.Topic.Id;
             entity.SaveChanges(SemanticActionKinds.AddedAsUiCluster);
-            // newCluster.Add is given the entity, but list items are added further down straight
-            // into Entities.
+            // newCluster.Add skips an entity it already holds, so list items that a new cluster
+            // took in are not added twice.
             newCluster.Add(entity);
 
             // Add list items as well
@@ -507,7 +506,7 @@ namespace ZALVIRIO.Semantic.Spatial.Indexing
                 {
                     foreach (IEntity listItem in list.Entities)
                     {
-                        newCluster.Entities.Add(listItem);
+                        newCluster.Add(listItem);
                         listItem.ClusterId = newCluster.Topic.Id;
                         listItem.SaveChanges(SemanticActionKinds.AddedAsUiCluster);
                     }
