@@ -271,9 +271,6 @@ namespace ZALVIRIO.Semantic.Text.Indexing
         {
             document = null;
 
-            StandardAnalyzer analyzer = 
-                new StandardAnalyzer(Lucene.Net.Util.LuceneVersion.LUCENE_48);
-
             FSDirectory fsdirectory = FSDirectory.Open(FTIndexCache);
 
             // This key has the same shape that Search later splits at fixed offsets 0 and 37.
@@ -291,13 +288,8 @@ namespace ZALVIRIO.Semantic.Text.Indexing
                 IndexSearcher indexSearcher =
                     new IndexSearcher(directoryReader);
 
-                QueryParser queryParser =
-                    new QueryParser(Lucene.Net.Util.LuceneVersion.LUCENE_48,  
-                        "EntityIdPlusModelId", analyzer);
-
-                // The key goes through the query parser and StandardAnalyzer, so it is tokenized
-                // rather than matched as one exact term.
-                Query query = queryParser.Parse(s);
+                // The key is matched as one exact term.
+                Query query = new TermQuery(term);
 
                 TopDocs topDocs =
                     indexSearcher.Search(query, int.MaxValue);
@@ -306,9 +298,12 @@ namespace ZALVIRIO.Semantic.Text.Indexing
 
                 if (count > 0)
                 {
-                    // On a hit the method returns before the reader and directory are disposed
-                    // below.
+                    // On a hit the reader and directory are disposed before returning.
                     document = indexSearcher.Doc(topDocs.ScoreDocs[0].Doc);
+
+                    directoryReader.Dispose();
+
+                    fsdirectory.Dispose();
 
                     return true;
                 }
@@ -383,7 +378,7 @@ namespace ZALVIRIO.Semantic.Text.Indexing
             string tempSearchQueryWithoutStopWords = string.Empty;
 
             // The analyzer tokenizes and lowercases the free text and drops stop words; here the
-            // token count only decides whether the text gets parentheses.
+            // token count and the raw text decide whether the text gets parentheses.
             if (tempSearchQuery.Trim().Length > 0)
             {
                 StringReader tokenStream =
@@ -453,7 +448,7 @@ namespace ZALVIRIO.Semantic.Text.Indexing
             if (tempSearchQuery.Trim().Length > 0)
             {
                 // 24.02.2020
-                if (tokens.Count > 1)
+                if (tokens.Count > 1 || tempSearchQuery.Trim().Any(char.IsWhiteSpace))
                     tempSearchQuery = "(" + tempSearchQuery.Trim() + ")";
                 else
                     tempSearchQuery = tempSearchQuery.Trim();
