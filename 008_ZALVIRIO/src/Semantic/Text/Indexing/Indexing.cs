@@ -99,8 +99,8 @@ namespace ZALVIRIO.Semantic.Text.Indexing
                         else
                         {
                             // A failed add raises FTIndexingJobDone straight away with FieldKind
-                            // InitialIndexing. FieldKind itself is not assigned on this path, so
-                            // Stop runs with its earlier value.
+                            // InitialIndexing. FieldKind and IndexingResult are also set on this
+                            // path, so Stop reports the failure.
                             if (TryAddEntityToIndex(Entity))
                             {
                                 FieldKind = IndexingFieldKind.InitialIndexing;
@@ -113,6 +113,8 @@ namespace ZALVIRIO.Semantic.Text.Indexing
                                 eventArgs.Entity = Entity;
                                 eventArgs.FieldKind = IndexingFieldKind.InitialIndexing;
                                 eventArgs.Result = IndexingResult.Failed;
+                                FieldKind = IndexingFieldKind.InitialIndexing;
+                                IndexingResult = IndexingResult.Failed;
                                 if (FTIndexingJobDone != null)
                                     FTIndexingJobDone(this, eventArgs);
                                 IsEnded = true;
@@ -369,9 +371,9 @@ namespace ZALVIRIO.Semantic.Text.Indexing
                         newDocument.Add(field);
                     }
                     newDocument.Add(new Field("FullTextHash", hash, Field.Store.YES, Field.Index.NOT_ANALYZED));
-                    // Unlike the first-time branch below, this field is added without a term
+                    // As in the first-time branch below, this field is added with a term
                     // vector.
-                    newDocument.Add(new Field("FullText", fullTextValue, Field.Store.YES, Field.Index.ANALYZED));
+                    newDocument.Add(new Field("FullText", fullTextValue, Field.Store.YES, Field.Index.ANALYZED, Field.TermVector.YES));
                     IndexWriter.AddDocument(newDocument);
                 }
                 else
@@ -503,14 +505,14 @@ namespace ZALVIRIO.Semantic.Text.Indexing
                 case IndexingFieldKind.ListFieldProperty:
                     // Pass
                     break;
-                // The checksum is stored even when IndexingResult is Failed, so the file may be
-                // marked as processed after a failed index.
+                // The checksum is stored only when IndexingResult is Succeed, so a failed index
+                // leaves the file unmarked.
                 case IndexingFieldKind.FullText:
                     // Update hash
                     IConfigurationSettings config = SystemInformationModel.Instance.ConfigurationSettings;
                     bool skipLargeFilesForIndexing = config.SkipLargeFilesForIndexing;
                     long largeFileSizeThreshold = config.LargeFileSizeThreshold;
-                    if (File.Exists(Entity.FullPath))
+                    if (IndexingResult == IndexingResult.Succeed && File.Exists(Entity.FullPath))
                     {
                         FileInfo fileInfo = new FileInfo(Entity.FullPath);
                         string computedSHAChecksum = string.Empty;
@@ -522,8 +524,8 @@ namespace ZALVIRIO.Semantic.Text.Indexing
                             computedSHAChecksum = result.Item2;
                             Entity.Checksum = computedSHAChecksum;
                         }
-                        // The completed action is saved whenever the file exists, whether or not
-                        // the checksum changed.
+                        // The completed action is saved whenever indexing succeeded and the file
+                        // exists, whether or not the checksum changed.
                         Entity.SaveChanges(SemanticActionKinds.TextExtractionPipelineCompleted);
                     }
                     break;
