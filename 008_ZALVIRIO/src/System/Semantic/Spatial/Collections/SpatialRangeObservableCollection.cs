@@ -28,8 +28,12 @@ namespace System.Semantic.Spatial.Collections
                 // The extent is built from the tree only while it is still the zero rect. After
                 // that the cached value is returned, and adds or removes never change it.
                 if (_extent == new Rect(0, 0, 0, 0))
+                {
+                    var ext = Rect.Empty;
                     foreach (var e in _tree)
-                        _extent.Union(e.Item3);
+                        ext.Union(e.Item3);
+                    if (!ext.IsEmpty) _extent = ext;
+                }
                 return _extent;
             }
         }
@@ -111,8 +115,8 @@ namespace System.Semantic.Spatial.Collections
         public SpatialRangeObservableCollection()
         {
             _tree = new PriorityQuadTree<Tuple<int, IEntity, Rect>>();
-            // The collection listens to its own changes to keep the tree in step. Only Add and
-            // Remove update the tree; other actions leave it as is.
+            // The collection listens to its own changes to keep the tree in step. Add, Remove,
+            // Replace and Reset update the tree; Move leaves it as is.
             CollectionChanged += SpatialRangeObservableCollection_CollectionChanged;
         }
 
@@ -138,7 +142,11 @@ namespace System.Semantic.Spatial.Collections
                 foreach (var entity in this.OfType<IEntity>().Where(e1 => e1.IsRenderable))
                     _tree.Insert(new Tuple<int, IEntity, Rect>(entity.Index, entity, entity.ZPos), entity.ZPos, 100d);
             }
-            if (e.Action == NotifyCollectionChangedAction.Add)
+            if (e.Action == NotifyCollectionChangedAction.Replace)
+            {
+                foreach (var stale in _tree.Where(t => e.OldItems.Contains(t.Item2)).ToList()) _tree.Remove(stale);
+            }
+            if (e.Action == NotifyCollectionChangedAction.Add || e.Action == NotifyCollectionChangedAction.Replace)
             {
                 var items = e.NewItems.OfType<IEntity>().Where(e1 => e1.IsRenderable).ToList();
                 foreach (var entity in items)
