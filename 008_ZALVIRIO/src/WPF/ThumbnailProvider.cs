@@ -790,13 +790,13 @@ namespace ZALVIRIO.WPF
         }
 
         /// <summary>
-        /// new Uri throws for a string that is not an absolute URI, so this method either returns
-        /// true or throws.
+        /// A string that is not an absolute URI makes this method return false.
         /// </summary>
         private bool TryGetFileName(string url, out string fileName)
         {
             fileName = string.Empty;
-            var uri = new Uri(url);
+            if (!Uri.TryCreate(url, UriKind.Absolute, out var uri))
+                return false;
             fileName = Path.GetFileName(uri.LocalPath);
             return true;
         }
