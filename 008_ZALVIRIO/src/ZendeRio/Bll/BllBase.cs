@@ -224,7 +224,7 @@ namespace ZendeRio.Bll
         {
             BllBase<T, U> self = (BllBase<T, U>)state;
 
-            lock (self._saveLock)
+            lock (self._lock)
             {
                 string configFilePath = self.GetConfigFilePath();
 
