@@ -80,8 +80,8 @@ namespace ZALVIRIO.Storage.Migration
 
         /// <summary>
         /// Returns false without starting if either provider is null. Otherwise it returns true
-        /// once both phases have run. Failures reach callers only as events with a nonzero error
-        /// code.
+        /// once both phases have succeeded, and false if either phase fails. Failures are also
+        /// reported as events with a nonzero error code.
         /// </summary>
         public async Task<bool> TryMigrate(Tuple<string,ModelKind,IStorageProvider, IStorageProvider> migrationData)
         {
@@ -95,7 +95,7 @@ namespace ZALVIRIO.Storage.Migration
 
             // Export and import run off the calling thread, so handlers receive events on a
             // thread-pool thread.
-            await Task.Run(() =>
+            var completed = await Task.Run(() =>
             {
                 var success = false;
                 // Passing this lets the provider raise progress through ReportProgress while it
@@ -104,6 +104,7 @@ namespace ZALVIRIO.Storage.Migration
                 if (!success)
                 {
                     ReportProgress(0, MigrationPhase.ExportingData, source, migrationData.Item1, migrationData.Item2, 201);
+                    return false;
                 }
                 ReportProgress(100, MigrationPhase.ExportingData, source, migrationData.Item1, migrationData.Item2, 0);
                 var migrationSuccess = false;
@@ -113,10 +114,12 @@ namespace ZALVIRIO.Storage.Migration
                 if (!migrationSuccess)
                 {
                     ReportProgress(0, MigrationPhase.ImportingData, dest, migrationData.Item1, migrationData.Item2, 210);
+                    return false;
                 }
                 ReportProgress(100, MigrationPhase.ImportingData, dest, migrationData.Item1, migrationData.Item2, 0);
+                return true;
             });
-            return true;
+            return completed;
         }
 
         /// <summary>
