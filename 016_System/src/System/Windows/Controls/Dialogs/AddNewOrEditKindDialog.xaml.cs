@@ -68,13 +68,20 @@ namespace System.Windows.Controls.Dialogs
 
                 parentKindComboBox.IsEnabled = false;
                 // The saved parent is restored only when the edited kind itself is in the list.
-                // Otherwise the selection stays at index 0. If the parent is not listed, the first
-                // entry is used.
+                // Otherwise the selection stays at index 0. If the parent is not listed, it is added
+                // from the ontology; the first entry is used only when it cannot be found there.
                 if (Kinds.Any(k => k.ShortName == ExistingKind.ShortName))
                 {
                     Kind existingKindParent = Kinds.FirstOrDefault(k => k.ShortName == ExistingKind.KindParent);
                     if (existingKindParent == null)
-                        existingKindParent = Kinds[0];
+                    {
+                        existingKindParent = SystemInformationModel.Instance.OntologyGraph.KindsIndex
+                            .Where(p => p.Key.ShortName == ExistingKind.KindParent).Select(p => p.Key).FirstOrDefault();
+                        if (existingKindParent != null)
+                            Kinds.Add(existingKindParent);
+                        else
+                            existingKindParent = Kinds[0];
+                    }
                     parentKindComboBox.SelectedIndex = Kinds.IndexOf(existingKindParent);
                 }
 
