@@ -161,11 +161,14 @@ namespace System.Windows.Controls.Dialogs
                 object wine = this.targetKindsListView.Items[index];
                 DependencyObject container = this.targetKindsListView.ItemContainerGenerator.ContainerFromItem(wine);
                 var currentListViewItem = container as ListViewItem;
+                if (currentListViewItem == null)
+                    continue;
 
                 // DataContext is still the Guid until a Kind has been selected in that row, so the
-                // cast can give null and the ShortName projection below would then fail.
+                // cast can give null, and such rows are skipped.
                 var itemCbo = currentListViewItem.DataContext as Kind;
-                targetKindsFromTheDialog.Add(itemCbo);
+                if (itemCbo != null)
+                    targetKindsFromTheDialog.Add(itemCbo);
             }
 
             if (ExistingProperty == null)
@@ -204,11 +207,11 @@ namespace System.Windows.Controls.Dialogs
         {
             TextBox tb = tbSingularDisplayName;
             TextBlock tbw = tbSingularWelcomeText;
-            ValidateInput(tb, tbw);
+            ValidateInput(tb, tbw, true);
         }
 
         /// <summary>
-        /// When skipValidation is false, which every caller here uses, clearing a field only shows
+        /// When skipValidation is false, as the measurement unit uses, clearing a field only shows
         /// its placeholder. OK stays enabled if an earlier check had enabled it.
         /// </summary>
         private void ValidateInput(TextBox tb, TextBlock tbw, bool skipValidation = false)
@@ -250,7 +253,7 @@ namespace System.Windows.Controls.Dialogs
         {
             TextBox tb = tbShortName;
             TextBlock tbw = tbShortWelcomeText;
-            ValidateInput(tb, tbw);
+            ValidateInput(tb, tbw, true);
         }
 
         private void parentKindComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
@@ -294,6 +297,8 @@ namespace System.Windows.Controls.Dialogs
                 Tuple<MeasurementUnits, string> selectedItem = this.measurementUnitsHelperComboBox.SelectedItem as Tuple<MeasurementUnits, string>;
 
                 if (selectedItem != null) this.selectedPropertyType = selectedItem.Item1;
+                if (!this.propertyTypeComboBox.IsEnabled)
+                    return;
                 switch (selectedPropertyType)
                 {
                     case MeasurementUnits.Text:
