@@ -221,6 +221,9 @@ namespace System.Windows.Controls.Dialogs
                     var comboBoxFrom = GetComboboxFromItem(KindsFromListView, fromId);
                     var comboBoxTo = GetComboboxFromItem(KindsToListView, toId);
 
+                    if (comboBoxFrom == null || comboBoxTo == null)
+                        continue;
+
                     string from = ((comboBoxFrom.SelectedItem as Kind).ShortName);
                     string to = ((comboBoxTo.SelectedItem as Kind).ShortName);
 
@@ -241,6 +244,9 @@ namespace System.Windows.Controls.Dialogs
 
                     var comboBoxFrom = GetComboboxFromItem(KindsFromListView, fromId);
                     var comboBoxTo = GetComboboxFromItem(KindsToListView, toId);
+
+                    if (comboBoxFrom == null || comboBoxTo == null)
+                        continue;
 
                     string from = ((comboBoxFrom.SelectedItem as Kind).ShortName);
                     string to = ((comboBoxTo.SelectedItem as Kind).ShortName);
