@@ -118,9 +118,9 @@ namespace System.Windows.Controls
         private void CheckBox_Click(object sender, RoutedEventArgs e)
         {
             CheckBox ckAll = (CheckBox)sender;
-            // The "all" box is recognised by its caption; this compares as written, while the node
-            // itself is given an upper-cased first letter.
-            if (ckAll.Content.ToString() == AllText)
+            // The "all" box is recognised by its caption; this compares with the upper-cased first
+            // letter that the node itself is given.
+            if (ckAll.Content.ToString() == FirstLetterToUpper(AllText))
             {
                 if (ckAll.IsChecked.Value)
                 {
@@ -144,13 +144,13 @@ namespace System.Windows.Controls
                 int nCounter = 0;
                 foreach (Node node in _nodeList)
                 {
-                    if (node.IsSelected && node.Title != AllText)
+                    if (node.IsSelected && node.Title != FirstLetterToUpper(AllText))
                         nCounter++;
                 }
                 if (nCounter == _nodeList.Count - 1)
-                    _nodeList.Where(i => i.Title == AllText).FirstOrDefault().IsSelected = true;
+                    _nodeList.Where(i => i.Title == FirstLetterToUpper(AllText)).FirstOrDefault().IsSelected = true;
                 else
-                    _nodeList.Where(i => i.Title == AllText).FirstOrDefault().IsSelected = false;
+                    _nodeList.Where(i => i.Title == FirstLetterToUpper(AllText)).FirstOrDefault().IsSelected = false;
             }
 
             // The selection is rebuilt before the text and the event, so both reflect the new
@@ -202,7 +202,7 @@ namespace System.Windows.Controls
 
             foreach (Node node in _nodeList)
             {
-                if (node.IsSelected && node.Title != AllText)
+                if (node.IsSelected && node.Title != FirstLetterToUpper(AllText))
                 {
                     if (ItemsSource.Count > 0)
                         SelectedItems.Add(node.Object, node.Title);
@@ -212,7 +212,7 @@ namespace System.Windows.Controls
 
         private void DisplayInControl()
         {
-            if (_subscribedToItemsSourceCollectionChanged == false)
+            if (_subscribedToItemsSourceCollectionChanged == false && ItemsSource != null)
             {
                 ItemsSource.CollectionChanged += ItemsSource_CollectionChanged;
                 _subscribedToItemsSourceCollectionChanged = true;
@@ -227,12 +227,12 @@ namespace System.Windows.Controls
             // the "all" node is added only when there are items.
             _nodeList.Clear();
 
-            if(ItemsSource.Count > 0)
+            if(ItemsSource != null && ItemsSource.Count > 0)
             {
                 _nodeList.Add(new Node(FirstLetterToUpper(AllText), null));
             }
 
-            foreach (var ko in ItemsSource)
+            foreach (var ko in ItemsSource ?? new ObservableDictionary<object, string>())
             {
                 Node nd = new Node(ko.Value, ko.Key);
                 _nodeList.Add(nd);
@@ -253,11 +253,11 @@ namespace System.Windows.Controls
             if (SelectedItems.Count > 0)
             {
                 StringBuilder sbText = new StringBuilder();
-                var allitems = _nodeList.Where(s => s.Title == AllText);
+                var allitems = _nodeList.Where(s => s.Title == FirstLetterToUpper(AllText));
                 
                 var all = allitems.FirstOrDefault();
-                // SetText expects the "all" node to exist whenever SelectedItems is not empty.
-                if (all.IsSelected)
+                // Without an "all" node the selection is shown as SomeText.
+                if (all != null && all.IsSelected)
                 {
                     sbText = new StringBuilder();
                     sbText.Append(AllText);
@@ -266,7 +266,7 @@ namespace System.Windows.Controls
                 {
                     // Checks "all" when every real item is selected, so the text and the "all" box
                     // stay consistent.
-                    if (_nodeList.Except(allitems).All(s => s.IsSelected))
+                    if (all != null && _nodeList.Except(allitems).All(s => s.IsSelected))
                     {
                         sbText = new StringBuilder();
                         sbText.Append(AllText);
