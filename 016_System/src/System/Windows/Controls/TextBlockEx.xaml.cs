@@ -192,6 +192,7 @@ namespace System.Windows.Controls {
                     int lastIndex = currentIndex;
                     while (currentIndex > lowerBoundIndex) {
                         foreText.Text = initialText.Substring(0, currentIndex) + "...";
+                        foreText.UpdateLayout();
                         if (foreText.ActualWidth == constrainWidth) {
                             break;
                         } else if (foreText.ActualWidth > constrainWidth) {
