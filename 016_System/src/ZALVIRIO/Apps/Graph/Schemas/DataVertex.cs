@@ -91,6 +91,10 @@ namespace ZALVIRIO.Apps.Graph.Schemas
         {
             var vert = obj as DataVertex;
             if (vert == null) return base.Equals(obj);
+            if (vert.Entity == null || Entity == null) return ReferenceEquals(this, vert);
+            if (vert.Entity.ModelContext == null || Entity.ModelContext == null)
+                return vert.Entity.ModelContext == null && Entity.ModelContext == null
+                    && vert.Entity.Id == Entity.Id;
 
             // Equal only when both the entity Id and its model's Id match, so the same Id in two
             // models stays two nodes.
