@@ -74,6 +74,12 @@ namespace ZALVIRIO.Apps.Graph.Windows
 
         private void GraphWindow_Loaded(object sender, RoutedEventArgs e)
         {
+            if (Item == null || GraphViewEntity == null)
+            {
+                Close();
+                return;
+            }
+
             Title = GraphViewEntity.Title + " - Graph View - Callavio Universe";
             Owner = null;
 
@@ -1110,7 +1116,7 @@ namespace ZALVIRIO.Apps.Graph.Windows
         private void PrepareDataLayer(IEntity entity)
         {
             // Without a Uri no graph view is opened, so Item stays null and the Loaded handler
-            // will dereference it.
+            // closes the window.
             if (!String.IsNullOrEmpty(entity.Uri))
             {
                 try
