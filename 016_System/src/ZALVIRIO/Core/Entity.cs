@@ -76,7 +76,7 @@ namespace ZALVIRIO.Core {
             foreach (Property p in entity.Properties) {
                 // Only values whose runtime type is exactly String are collected; each is followed
                 // by a line break, so "a" and "b" give "a", newline, "b", newline.
-                if (p.Value.GetType() == typeof(String)) {
+                if (p.Value != null && p.Value.GetType() == typeof(String)) {
                     sb.AppendLine(p.Value.ToString());
                 }
             }
@@ -128,9 +128,9 @@ namespace ZALVIRIO.Core {
                     List<Property> props = e.Properties.Where(p => p.Id == "LocalPageUri").ToList();
                     if (props.Count > 0) {
                         var val = props.First().Value;
-                        // Both sides are lowercased so the match ignores case; FileInfo resolves
-                        // relative paths against the current directory.
-                        string sval = val.ToString().ToLower();
+                        // Both sides are lowercased so the match ignores case; a relative entity path
+                        // is resolved against Model.BaseFolder.
+                        string sval = System.IO.Path.Combine(Model.BaseFolder, val.ToString()).ToLower();
                         string localpageuril = localPageUri.ToLower();
 
                         System.IO.FileInfo file1 = new System.IO.FileInfo(sval); // this file
