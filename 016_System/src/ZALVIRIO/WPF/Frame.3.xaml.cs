@@ -98,7 +98,8 @@ namespace ZALVIRIO.WPF {
             if(numTouchPoints>0) {
                 // Touches over the expanded details panel are ignored before the mouse gets
                 // disabled.
-                if(entityDetailsPanel.IsExpanded&&e.GetPrimaryTouchPoint(entityDetailsPanel)!=null) {
+                var panelPoint=e.GetPrimaryTouchPoint(entityDetailsPanel);
+                if(entityDetailsPanel.IsExpanded&&panelPoint!=null&&new Rect(entityDetailsPanel.RenderSize).Contains(panelPoint.Position)) {
                     return;
                 }
                 UseMouse=false;
@@ -111,7 +112,7 @@ namespace ZALVIRIO.WPF {
                     this.Telemetry(OperationKind.TouchEnd);
                 },TimeSpan.FromSeconds(TouchDisableMouseTime));
             }
-            if(numTouchPoints==1) {
+            if(numTouchPoints==1&&points[0].Action==TouchAction.Down) {
                 if(welcomeScreen.Visibility==Visibility.Collapsed) {
                     var p2=e.GetTouchPoints(CanvasControl);
                     var p=p2.FirstOrDefault().Position;
