@@ -185,13 +185,11 @@ namespace ZALVIRIO.WPF
                     desiredMinimapHeight = 100;
                 }
                 ViewPortContainer.MinHeight = desiredMinimapHeight;
-               if (ViewPortContainer.MinHeight > MinWidth)
+               // A canvas taller than wide gets a square minimap; the width is never narrowed, as the
+               // next redraw would take the height from it and shrink the minimap again.
+               if (ViewPortContainer.MinHeight > ViewPortContainer.MinWidth)
                {
                    ViewPortContainer.MinHeight = ViewPortContainer.MinWidth;
-               }
-               else if (ViewPortContainer.MinHeight < MinWidth)
-               {
-                   ViewPortContainer.MinWidth = ViewPortContainer.MinHeight;
                }
                 minimapControl.Draw(entities, selectedEntities, matchedEntities, offset, scale, searchPane.IsVisible, m_accentColor, m_secondAccentColor, lbCanvas.Width, lbCanvas.Height, CanvasControl.ActualViewbox);
                 minimapControl.UpdateLayout();
@@ -231,6 +229,7 @@ namespace ZALVIRIO.WPF
                 {
                     _lastMousePositionForMinimap = pregmentedPointOnUnscaledCanvas;
                     _isMinimapScrolling = true;
+                    (sender as UIElement)?.CaptureMouse();
                 }
                 else
                 {
@@ -268,9 +267,11 @@ namespace ZALVIRIO.WPF
         {
             if (_isMinimapScrolling)
             {
-                // The pan ends only on a left button release over the minimap. A move with the
-                // button up also stops panning, because of the pressed check in MouseMove.
+                // The pan ends on a left button release, which reaches the minimap through the
+                // mouse capture. A move with the button up also stops panning, because of the
+                // pressed check in MouseMove.
                 _isMinimapScrolling = false;
+                (sender as UIElement)?.ReleaseMouseCapture();
             }
         }
 
