@@ -353,6 +353,8 @@ namespace ZALVIRIO.WPF
                 System.Diagnostics.Debug.WriteLine("Thumbnail Cache initialized in: " + SpanSoFar.TotalSeconds.ToString() + " sec");
 
                 InitializeSystemInformationModel(ConfigurationSettings);
+                // A start that ends in a data migration exits before the model is made.
+                if (SIM == null) return;
 
                 DateTime Step9Done = DateTime.UtcNow;
                 SpanSoFar = Step9Done - Step7Done;

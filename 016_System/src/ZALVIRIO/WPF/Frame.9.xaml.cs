@@ -549,6 +549,7 @@ namespace ZALVIRIO.WPF
                             ZALVIRIO.Configuration.Settings.ConfigurationManager.TrySaveSettings(ConfigurationSettings);
 
                             Application.Current.Shutdown(ExitCode_MigrateFromFolderStorage);
+                            return;
                         }
                         else
                         {
@@ -556,6 +557,7 @@ namespace ZALVIRIO.WPF
                             {
                                 Log.Error("Migration failed");
                                 Application.Current.Shutdown(ExitCode_FailedMigrateFromFolderStorage);
+                                return;
                             }
 
                         }
@@ -911,6 +913,9 @@ namespace ZALVIRIO.WPF
 
         public void Telemetry(SemanticActionKinds kind, string text = "")
         {
+            if (_telemetryManager == null)
+                return;
+
                 Telemetry(kind.ToString(), text);
         }
 
