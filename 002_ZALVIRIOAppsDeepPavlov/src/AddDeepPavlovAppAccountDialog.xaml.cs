@@ -48,6 +48,8 @@ public partial class AddDeepPavlovAppAccountDialog
         else
         {
             tbValueWelcomeText.Visibility = Visibility.Visible;
+            Email = string.Empty;
+            AppUserId = string.Empty;
             buttonOK.IsEnabled = false;
         }
     }
@@ -66,6 +68,7 @@ public partial class AddDeepPavlovAppAccountDialog
         else
         {
             tbAPIUriWelcomeText.Visibility = Visibility.Visible;
+            APIUri = string.Empty;
             buttonOK.IsEnabled = false;
         }
     }
