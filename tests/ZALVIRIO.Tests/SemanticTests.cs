@@ -28,6 +28,8 @@ namespace ZALVIRIO.Tests
             Assert.Equal(train.Id, found.EntityId);
             Assert.Equal(sim.RootModel.Id, found.ModelId);
             Assert.Equal(boat.Id, sim.FullTextSearchIndexer.Search("title:harbour").Single().EntityId);
+            // A stop word beside a word of the title keeps the title's word in the title's clause.
+            Assert.Equal(train.Id, sim.FullTextSearchIndexer.Search("the travel").Single().EntityId);
         }
 
         [Fact]
@@ -53,6 +55,7 @@ namespace ZALVIRIO.Tests
                 publisher.Start();
                 handedOn = publisher.Join(5000);
             }, "/Incoming/Files/Generic/", "Test Subscriber"));
+            sim.SemanticPipelineProcessor.Subscribe(e => throw new InvalidOperationException("Subscriber fails"), "/Classifications/Kinds/", "Failing Subscriber");
             sim.SemanticPipelineProcessor.Subscribe(e => { lock (other) other.Add(e); }, "/Classifications/Kinds/", "Other Subscriber");
             sim.SemanticPipelineProcessor.Publish(entity, "/incoming/files/generic/", "Tests");
 
@@ -86,6 +89,13 @@ namespace ZALVIRIO.Tests
             var topic = model.GetEntityById(first.ClusterId);
             Assert.Equal("DalviRia.Kinds.Topic", topic.Kind);
             Assert.True(topic.ZPos.Bottom <= first.ZPos.Top);
+
+            // Moved a little, the only member of a cluster stays in it under the same topic.
+            string farClusterId = far.ClusterId;
+            far.ZPos = new Rect(5010, 5000, 100, 100);
+            Assert.True(model.VisualClustersIndexer.TryUpdateIndex(far));
+            Assert.Equal(farClusterId, far.ClusterId);
+            Assert.Equal(2, model.VisualClusters.Count);
         }
     }
 }
