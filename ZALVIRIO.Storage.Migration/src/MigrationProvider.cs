@@ -95,7 +95,7 @@ namespace ZALVIRIO.Storage.Migration
 
             // Export and import run off the calling thread, so handlers receive events on a
             // thread-pool thread.
-            var completed = await Task.Run(() =>
+            return await Task.Run(() =>
             {
                 var success = false;
                 // Passing this lets the provider raise progress through ReportProgress while it
@@ -119,7 +119,6 @@ namespace ZALVIRIO.Storage.Migration
                 ReportProgress(100, MigrationPhase.ImportingData, dest, migrationData.Item1, migrationData.Item2, 0);
                 return true;
             });
-            return completed;
         }
 
         /// <summary>

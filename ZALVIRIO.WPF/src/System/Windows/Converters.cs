@@ -20,10 +20,10 @@ namespace System.Windows
 	/// Null or empty becomes WORKSPACE; anything else is trimmed and upper-cased with the current
 	/// culture.
 	/// </summary>
-	public class WorkspaceTitleConverter1 : ValueConverter<string, string>
+	public class WorkspaceTitleConverter : ValueConverter<string, string>
 	{
 		private const string WORKSPACE_TITLE = "WORKSPACE";
-		public WorkspaceTitleConverter1() : base(s => string.IsNullOrEmpty(s) ? WORKSPACE_TITLE : s.Trim().ToUpper())
+		public WorkspaceTitleConverter() : base(s => string.IsNullOrEmpty(s) ? WORKSPACE_TITLE : s.Trim().ToUpper())
 		{
 		}
 	}

@@ -158,8 +158,8 @@ namespace System.Windows.Controls.Dialogs
                 // from the container's DataContext, which targetKindComboBox_SelectionChanged
                 // sets. A row that is not realized, or whose combo never raised a selection,
                 // yields a null container or DataContext here.
-                object wine = this.targetKindsListView.Items[index];
-                DependencyObject container = this.targetKindsListView.ItemContainerGenerator.ContainerFromItem(wine);
+                object item = this.targetKindsListView.Items[index];
+                DependencyObject container = this.targetKindsListView.ItemContainerGenerator.ContainerFromItem(item);
                 var currentListViewItem = container as ListViewItem;
                 if (currentListViewItem == null)
                     continue;
