@@ -13,7 +13,6 @@ namespace ZALVIRIO.Semantic.Spatial.Collections
         private SpatialRangeObservableCollection<IEntity> _entities;
         private PriorityQuadTree<Tuple<int, RelationData, Rect>> _tree = new PriorityQuadTree<Tuple<int, RelationData, Rect>>();
         private Model _modelContext;
-        private Rect _extent;
         private Dictionary<int, RelationData> _index = new System.Collections.Generic.Dictionary<int, RelationData>();
 
         public SpatialRelationalObservableCollection(Model model)
@@ -41,7 +40,7 @@ namespace ZALVIRIO.Semantic.Spatial.Collections
             get
             {
                 // The extent is rebuilt from the tree on each read, so later inserts widen it;
-                // an empty tree keeps the all-zero rect.
+                // an empty tree gives the all-zero rect.
                 var extent = Rect.Empty;
                 foreach (var tuple in _tree)
                 {
@@ -50,9 +49,7 @@ namespace ZALVIRIO.Semantic.Spatial.Collections
                     extent.Union(tuple.Item3);
                 }
 
-                if (!extent.IsEmpty) _extent = extent;
-
-                return _extent;
+                return extent.IsEmpty ? new Rect() : extent;
             }
         }
 
