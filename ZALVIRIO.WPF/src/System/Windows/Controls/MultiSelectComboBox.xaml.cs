@@ -43,6 +43,9 @@ namespace System.Windows.Controls
         /// </summary>
         public string AllText { get; set; }
 
+        /// <summary>The "all" node's title: AllText with an upper-case first letter.</summary>
+        private string AllNodeTitle => FirstLetterToUpper(AllText);
+
         public string SomeText { get; set; }
 
         public string NoText { get; set; }
@@ -120,7 +123,7 @@ namespace System.Windows.Controls
             CheckBox ckAll = (CheckBox)sender;
             // The "all" box is recognised by its caption; this compares with the upper-cased first
             // letter that the node itself is given.
-            if (ckAll.Content.ToString() == FirstLetterToUpper(AllText))
+            if (ckAll.Content.ToString() == AllNodeTitle)
             {
                 if (ckAll.IsChecked.Value)
                 {
@@ -144,13 +147,13 @@ namespace System.Windows.Controls
                 int nCounter = 0;
                 foreach (Node node in _nodeList)
                 {
-                    if (node.IsSelected && node.Title != FirstLetterToUpper(AllText))
+                    if (node.IsSelected && node.Title != AllNodeTitle)
                         nCounter++;
                 }
                 if (nCounter == _nodeList.Count - 1)
-                    _nodeList.Where(i => i.Title == FirstLetterToUpper(AllText)).FirstOrDefault().IsSelected = true;
+                    _nodeList.Where(i => i.Title == AllNodeTitle).FirstOrDefault().IsSelected = true;
                 else
-                    _nodeList.Where(i => i.Title == FirstLetterToUpper(AllText)).FirstOrDefault().IsSelected = false;
+                    _nodeList.Where(i => i.Title == AllNodeTitle).FirstOrDefault().IsSelected = false;
             }
 
             // The selection is rebuilt before the text and the event, so both reflect the new
@@ -202,7 +205,7 @@ namespace System.Windows.Controls
 
             foreach (Node node in _nodeList)
             {
-                if (node.IsSelected && node.Title != FirstLetterToUpper(AllText))
+                if (node.IsSelected && node.Title != AllNodeTitle)
                 {
                     if (ItemsSource.Count > 0)
                         SelectedItems.Add(node.Object, node.Title);
@@ -229,7 +232,7 @@ namespace System.Windows.Controls
 
             if(ItemsSource != null && ItemsSource.Count > 0)
             {
-                _nodeList.Add(new Node(FirstLetterToUpper(AllText), null));
+                _nodeList.Add(new Node(AllNodeTitle, null));
             }
 
             foreach (var ko in ItemsSource ?? new ObservableDictionary<object, string>())
@@ -253,7 +256,7 @@ namespace System.Windows.Controls
             if (SelectedItems.Count > 0)
             {
                 StringBuilder sbText = new StringBuilder();
-                var allitems = _nodeList.Where(s => s.Title == FirstLetterToUpper(AllText));
+                var allitems = _nodeList.Where(s => s.Title == AllNodeTitle);
                 
                 var all = allitems.FirstOrDefault();
                 // Without an "all" node the selection is shown as SomeText.
