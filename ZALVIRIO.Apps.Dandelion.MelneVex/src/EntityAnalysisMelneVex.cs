@@ -377,6 +377,8 @@ namespace ZALVIRIO.Apps.Dandelion
         /// semantic pipeline.
         /// </summary>
         private void InitProcessor() {
+            // A sign-in while signed in replaces the processor, so the one before it is shut down.
+            processor?.Shutdown();
             processor = new DandelionEntityExtractionProcessor();
             processor.Host = Host;
             processor.CallavioHost = CallavioHost;

@@ -487,6 +487,8 @@ namespace ZALVIRIO.Apps.DeepPavlov
 
         private void InitProcessor()
         {
+            // A sign-in while signed in replaces the processor, so the one before it is shut down.
+            processor?.Shutdown();
             processor = new DeepPavlovEntityExtractionProcessor();
 
             processor.Host = Host;
@@ -596,14 +598,14 @@ namespace ZALVIRIO.Apps.DeepPavlov
             }
             RestRequest enrichReq = new RestRequest(DeepPavlovConstants.ExtractEntities, Method.Post);
 
-            // Collapses runs of two or more line breaks followed by spaces into a single "\n"
+            // Collapses runs of two or more line breaks followed by spaces into a single line feed
             // before the markup is removed.
-            string resultString = Regex.Replace(textToEnrich, @"(?:(?:\r?\n)+ +){2,}", @"\n");
+            string resultString = Regex.Replace(textToEnrich, @"(?:(?:\r?\n)+ +){2,}", "\n");
             // Strips rich-text markup: brace groups starting with a backslash, bare braces, and
             // control words with an optional numeric argument and one trailing space.
             resultString = Regex.Replace(resultString, @"\{\*?\\[^{}]+}|[{}]|\\\n?[A-Za-z]+\n?(?:-?\d+)?[ ]?", "");
-            // Only CRLF pairs are removed; the "\n" inserted above and lone line feeds stay in the
-            // text.
+            // Only CRLF pairs are removed; the line feed inserted above and lone line feeds stay in
+            // the text.
             resultString = resultString.Replace("\r\n", String.Empty);
 
             enrichReq.AddJsonBody(new

@@ -58,6 +58,9 @@ namespace ZALVIRIO.Apps.LocalFolders
 						[In][MarshalAs(UnmanagedType.LPStruct)] Guid riid,
 						[Out][MarshalAs(UnmanagedType.Interface, IidParameterIndex = 2)] out IShellItem ppv
 					);
+
+		[DllImport("gdi32.dll")]
+		public static extern bool DeleteObject(IntPtr hObject);
 		#endregion
 
 		#region private properties
@@ -369,6 +372,9 @@ namespace ZALVIRIO.Apps.LocalFolders
 			else
 			{
 				ShellFolder shellFolder = currentLocalFoldersAppLocation.Parent as ShellFolder;
+				// The Desktop, at the top of the shell's namespace, has no parent to go up to.
+				if (shellFolder == null)
+					return;
 				// Reaching the home folder hides the back area, since there is nowhere further
 				// back to go.
 				if (shellFolder.ParsingName == this.localFoldersRoot.ParsingName)
@@ -539,6 +545,8 @@ namespace ZALVIRIO.Apps.LocalFolders
 			// The list source is cleared before the shell folders are disposed, so the view no
 			// longer holds items from them.
 			dropboxListView.ItemsSource = null;
+			localFoldersApp._SIM.SystemPropertyChanged -= _SIM_SystemPropertyChanged;
+			localFoldersApp.Loaded -= dropboxApp_Loaded;
 			currentLocalFoldersAppLocation.Dispose();
 			localFoldersRoot.Dispose();
 		}
@@ -668,6 +676,8 @@ namespace ZALVIRIO.Apps.LocalFolders
 				touchedListViewItem = null;
 				if (shellObject == null) return;
 
+				if (shellObject.IsFileSystemObject == false) return;
+
 				ShellObject ShellObject = (ShellObject)shellObject;
 
 				bool isFolder = false;
@@ -687,8 +697,18 @@ namespace ZALVIRIO.Apps.LocalFolders
 						MessageBox.Show("Sorry but I can't track entire disk drives. Please choose an individual folder.", "Callavio Universe");
 						return;
 					}
-					var filesInFolder = Directory.GetFiles(ShellObject.ParsingName, "*",
+					string[] filesInFolder;
+					try
+					{
+						filesInFolder = Directory.GetFiles(ShellObject.ParsingName, "*",
 														   SearchOption.AllDirectories);
+					}
+					catch (UnauthorizedAccessException uae)
+					{
+						// A subfolder the user can't read refuses the folder, as on the mouse path.
+						Log.Exception("Tried to access inaccessable directory \"{0}\"", uae, ShellObject.ParsingName);
+						return;
+					}
 					int itemCount = filesInFolder.Count();
 					// Folder size is counted over all nested files. 101 to 500 files asks once,
 					// 501 to 1000 asks with the larger figure, and over 1000 is refused outright.
@@ -756,6 +776,8 @@ namespace ZALVIRIO.Apps.LocalFolders
 						// The native bitmap becomes a WPF BitmapSource at its own size, so the
 						// 64x64 request is scaled down by the 32x32 Image in the template.
 						BitmapSource image = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(nativeHBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
+						// The BitmapSource holds a copy, so the native bitmap is freed.
+						DeleteObject(nativeHBitmap);
 						itemThumbnail.Source = image;
 
 						itemDisplayName.Text = so.GetDisplayName(DisplayNameType.Default);

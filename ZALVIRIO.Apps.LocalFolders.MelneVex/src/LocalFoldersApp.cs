@@ -538,12 +538,12 @@ namespace ZALVIRIO.Apps.LocalFolders
                         continue;
 
                     // Only entities already flagged unavailable are rechecked. Availability is
-                    // restored when File.Exists finds the path again.
+                    // restored when the file or folder is found at the path again.
                     var allEntities = model.Entities.Where(e => e.IsLive == true).Where(e => e.AppId == Accounts.FirstOrDefault().AccountId.ToString().ToLowerInvariant()).Where(e => e.IsLinkedItemNoLongerAvailable == true);
 
                     foreach (var entity in allEntities)
                     {
-                        if (File.Exists(entity.FullPath))
+                        if (File.Exists(entity.FullPath) || Directory.Exists(entity.FullPath))
                         {
                             entity.IsLinkedItemNoLongerAvailable = false;
                             entity.SaveChanges(SemanticActionKinds.Update | SemanticActionKinds.UpdateRelationships | SemanticActionKinds.UpdateClassification);

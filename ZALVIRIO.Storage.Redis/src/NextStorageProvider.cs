@@ -51,7 +51,10 @@ public class NextStorageProvider : IStorageProvider
     private int LELength = "e.list.???.????????-????-????-????-????????????.???????,???????,??????,??????.????????????????????.jsn".Length;
     private int ELength = "e.???.????????-????-????-????-????????????.???????,???????,??????,??????.????????????????????.jsn".Length;
 
-    private void LoadKeysFromStore(
+    /// <summary>
+    /// Fills the three lists afresh from the store's keys; false when the keys can't be read.
+    /// </summary>
+    private bool LoadKeysFromStore(
         ICollection<string> appSourceBoundListEntityStorageRecords,
         List<string> listEntityStorageRecords, List<string> entityStorageRecords)
     {
@@ -61,7 +64,11 @@ public class NextStorageProvider : IStorageProvider
         if (entityStorageRecords == null) throw new ArgumentNullException(nameof(entityStorageRecords));
 
         // In a migration session no keys are read, so the three lists stay as they are.
-        if (IsMigrationSession) return;
+        if (IsMigrationSession) return true;
+
+        appSourceBoundListEntityStorageRecords.Clear();
+        listEntityStorageRecords.Clear();
+        entityStorageRecords.Clear();
 
         try
         {
@@ -88,9 +95,13 @@ public class NextStorageProvider : IStorageProvider
                 }
             }
         }
-        catch
+        catch (Exception ex)
         {
+            ZALVIRIO.Log.Exception(ex);
+            return false;
         }
+
+        return true;
     }
 
     private bool StorageRecordExists(string storageKey, EntityRef uid)
@@ -126,10 +137,8 @@ public class NextStorageProvider : IStorageProvider
         bool result = false;
         try
         {
-            // The return value of TryCreateStorageRecord is ignored, so a save counts as succeeded
-            // unless the call throws.
-            _instance.TryCreateStorageRecord(recordName, sJson);
-            result = true;
+            // TryCreateStorageRecord is false when the key is taken, and then nothing is written.
+            result = _instance.TryCreateStorageRecord(recordName, sJson);
         }
         catch (Exception ex)
         {
@@ -185,8 +194,9 @@ public class NextStorageProvider : IStorageProvider
 
         PrepareDbEnvironment();
 
-        LoadKeysFromStore(
-            _appSourceBoundListEntityStorageRecords, _listEntityStorageRecords, _entityStorageRecords);
+        if (!LoadKeysFromStore(
+            _appSourceBoundListEntityStorageRecords, _listEntityStorageRecords, _entityStorageRecords))
+            return false;
 
         Log.Verbose("lists={0}", _appSourceBoundListEntityStorageRecords.Count);
         Log.Verbose("lists={0}", _listEntityStorageRecords.Count);
@@ -315,7 +325,8 @@ public class NextStorageProvider : IStorageProvider
 
         PrepareDbEnvironment();
 
-        LoadKeysFromStore(_appSourceBoundListEntityStorageRecords, _listEntityStorageRecords, _entityStorageRecords);
+        if (!LoadKeysFromStore(_appSourceBoundListEntityStorageRecords, _listEntityStorageRecords, _entityStorageRecords))
+            return new List<Tuple<string, string>>();
 
         // A copy, so the AddRange calls below leave the app-source list as it is.
         var list1 = new List<string>(_appSourceBoundListEntityStorageRecords);

@@ -88,9 +88,14 @@ namespace ZALVIRIO.Tests
             model.Add(note);
             model.StorageContext.Close();
 
-            var reloaded = Open(sim, new NextStorageProvider(folder) { NumberOfPingTriesDuringStartup = 50 });
+            var provider = new NextStorageProvider(folder) { NumberOfPingTriesDuringStartup = 50 };
+            var reloaded = Open(sim, provider);
 
             AssertReadBack(note, reloaded);
+            provider.Close();
+            Assert.Single(provider.GetAllStorageRecords(new MigrationProvider(), "Metaspace", ModelKind.MetaSpace, out bool exported));
+            Assert.True(exported);
+            provider.Close();
         }
 
         [Fact]

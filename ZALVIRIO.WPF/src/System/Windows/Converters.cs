@@ -52,9 +52,8 @@ namespace System.Windows
 				if (value.GetType() == typeof(System.Windows.Controls.ListBoxItem))
 				{
 					var lvItem = (System.Windows.Controls.ListBoxItem)value;
-					// The exact-type comparison skips subclasses of Entity. A null Content throws
-					// here, unlike the null check in IsCurrentUserTypeConverter.
-					if (lvItem.Content.GetType() == typeof(ZALVIRIO.Core.Entity))
+					// The exact-type comparison skips subclasses of Entity. A null Content gives false.
+					if (lvItem.Content?.GetType() == typeof(ZALVIRIO.Core.Entity))
 					{
 						var lvItemData = (ZALVIRIO.Core.Entity)lvItem.Content;
 						return lvItemData.IsUserIdentifactor();

@@ -271,8 +271,11 @@ namespace ZALVIRIO.WPF
             DoMenuHide(sender, e);
             var dialog = new OpenFileDialog { Multiselect = true, Title = "Add files to this space" };
             if (dialog.ShowDialog(ParentWindow).GetValueOrDefault())
+            {
+                var pos = GetDefaultEntityRect(1);
                 foreach (var file in dialog.FileNames)
-                    AddEntityFileList(file, false, GetDefaultEntityRect(1));
+                    AddEntityFileList(file, false, ref pos);
+            }
         }
 
         public void DoSpaceAddWebPage(object sender, RoutedEventArgs e)

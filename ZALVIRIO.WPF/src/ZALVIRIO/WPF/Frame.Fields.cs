@@ -58,19 +58,17 @@ namespace ZALVIRIO.WPF {
 
 
         /// <summary>
-        /// Adds the entity file on a worker thread, then shifts the placement rectangle to the right.
+        /// Adds the entity file on a worker thread, and shifts the caller's placement rectangle to the
+        /// right for the next file.
         /// </summary>
-        void AddEntityFileList(string file, bool cut, Rect initRect) {
+        void AddEntityFileList(string file, bool cut, ref Rect initRect) {
+            Rect pos = initRect;
             // AddEntityFile runs on a thread-pool thread, so this method returns before the file
             // is added and the caller cannot wait on it.
             ThreadPool.QueueUserWorkItem((state) => {
-                AddEntityFile(file, cut, initRect);
-                // Invoke blocks the worker until the UI thread has run the delegate at Input
-                // priority.
-                Frame.Self.Dispatcher.Invoke(DispatcherPriority.Input, new Action(() => {
-                    initRect = new Rect(initRect.X + initRect.Width * 1.5, initRect.Y, initRect.Width, initRect.Height);
-                }));
+                AddEntityFile(file, cut, pos);
             });
+            initRect = new Rect(initRect.X + initRect.Width * 1.5, initRect.Y, initRect.Width, initRect.Height);
         }
     }
 }

@@ -305,11 +305,11 @@ namespace ZALVIRIO.WPF
             }
 
             DoMenuHide(this, new RoutedEventArgs());
-            // The zoom-out ends in EndNavigateToMetaspaceSpace(null), so the action is invoked
-            // only on the else branch.
+            // Either way the action is invoked by EndNavigateToMetaspaceSpace, after the zoom-out
+            // animation when there is one.
             if (SIM.CurrentModel != null)
             {
-                ZoomOut(true, default(Point), 1d);
+                ZoomOut(true, default(Point), 1d, action);
             }
             else
             {
@@ -365,7 +365,7 @@ namespace ZALVIRIO.WPF
             }
         }
 
-        private void ZoomOut(bool thenNavigateToMetaspace = true, Point finalPosition = default(Point), double finalScale = 1d)
+        private void ZoomOut(bool thenNavigateToMetaspace = true, Point finalPosition = default(Point), double finalScale = 1d, Action action = null)
         {
             // A factor of 0 collapses the scale to 0 and the offset to minus the centre, and the
             // clamp lifts the scale to 0.1. For example, centre (400,300) gives Offset
@@ -382,7 +382,7 @@ namespace ZALVIRIO.WPF
                 zoomOut = false;
                 if (thenNavigateToMetaspace)
                 {
-                    EndNavigateToMetaspaceSpace(null);
+                    EndNavigateToMetaspaceSpace(action);
                 }
                 else
                 {

@@ -19,6 +19,8 @@ namespace ZALVIRIO.Semantic.Text.Indexing
     {
         private static bool stopped = false;
 
+        private static Thread _loopThread;
+
         private static IndexSearcher _searcher;
 
         public static IndexSearcher IndexSearcher
@@ -118,6 +120,8 @@ namespace ZALVIRIO.Semantic.Text.Indexing
             // The thread runs at lowest priority as a background thread, so it does not keep the
             // process alive.
             thread.Start(localFullTextSearchIndexerCacheFolder);
+
+            _loopThread = thread;
         }
 
         /// <summary>
@@ -145,9 +149,9 @@ namespace ZALVIRIO.Semantic.Text.Indexing
         {
             stopped = true;
 
-            // The 250 ms pause gives the loop, which sleeps 100 ms per pass, time to notice the
-            // stop flag before the writer is closed under it.
-            Thread.Sleep(250);
+            // The loop runs its jobs and commits on its own thread; it ends its pass and sees the
+            // stop flag before the writer is closed.
+            _loopThread.Join();
 
             _writer.Dispose();
 
