@@ -58,9 +58,6 @@ namespace ZALVIRIO.Apps.LocalFolders
 						[In][MarshalAs(UnmanagedType.LPStruct)] Guid riid,
 						[Out][MarshalAs(UnmanagedType.Interface, IidParameterIndex = 2)] out IShellItem ppv
 					);
-
-		[DllImport("gdi32.dll")]
-		public static extern bool DeleteObject(IntPtr hObject);
 		#endregion
 
 		#region private properties
@@ -777,7 +774,7 @@ namespace ZALVIRIO.Apps.LocalFolders
 						// 64x64 request is scaled down by the 32x32 Image in the template.
 						BitmapSource image = System.Windows.Interop.Imaging.CreateBitmapSourceFromHBitmap(nativeHBitmap, IntPtr.Zero, Int32Rect.Empty, BitmapSizeOptions.FromEmptyOptions());
 						// The BitmapSource holds a copy, so the native bitmap is freed.
-						DeleteObject(nativeHBitmap);
+						new ZALVIRIO.WPF.SafeHBitmapHandle(nativeHBitmap, ownsHandle: true).Dispose();
 						itemThumbnail.Source = image;
 
 						itemDisplayName.Text = so.GetDisplayName(DisplayNameType.Default);
